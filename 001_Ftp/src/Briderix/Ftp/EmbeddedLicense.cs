@@ -1,0 +1,9 @@
+namespace Briderix.Ftp
+{
+    /// <summary>
+    /// Has no members, so it carries no licensing data of its own.
+    /// </summary>
+    internal class EmbeddedLicense
+    {
+    }
+}

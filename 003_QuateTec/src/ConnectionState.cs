@@ -1,0 +1,6 @@
+enum ConnectionState
+{
+    Closed,
+    Connected,
+    ConnectedAndSecure,
+}

@@ -1,0 +1,1 @@
+internal delegate void EchoCallback(IcmpSocket sender, object tag);

@@ -1,0 +1,1 @@
+internal delegate void ErrorCallback(System.Exception e);

@@ -1,0 +1,5 @@
+internal interface IConnectable
+{
+    IConnectable Clone();
+    void Connect(IConnectable other);
+}

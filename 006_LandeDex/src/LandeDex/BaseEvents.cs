@@ -1,0 +1,13 @@
+using System;
+using System.Windows.Forms;
+
+namespace LandeDex
+{
+	#region Delegate Declarations
+	/// <summary>
+	/// Shadows System.EventHandler inside this namespace, so handlers declared here receive
+	/// BaseEventArgs.
+	/// </summary>
+	public delegate void EventHandler(Object sender, BaseEventArgs e);
+	#endregion
+}

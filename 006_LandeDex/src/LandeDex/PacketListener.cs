@@ -1,0 +1,69 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace LandeDex
+{
+    /// <summary>
+    /// Hands each reply to the thread waiting for its request id.
+    /// </summary>
+    internal class PacketListener
+    {
+        #region fields
+
+        internal int timeout;
+        private object syncRoot = new object();
+        private ConcurrentDictionary<uint, SftpPacket>
+         packets = new ConcurrentDictionary<uint, SftpPacket>();
+        private AutoResetEvent packetArrived = new AutoResetEvent(false);
+        #endregion fields        
+
+        #region ctor
+
+        public PacketListener()
+        {
+        }
+        #endregion ctor
+
+        #region properties
+
+        public int Count
+        {
+            get
+            {
+                return this.packets.Count;
+            }
+        }
+        #endregion properties
+
+        #region methods
+
+        public void Add(SftpPacket packet)
+        {
+            // A second packet arriving with an id that is already stored is dropped.
+            this.packets.GetOrAdd(packet.requestId, packet);
+            this.packetArrived.Set();
+        }
+
+        public SftpPacket Take(uint id)
+        {
+            do
+            {
+                SftpPacket pkt;
+                if (this.packets.TryRemove(id, out pkt))
+                {
+                    // AutoResetEvent wakes only one waiter, so the signal is passed on to other
+                    // threads whose packet may already be stored.
+                    this.packetArrived.Set();
+                    return pkt;
+                }
+
+            } while (this.packetArrived.WaitOne(this.timeout));
+            // The wait restarts on every signal, so with steady traffic for other ids a call can
+            // wait far longer than timeout milliseconds.
+            throw new IOException("A timeout occurred.", new SocketException(10060));
+        }
+        #endregion methods
+    } 
+}

@@ -1,0 +1,6 @@
+using Briderix.Common;
+
+namespace Briderix.Common
+{ 
+	public delegate void ComponentErrorEventHandler(object sender, ComponentErrorEventArgs e);
+}

@@ -1,0 +1,7 @@
+namespace Briderix.Common
+{
+	public sealed class X509ChainPolicy
+	{
+		public X509ChainPolicy() { }
+	}
+}

@@ -1,0 +1,9 @@
+namespace QuateTec
+{
+	public class AuthoritativeEngine
+	{
+		public AuthoritativeEngine() { }
+
+		public int Time { get { return 0; } }
+	}
+}

@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public class GetMessage : RequestMessage
+	{
+		public GetMessage() { }
+	}
+}

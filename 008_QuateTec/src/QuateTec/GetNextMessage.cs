@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public class GetNextMessage : RequestMessage
+	{
+		public GetNextMessage() { }
+	}
+}

@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public class InformMessage : RequestMessage
+	{
+		public InformMessage() { }
+	}
+}

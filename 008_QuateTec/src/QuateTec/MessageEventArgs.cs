@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public class MessageEventArgs : Briderix.Common.UserStateEventArgs
+	{
+		public MessageEventArgs() { }
+	}
+}

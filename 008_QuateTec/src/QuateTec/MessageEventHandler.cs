@@ -1,0 +1,4 @@
+namespace QuateTec
+{
+	public delegate void MessageEventHandler(object sender, MessageEventArgs e);
+}

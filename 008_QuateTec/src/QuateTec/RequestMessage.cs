@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public abstract class RequestMessage : StandardMessage
+	{
+		public RequestMessage() { }
+	}
+}

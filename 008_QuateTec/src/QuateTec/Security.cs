@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public class Security
+	{
+		public Security() { }
+	}
+}

@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public class SetMessage : RequestMessage
+	{
+		public SetMessage() { }
+	}
+}

@@ -1,0 +1,10 @@
+namespace QuateTec
+{
+	/// <summary>
+	/// SetOf is a sealed Sequence.
+	/// </summary>
+	public sealed class SetOf : Sequence
+	{
+		public SetOf() { }
+	}
+}

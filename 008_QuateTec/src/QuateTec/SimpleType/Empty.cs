@@ -1,0 +1,7 @@
+namespace QuateTec.SimpleType
+{
+	public sealed class Empty : SimpleTaggedType
+	{
+		public Empty() { }
+	}
+}

@@ -1,0 +1,9 @@
+using Briderix.Common;
+
+namespace QuateTec.SimpleType
+{
+	public sealed class NoSuchInstance : SimpleTaggedType
+	{
+		public NoSuchInstance() { }
+	}
+}

@@ -1,0 +1,7 @@
+namespace QuateTec
+{
+	public class TableEventArgs : Briderix.Common.UserStateEventArgs
+	{
+		public TableEventArgs() { }
+	}
+}

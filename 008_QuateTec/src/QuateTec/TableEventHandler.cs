@@ -1,0 +1,4 @@
+namespace QuateTec
+{
+	public delegate void TableEventHandler(object sender, TableEventArgs e);
+}
