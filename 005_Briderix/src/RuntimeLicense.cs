@@ -194,7 +194,7 @@ internal class RuntimeLicense
                         productCode = productCode.Substring(0, 4);
 
                     string licensed = string.Format("{0}-{1}", productCode, parts[1]);
-                    string expected = LicenseManager.GetProductVersionCode();
+                    string expected = LicenseManager.GetProductCodeWithVersion();
                     if (licensed != expected)
                         throw new BriderixLicenseException("Assembly product code/version <" + expected + "> does not match provided runtimeLicense <" + licensed + ">.");
                 }

@@ -22,10 +22,7 @@ namespace Briderix.Common
         {
             try
             {
-                Assembly executingAssembly = Assembly.GetExecutingAssembly();
-                LicenseCore.AssemblyLicense assemblyLicense = new LicenseCore.AssemblyLicense(executingAssembly);
-
-                return assemblyLicense.ReadDeveloperLicense();
+                return LicenseManager.GetRuntimeLicense();
             }
             catch
             {
@@ -40,9 +37,9 @@ namespace Briderix.Common
         {
             try
             {
-                LicenseCore.ProductLicense license = new LicenseCore.ProductLicense(productLicense);
+                RuntimeLicense license = new RuntimeLicense(productLicense);
 
-                return LicenseManager.ComputeActivationCode();
+                return uint.Parse(RuntimeLicenseData.GenerateActivationCode());
             }
             catch
             {

@@ -29,7 +29,7 @@ namespace Briderix.Sockets
             this.SyncRoot = new object();
             // Validation runs on the runtime type, so each derived component is checked on its
             // own.
-            Common.LicenseManager.Validate(this.GetType());
+            Common.LicenseManager.CheckLicense(this.GetType());
 
             // Any failure reading the default encoding is swallowed, which leaves Encoding null
             // rather than failing construction.

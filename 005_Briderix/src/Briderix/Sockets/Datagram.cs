@@ -10,7 +10,7 @@ namespace Briderix.Sockets
     {
         #region Constructors
         
-        internal Datagram(byte[] buffer, int offset, int count, Encoding encoding, IPEndPoint origin): 
+        internal Datagram(byte[] buffer, int offset, int count, Encoding encoding, System.Net.IPEndPoint origin): 
             base(buffer, offset, count, encoding)
         {
             this.Origin = origin;
@@ -22,7 +22,7 @@ namespace Briderix.Sockets
         /// <summary>
         /// Readonly and set once at construction.
         /// </summary>
-        public readonly IPEndPoint Origin;
+        public readonly System.Net.IPEndPoint Origin;
         #endregion
     }
 }

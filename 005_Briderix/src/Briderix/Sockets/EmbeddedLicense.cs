@@ -10,7 +10,7 @@ namespace Briderix.Sockets
 	[Serializable]
 	internal abstract class LicenseInvalidException : BriderixLicenseException
 	{
-		internal LicenseInvalidException(string message) : base(LicenseCore.AssemblyLicense.GetProductName() + ": " + message) { }
+		internal LicenseInvalidException(string message) : base(Common.LicenseManager.GetProductName() + ": " + message) { }
 	}
 
 	[Serializable]

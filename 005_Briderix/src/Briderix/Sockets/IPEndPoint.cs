@@ -270,7 +270,7 @@ namespace Briderix.Sockets
                     hostNameOrAddress = punycoded;
                 }
 
-                IPAddress[] hostEntry = Dns.GetHostAddresses(hostNameOrAddress);
+                IPAddress[] hostEntry = System.Net.Dns.GetHostAddresses(hostNameOrAddress);
 
                 int i = 0;
 

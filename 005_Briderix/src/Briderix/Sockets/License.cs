@@ -22,14 +22,14 @@ namespace Briderix.Sockets
                 string newLicense = runtimeLicense.Replace('_', '/');
 
                 // don't bother setting if the value is unchanged
-                if (newLicense == LicenseManager.StaticLicense)
+                if (newLicense == LicenseManager.RuntimeLicenseKey)
                     return;
 
                 // validate the incoming license with the known value
-                LicenseManager.Validate(newLicense);
+                LicenseManager.ValidateTrialLicense(newLicense);
 
                 // store the validated license
-                LicenseManager.StaticLicense = newLicense;
+                LicenseManager.RuntimeLicenseKey = newLicense;
             }
             catch (Exception e) when (!(e is BriderixLicenseException))
             {

@@ -164,7 +164,7 @@ namespace Briderix.Sockets
 
 			byte[] myDataGram;
 
-            EchoPacket icmp = new EchoPacket(data);
+            IcmpPacket icmp = new IcmpPacket(data);
 			byte[] sendBuff = icmp.Encode(remoteAddress.AddressFamily);
 
 			DateTime dtStart = DateTime.Now;
@@ -199,7 +199,7 @@ namespace Briderix.Sockets
 						myDataGram = new byte[1024];
 						int myReadBytes = fSocket.ReceiveFrom(myDataGram, ref remoteEP);
 						TimeSpan roundTripTime = new TimeSpan(DateTime.Now.Ticks - dtStart.Ticks);
-						IPEndPoint ep = remoteEP as IPEndPoint;
+						System.Net.IPEndPoint ep = remoteEP as System.Net.IPEndPoint;
 
 						// IPv4 raw sockets hand back the 20-byte IP header ahead of the ICMP
 						// message; IPv6 ones do not.

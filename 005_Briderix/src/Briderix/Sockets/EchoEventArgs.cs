@@ -1,17 +1,21 @@
 using System;
 
+namespace Briderix.Sockets
+{
+
 /// <summary>
 /// Carries one batch of echo results to Echo handlers.
 /// </summary>
-internal class EchoEventArgs : EventArgs
+public class EchoEventArgs : EventArgs
 {
     /// <summary>
     /// May hold several entries for a broadcast, or a single timeout entry.
     /// </summary>
-    public readonly EchoResult[] Echoes;
+    public readonly Echo[] Echoes;
 
-    internal EchoEventArgs(EchoResult[] echoes)
+    internal EchoEventArgs(Echo[] echoes)
     {
         this.Echoes = echoes;
     }
+}
 }

@@ -5,10 +5,14 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 
+namespace Briderix.Sockets
+{
 /// <summary>
 /// Component that runs echo work on a pool thread and raises Echo with the results gathered there.
 /// </summary>
-internal class Pinger : QuateTec.ComponentBase
+[ToolboxItem(true)]
+[LicenseProvider(typeof(LicenseProvider))]
+public class Ping : ComponentBase
 {
     public enum Status
     {
@@ -57,7 +61,7 @@ internal class Pinger : QuateTec.ComponentBase
     /// <summary>
     /// A non-null container takes ownership, so the component is disposed with it.
     /// </summary>
-    public Pinger(System.ComponentModel.IContainer container)
+    public Ping(System.ComponentModel.IContainer container)
     {
         if (container != null)
         {
@@ -66,34 +70,34 @@ internal class Pinger : QuateTec.ComponentBase
     }
 
 
-    public Pinger()
+    public Ping()
         : this(null)
     {
     }
 
 
-    public void Start(EchoCallback worker, object state)
+    public void Start(PingThreadStart worker, object state)
     {
         // IPAddress.Any makes the socket IPv4, and System means the IP Helper path is used.
         Start(worker, IPAddress.Any, Type.System, state);
     }
 
 
-    public void Start(EchoCallback worker, IPAddress localAddress, Type type, object state)
+    public void Start(PingThreadStart worker, IPAddress localAddress, Type type, object state)
     {
         // Arguments are passed positionally, as address, type, state. HandleWorker reads them by
         // index, so the order must not change.
-        ThreadPool.QueueUserWorkItem(new WaitCallback(HandleWorker), new WorkerArgs(worker, new object[] { localAddress, type, state }));
+        ThreadPool.QueueUserWorkItem(ExecuteInvocation, new PendingInvocation(worker, new object[] { localAddress, type, state }));
     }
 
 
     /// <summary>
-    /// A new IcmpSocket is built on the pool thread for each call. With the Raw type, each call
+    /// A new PingSlave is built on the pool thread for each call. With the Raw type, each call
     /// opens and binds its own raw socket.
     /// </summary>
-    internal override void HandleWorker(WorkerArgs e)
+    internal override void OnInvocation(PendingInvocation e)
     {
-        (e.WorkerState as EchoCallback)(new IcmpSocket(e.Arguments[0] as IPAddress, (Type)e.Arguments[1]), e.Arguments[2]);
+        (e.Target as PingThreadStart)(new PingSlave(e.Arguments[0] as IPAddress, (Type)e.Arguments[1]), e.Arguments[2]);
     }
 
 
@@ -101,7 +105,7 @@ internal class Pinger : QuateTec.ComponentBase
     /// Raises the Echo event with the specified echoes.
     /// </summary>
     /// <param name="echoes">Used array of ICMP messages</param>
-    public void Marshal(EchoResult[] echoes)
+    public void Marshal(Briderix.Sockets.Echo[] echoes)
     {
         // The array goes into the event args without a copy, so handlers see later changes the
         // caller makes.
@@ -114,7 +118,7 @@ internal class Pinger : QuateTec.ComponentBase
     /// </summary>
     protected virtual void OnEcho(EchoEventArgs e)
     {
-        Invoke(onEcho, e, false);
+        RaiseEvent(onEcho, e, false);
     }
 
 
@@ -153,4 +157,5 @@ internal class Pinger : QuateTec.ComponentBase
             while (onEchoCurrent != onEchoPrevious);
         }
     }
+}
 }
