@@ -26,8 +26,8 @@ internal class HttpConnectHandler : ProxyHandler
 
         // Both the request target and the Host header use host:port, with IPv6 literals in
         // brackets.
-        req.AppendLine("CONNECT " + destinationEP.HostNameOrAddressColonPort + " HTTP/1.1");
-        req.AppendLine("Host: " + destinationEP.HostNameOrAddressColonPort);
+        req.Append("CONNECT " + destinationEP.HostNameOrAddressColonPort + " HTTP/1.1" + "\r\n");
+        req.Append("Host: " + destinationEP.HostNameOrAddressColonPort + "\r\n");
 
         // Basic authentication is sent only when a user name is set; it is base64 of
         // "user:password" in the given encoding.
@@ -36,10 +36,10 @@ internal class HttpConnectHandler : ProxyHandler
             string auth = proxy.Username + ":" + proxy.Password;
             string auth64 = Convert.ToBase64String(encoding.GetBytes(auth));
 
-            req.AppendLine("Proxy-Authorization: Basic " + auth64);
+            req.Append("Proxy-Authorization: Basic " + auth64 + "\r\n");
         }
 
-        req.AppendLine();
+        req.Append("\r\n");
 
         byte[] byReq = encoding.GetBytes(req.ToString());
         stream.Write(byReq, 0, byReq.Length);

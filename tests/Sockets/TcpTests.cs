@@ -1,6 +1,6 @@
-using System.Net;
-using System.Net.Sockets;
+using System;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Briderix.Sockets;
 using Xunit;
@@ -10,30 +10,78 @@ namespace Briderix.Tests.Sockets
     public class TcpTests
     {
         [Fact]
-        public void ConnectWriteRead()
+        public void ReadsToDelimiterCountAndEnd()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            Task server = Task.Run(() =>
-            {
-                using (TcpClient c = listener.AcceptTcpClient())
-                {
-                    NetworkStream s = c.GetStream();
-                    byte[] b = new byte[100];
-                    int n = s.Read(b, 0, b.Length);
-                    s.Write(b, 0, n);
-                }
-            });
+            string written = null;
+            using (Loopback server = new Loopback(s => { written = Loopback.Receive(s, 7); Loopback.Send(s, "line1\r\nABCDEFtail"); }))
             using (Tcp tcp = new Tcp())
             {
-                tcp.Connect(new TcpSession(new Briderix.Sockets.IPEndPoint("127.0.0.1", port)));
+                tcp.Connect(new TcpSession(server.EndPoint));
                 tcp.Write("hello\r\n");
-                Data d = tcp.ReadToDelimiter("\r\n");
-                Assert.Equal("hello\r\n", d.ToString());
+                Assert.Equal("line1\r\n", tcp.ReadToDelimiter("\r\n").ToString());
+                byte[] buffer = new byte[6];
+                Assert.Equal("ABCDEF", tcp.ReadToCount(buffer, 0, 6).ToString());
+                Assert.Equal("tail", tcp.ReadToEnd().ToString());
+                server.Done.Wait(5000);
+                Assert.Equal("hello\r\n", written);
             }
-            server.Wait();
-            listener.Stop();
+        }
+
+        [Fact]
+        public void ReadsAtEndOfDataThrowDataException()
+        {
+            using (Loopback server = new Loopback(s => Loopback.Send(s, "partial")))
+            using (Tcp tcp = new Tcp())
+            {
+                tcp.Connect(new TcpSession(server.EndPoint));
+                DataException e = Assert.Throws<DataException>(() => tcp.ReadToDelimiter("\r\n"));
+                Assert.Equal("The connection was closed before the delimiter was read.", e.Message);
+                Assert.Equal("partial", e.DataRead.ToString());
+            }
+            using (Loopback server = new Loopback(s => Loopback.Send(s, "abc")))
+            using (Tcp tcp = new Tcp())
+            {
+                tcp.Connect(new TcpSession(server.EndPoint));
+                DataException e = Assert.Throws<DataException>(() => tcp.ReadToCount(new byte[10], 0, 10));
+                Assert.Equal("The connection was closed before the requested number of bytes was read.", e.Message);
+            }
+        }
+
+        [Fact]
+        public void CallbackForms()
+        {
+            using (Loopback server = new Loopback(s => Loopback.Send(s, Loopback.Receive(s, 4))))
+            using (Tcp tcp = new Tcp())
+            {
+                AutoResetEvent done = new AutoResetEvent(false);
+                Exception error = null;
+                Data read = null;
+                tcp.ConnectAsync(new TcpSession(server.EndPoint), (t, d, x, st) => { error = x; done.Set(); }, null);
+                Assert.True(done.WaitOne(5000));
+                Assert.Null(error);
+                byte[] output = Encoding.ASCII.GetBytes("ping");
+                tcp.WriteAsync(output, 0, 4, (t, d, x, st) => { error = x; done.Set(); }, null);
+                Assert.True(done.WaitOne(5000));
+                Assert.Null(error);
+                byte[] buffer = new byte[4];
+                tcp.ReadAsync(buffer, 0, 4, (t, d, x, st) => { read = d; error = x; done.Set(); }, "state");
+                Assert.True(done.WaitOne(5000));
+                Assert.Null(error);
+                Assert.Equal("ping", read.ToString());
+            }
+        }
+
+        [Fact]
+        public async Task TaskForms()
+        {
+            using (Loopback server = new Loopback(s => Loopback.Send(s, Loopback.Receive(s, 4))))
+            using (Tcp tcp = new Tcp())
+            {
+                await tcp.ConnectTaskAsync(new TcpSession(server.EndPoint));
+                await tcp.WriteTaskAsync(Encoding.ASCII.GetBytes("pong"), 0, 4);
+                Data read = await tcp.ReadTaskAsync(new byte[4], 0, 4);
+                Assert.Equal("pong", read.ToString());
+            }
         }
     }
 }

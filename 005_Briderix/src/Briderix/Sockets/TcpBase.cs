@@ -1005,10 +1005,9 @@ namespace Briderix.Sockets
           // EOF
           throw new DataException(new Data(memorystream.ToArray(), 0, (int)memorystream.Length, this.Encoding, null, DataDirection.In), strings.ReadToDelimiterSocketClosedText, null);
         }
-        catch (Exception e)
+        catch (Exception e) when (!(e is DataException))
         {
-          // This also wraps the EOF exception thrown just above, so end of stream arrives as a
-          // DataException whose inner exception is another DataException.
+          // The EOF exception thrown just above passes through unwrapped.
           throw new DataException(new Data(memorystream.ToArray(), 0, (int)memorystream.Length, this.Encoding, null, DataDirection.In), strings.ReadToDelimiterInnerExceptionText, e);
         }
       }
