@@ -141,7 +141,7 @@ namespace Briderix.Sockets
 
 				// When the call finishes synchronously, Completed is not raised, so the handler is
 				// called directly.
-				bool async = args.AcceptSocket.ReceiveMessageFromAsync(args);
+				bool async = args.AcceptSocket.ReceiveFromAsync(args);
 				if (!async)
 					ReceiveAsyncCompleted(this, args);
 			}
