@@ -205,8 +205,9 @@ namespace Briderix.Sockets
 						// message; IPv6 ones do not.
 						int offset = (remoteAddress.AddressFamily == AddressFamily.InterNetwork ? 20 : 0);
 
-						// Datagrams too short to hold an ICMP header are skipped.
-						if(myReadBytes < offset + 8)
+						// Datagrams too short to hold an ICMP header, and echo requests (on loopback
+						// the raw socket also sees the request it sent), are skipped.
+						if(myReadBytes < offset + 8 || myDataGram[offset] == 8 || myDataGram[offset] == 0x80)
 							continue;
 
 						if(myDataGram[offset] == 0 || myDataGram[offset] == 0x81)
