@@ -3,12 +3,13 @@ using System.Net.Sockets;
 using System.IO;
 using System.Net;
 using Briderix.Telnet;
+using Briderix.Sockets;
 
 /// <summary>
 /// Wraps a TCP stream with Telnet handling: reads strip CR NUL pairs and IAC sequences, and writes
 /// double IAC and pad a bare CR with NUL.
 /// </summary>
-class TelnetStream : StreamWrapper {
+class TelnetStream : WrappedStream {
 	private bool optionsRefreshed;
 	private bool replySent;
 	private Byte[] receiveBuffer;
@@ -183,13 +184,13 @@ class TelnetStream : StreamWrapper {
 				default: {
 					switch(option.State) {
 						case OptionState.RequestOn: {
-							option.fa = OptionState.Waiting;
+							option.CurrentState = OptionState.Waiting;
 							SendOption(Briderix.Telnet.Command.Will, option.Code);
 							break;
 						}
 
 						case OptionState.RequestOff:
-							option.fa = OptionState.Waiting;
+							option.CurrentState = OptionState.Waiting;
 							SendOption(Briderix.Telnet.Command.Wont, option.Code);
 							break;
 					}
@@ -205,12 +206,12 @@ class TelnetStream : StreamWrapper {
 				default: {
 					switch(option.State) {
 						case OptionState.RequestOn:
-							option.fa = OptionState.Waiting;
+							option.CurrentState = OptionState.Waiting;
 							this.SendOption(Briderix.Telnet.Command.Do, option.Code);
 							break;
 
 						case OptionState.RequestOff:
-							option.fa = OptionState.Waiting;
+							option.CurrentState = OptionState.Waiting;
 							this.SendOption(Briderix.Telnet.Command.Dont, option.Code);
 							break;
 					}
@@ -310,7 +311,7 @@ class TelnetStream : StreamWrapper {
 			switch(command) {
 				case Command.Dont:
 				case Command.Wont: {
-					if(option.State == OptionState.On || option.ld == OptionState.RequestOn) {
+					if(option.State == OptionState.On || option.AcknowledgedState == OptionState.RequestOn) {
 						switch(command) {
 							case Command.Dont: SendOption(Command.Wont, code); break;
 							case Command.Wont: SendOption(Command.Dont, code); break;
@@ -319,8 +320,8 @@ class TelnetStream : StreamWrapper {
 
 					// The change is reported only if the option was on or being turned off; it
 					// ends Off either way.
-					if(option.fa == OptionState.On || option.ld == OptionState.RequestOff) {
-						option.fa = OptionState.Off;
+					if(option.CurrentState == OptionState.On || option.AcknowledgedState == OptionState.RequestOff) {
+						option.CurrentState = OptionState.Off;
 
 						switch(command) {
 							case Command.Dont: this.telnet.NotifyClientOptionChanged(new OptionEventArgs(option)); break;
@@ -328,7 +329,7 @@ class TelnetStream : StreamWrapper {
 						}
 					}
 
-					option.fa = OptionState.Off;
+					option.CurrentState = OptionState.Off;
 
 					break;
 				}
@@ -338,7 +339,7 @@ class TelnetStream : StreamWrapper {
 						// Waiting means this side asked, so the request is answered only with a
 						// notification and no second reply, which avoids a negotiation loop.
 						case OptionState.Waiting: {
-							option.fa = OptionState.On;
+							option.CurrentState = OptionState.On;
 
 							switch(command) {
 								case Command.Do: this.telnet.NotifyClientOptionChanged(new OptionEventArgs(option)); break;
@@ -356,7 +357,7 @@ class TelnetStream : StreamWrapper {
 						// Allow means the option is accepted when the server starts it, so it is
 						// confirmed.
 						case OptionState.Allow: {
-							option.fa = OptionState.On;
+							option.CurrentState = OptionState.On;
 
 							switch(command) {
 								case Command.Do: this.SendOption(Command.Will, code); break;

@@ -78,10 +78,10 @@ namespace Briderix.Telnet
 					m_SubOption = new byte[ count - 2 ];
 					Array.Copy( buffer , offset + 2 , m_SubOption , 0 , count - 2 );
 					break;
-				case Command.WILL:
-				case Command.WONT:
-				case Command.DO:
-				case Command.DONT:
+				case Command.Will:
+				case Command.Wont:
+				case Command.Do:
+				case Command.Dont:
 					m_Code = (OptionCode)buffer[offset + 1];
 					break;
 			}

@@ -5,6 +5,7 @@ namespace Briderix.Telnet
 	using System.IO;
 	using System.Threading;
 	using System.ComponentModel;
+	using Briderix.Sockets;
 
 	[Description( "The Rexec Component integrates event handling, Stream support, and a concise object model for on-line communications" ),
 	ToolboxItem( true ) , LicenseProvider( typeof( LicenseProvider ) )]
@@ -63,11 +64,11 @@ namespace Briderix.Telnet
 		/// </summary>
 		public void Start( WaitCallback worker , object state )
 		{
-			ThreadPool.QueueUserWorkItem( new WaitCallback( RunWorkerThread ) , new ComponentBase.InvokeState( worker , new object[] { state } ) );
+			ThreadPool.QueueUserWorkItem( new WaitCallback( ExecuteInvocation ) , new ComponentBase.PendingInvocation( worker , new object[] { state } ) );
 		}
-		internal override void ExecuteWork( ComponentBase.InvokeState t )
+		internal override void OnInvocation( ComponentBase.PendingInvocation t )
 		{
-			( t.Method as WaitCallback ).Invoke( t.Arguments[0] );
+			( t.Target as WaitCallback ).Invoke( t.Arguments[0] );
 		}
 	}
 }

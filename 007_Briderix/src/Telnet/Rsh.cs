@@ -11,6 +11,8 @@ using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 using Briderix;
+using Briderix.Sockets;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
 namespace Briderix.Telnet
 {
     /// <summary>
@@ -116,16 +118,16 @@ namespace Briderix.Telnet
         /// </summary>
         public void Start(WaitCallback worker, object state)
         {
-            ThreadPool.QueueUserWorkItem(new WaitCallback(RunWorkerThread), new ComponentBase.InvokeState(worker, new object[] { state }));
+            ThreadPool.QueueUserWorkItem(new WaitCallback(ExecuteInvocation), new ComponentBase.PendingInvocation(worker, new object[] { state }));
         }
 
         /// <summary>
         /// Unpacks the InvokeState built in Start: Method is the WaitCallback and Arguments[0] is
         /// its state.
         /// </summary>
-        internal override void ExecuteWork(ComponentBase.InvokeState state)
+        internal override void OnInvocation(ComponentBase.PendingInvocation state)
         {
-            (((object)state.Method) as WaitCallback).Invoke(state.Arguments[0]);
+            (((object)state.Target) as WaitCallback).Invoke(state.Arguments[0]);
         }
         #endregion
     }

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Threading;
 using System.Collections;
 using System.ComponentModel;
+using Briderix.Sockets;
 
 namespace Briderix.Telnet
 {
@@ -81,11 +82,11 @@ namespace Briderix.Telnet
         protected override void OnStateChanged(EventArgs e)
         {
             // Each time the connection leaves Closed, the wrapper is rebound to the current base
-            // stream. Negotiation state is reset only on the way into Connecting, so options are
-            // not cleared while the connection is established.
+            // stream. Negotiation state is reset only when that stream is a new connection's, so
+            // options are not cleared while the connection is established (or secured).
             if (this.State != ConnectionState.Closed)
             {
-                if (this.State == ConnectionState.Connecting)
+                if (m_Stream.innerStream != base.GetStream())
                     m_Stream.Reset();
                 m_Stream.innerStream = base.GetStream();
             }
@@ -545,6 +546,12 @@ namespace Briderix.Telnet
                 return;
             }
 
+            // On and Off are asked for, as an Option takes only requested states.
+            if (optionState == OptionState.On)
+                optionState = OptionState.RequestOn;
+            else if (optionState == OptionState.Off)
+                optionState = OptionState.RequestOff;
+
             Option option = options.Find(optionCode);
             if (option == null)
                 options.Add(new Option(optionCode, null, optionState));
@@ -570,12 +577,12 @@ namespace Briderix.Telnet
         {
             // The worker runs on a thread pool thread through RunWorkerThread. ExecuteWork below
             // unwraps the single state argument packed here.
-            ThreadPool.QueueUserWorkItem(new WaitCallback(RunWorkerThread), new ComponentBase.InvokeState(worker, new object[] { state }));
+            ThreadPool.QueueUserWorkItem(new WaitCallback(ExecuteInvocation), new ComponentBase.PendingInvocation(worker, new object[] { state }));
         }
 
-        internal override void ExecuteWork(ComponentBase.InvokeState state)
+        internal override void OnInvocation(ComponentBase.PendingInvocation state)
         {
-            WaitCallback callback = state.Method as WaitCallback;
+            WaitCallback callback = state.Target as WaitCallback;
             callback(state.Arguments[0]);
         }
 

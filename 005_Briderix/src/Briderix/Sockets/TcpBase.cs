@@ -739,8 +739,9 @@ namespace Briderix.Sockets
             break;
         }
 
-        // Negotiate the connection to the remote endpoint through the proxy.
-        proxyClient.Connect(this.GetStream(), session.RemoteEndPoint, this.Encoding);
+        // Negotiate the connection to the remote endpoint through the proxy, on the raw stream
+        // (GetStream may be overridden by a protocol stream such as Telnet's).
+        proxyClient.Connect(_baseStream, session.RemoteEndPoint, this.Encoding);
       }
 
       RaiseStateChanged(this.State);
