@@ -59,7 +59,7 @@ namespace Briderix.Telnet
 		}
 
 		/// <summary>
-		/// Runs worker on the thread pool through RunWorkerThread, which calls ExecuteWork; state
+		/// Runs worker on the thread pool through ExecuteInvocation, which calls OnInvocation; state
 		/// is passed as the worker's single argument.
 		/// </summary>
 		public void Start( WaitCallback worker , object state )

@@ -113,8 +113,8 @@ namespace Briderix.Telnet
         }
 
         /// <summary>
-        /// Runs worker with state on the thread pool through RunWorkerThread, which ends up calling
-        /// ExecuteWork.
+        /// Runs worker with state on the thread pool through ExecuteInvocation, which ends up calling
+        /// OnInvocation.
         /// </summary>
         public void Start(WaitCallback worker, object state)
         {
@@ -122,7 +122,7 @@ namespace Briderix.Telnet
         }
 
         /// <summary>
-        /// Unpacks the InvokeState built in Start: Method is the WaitCallback and Arguments[0] is
+        /// Unpacks the PendingInvocation built in Start: Target is the WaitCallback and Arguments[0] is
         /// its state.
         /// </summary>
         internal override void OnInvocation(ComponentBase.PendingInvocation state)

@@ -575,7 +575,7 @@ namespace Briderix.Telnet
         /// </summary>
         public void Start(System.Threading.WaitCallback worker, object state)
         {
-            // The worker runs on a thread pool thread through RunWorkerThread. ExecuteWork below
+            // The worker runs on a thread pool thread through ExecuteInvocation. OnInvocation below
             // unwraps the single state argument packed here.
             ThreadPool.QueueUserWorkItem(new WaitCallback(ExecuteInvocation), new ComponentBase.PendingInvocation(worker, new object[] { state }));
         }
