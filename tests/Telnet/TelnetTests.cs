@@ -177,7 +177,7 @@ namespace Briderix.Tests.Telnet
         }
 
         [Fact]
-        public void BinaryAndEchoTakeOnAndOff()
+        public void BinaryAndEchoTakeOn()
         {
             using (Briderix.Telnet.Telnet telnet = new Briderix.Telnet.Telnet())
             {
