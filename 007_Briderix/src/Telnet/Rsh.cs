@@ -11,6 +11,8 @@ using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 using Briderix;
+using Briderix.Sockets;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
 namespace Briderix.Telnet
 {
     /// <summary>
@@ -111,21 +113,21 @@ namespace Briderix.Telnet
         }
 
         /// <summary>
-        /// Runs worker with state on the thread pool through RunWorkerThread, which ends up calling
-        /// ExecuteWork.
+        /// Runs worker with state on the thread pool through ExecuteInvocation, which ends up calling
+        /// OnInvocation.
         /// </summary>
         public void Start(WaitCallback worker, object state)
         {
-            ThreadPool.QueueUserWorkItem(new WaitCallback(RunWorkerThread), new ComponentBase.InvokeState(worker, new object[] { state }));
+            ThreadPool.QueueUserWorkItem(new WaitCallback(ExecuteInvocation), new ComponentBase.PendingInvocation(worker, new object[] { state }));
         }
 
         /// <summary>
-        /// Unpacks the InvokeState built in Start: Method is the WaitCallback and Arguments[0] is
+        /// Unpacks the PendingInvocation built in Start: Target is the WaitCallback and Arguments[0] is
         /// its state.
         /// </summary>
-        internal override void ExecuteWork(ComponentBase.InvokeState state)
+        internal override void OnInvocation(ComponentBase.PendingInvocation state)
         {
-            (((object)state.Method) as WaitCallback).Invoke(state.Arguments[0]);
+            (((object)state.Target) as WaitCallback).Invoke(state.Arguments[0]);
         }
         #endregion
     }
