@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Runtime.Serialization;
 using System.Xml;
 using Briderix.Telnet;
+using Briderix.Sockets;
 
 /// <summary>
 /// Class responsible for verifying Briderix Runtime Licenses.
@@ -78,7 +79,7 @@ internal class LicenseValidator
 
 		// Make sure the license is for the current product.
 
-		if (!licenseParts[0].StartsWith(Briderix.Common.LicenseManager.ah(), StringComparison.OrdinalIgnoreCase))
+		if (!licenseParts[0].StartsWith(Briderix.Common.LicenseManager.GetProductCode(), StringComparison.OrdinalIgnoreCase))
 		{
 			throw new BriderixLicenseException(string.Format("The runtime license {0} is for another product.", productLicense));
 		}
@@ -263,7 +264,7 @@ internal class LicenseValidator
                     }
 
                     string containerProduct = String.Format("{0}-{1}", containerRuntimeProductCode, containerParts[1]);
-			        string executingAssemblyProduct = Briderix.Common.LicenseManager.ae();
+			        string executingAssemblyProduct = Briderix.Common.LicenseManager.GetProductCodeWithVersion();
 
 			        if (containerProduct != executingAssemblyProduct)
 			        {
@@ -361,12 +362,12 @@ namespace Briderix.Telnet
 			{
 				string adjustedRuntimeLicense = runtimeLicense.Replace('_', '/');
 
-				if (adjustedRuntimeLicense == Briderix.Common.LicenseManager.q)
+				if (adjustedRuntimeLicense == Briderix.Common.LicenseManager.RuntimeLicenseKey)
 					return;
 
-				Briderix.Common.LicenseManager.x(adjustedRuntimeLicense);
+				Briderix.Common.LicenseManager.ValidateTrialLicense(adjustedRuntimeLicense);
 
-				Briderix.Common.LicenseManager.q = adjustedRuntimeLicense;
+				Briderix.Common.LicenseManager.RuntimeLicenseKey = adjustedRuntimeLicense;
 			}
 			catch(Exception ex) when (!(ex is BriderixLicenseException))
 			{
