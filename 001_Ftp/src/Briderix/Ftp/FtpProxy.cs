@@ -3,6 +3,7 @@ namespace Briderix.Ftp
 	using System.IO;
 	using System.Net.Sockets;
 	using System.Text;
+	using Briderix.Sockets;
 
 	/// <summary>
 	///   Represents a FTP proxy connection.
@@ -26,7 +27,7 @@ namespace Briderix.Ftp
 	///     the command stream sent.
 	///   </para>
 	/// </remarks>
-	internal class FtpProxy : ProxyBase
+	internal class FtpProxy : ProxyHandler
 	{
 		internal FtpProxy(Proxy proxy) : base(proxy)
 		{
@@ -74,9 +75,9 @@ namespace Briderix.Ftp
 
 			// Sign-in depends only on the password: with an empty password no USER is sent, even
 			// when a user name is set.
-			if (Proxy.Password.Length > 0)
+			if (proxy.Password.Length > 0)
 			{
-				response = Send(stream, "USER " + Proxy.Username);
+				response = Send(stream, "USER " + proxy.Username);
 				switch (response.Code)
 				{
 					// A 230 or 231 reply to USER means the proxy accepted the user without a
@@ -87,7 +88,7 @@ namespace Briderix.Ftp
 					// 331 asks for a password. Any reply to PASS other than 230 or 231 fails the
 					// connection.
 					case 331:
-						response = Send(stream, "PASS " + Proxy.Password);
+						response = Send(stream, "PASS " + proxy.Password);
 						if (response.Code != 230 && response.Code != 231)
 						{
 							throw new FtpProtocolException(response);

@@ -3,6 +3,7 @@ namespace Briderix.Ftp
 	using System.IO;
 	using System.Net.Sockets;
 	using System.Text;
+	using Briderix.Sockets;
 
 	/// <summary>
 	///   Represents a FTP proxy connection using OPEN.

@@ -4,6 +4,7 @@ namespace Briderix.Ftp
 	using System.IO;
 	using System.Net.Sockets;
 	using System.Text;
+	using Briderix.Sockets;
 
 	/// <summary>
 	///   Represents a proxy connection to a USER authenticating with a username and password to a
@@ -38,7 +39,7 @@ namespace Briderix.Ftp
 		{
 			// With an empty password nothing is read or sent, so the proxy greeting stays unread
 			// in the stream.
-			if (Proxy.Password.Length > 0)
+			if (proxy.Password.Length > 0)
 			{
 				byte[] buffer = new byte[200];
 				int readBytes = stream.Read(buffer, 0, buffer.Length);
@@ -57,12 +58,12 @@ namespace Briderix.Ftp
 					throw new FtpProtocolException(response);
 				}
 
-				response = Send(stream, "USER " + Proxy.Username);
+				response = Send(stream, "USER " + proxy.Username);
 				if (response.Code == 331)
 				{
 					// Unlike the base class, only 331 is accepted on USER. The reply to PASS is
 					// not read here and remains in the stream.
-					byte[] asciiByte = Encoding.ASCII.GetBytes("PASS " + Proxy.Password+"\r\n");
+					byte[] asciiByte = Encoding.ASCII.GetBytes("PASS " + proxy.Password+"\r\n");
 					stream.Write(asciiByte, 0, asciiByte.Length);
 				}
 				else

@@ -737,6 +737,15 @@ namespace Briderix.Sockets
           case ProxyType.Socks5:
             proxyClient = new Socks5Handler(session.Proxy);
             break;
+          case ProxyType.Open:
+            proxyClient = new Briderix.Ftp.Open(session.Proxy);
+            break;
+          case ProxyType.Site:
+            proxyClient = new Briderix.Ftp.Site(session.Proxy);
+            break;
+          case ProxyType.User:
+            proxyClient = new Briderix.Ftp.User(session.Proxy);
+            break;
         }
 
         // Negotiate the connection to the remote endpoint through the proxy.

@@ -34,7 +34,10 @@ namespace Briderix.Sockets
 		None = 0,
 		Http = 1,
 		Socks4 = 2,
-		Socks5 = 3
+		Socks5 = 3,
+		Open = 4,
+		Site = 5,
+		User = 6
 	}
 
 	public delegate void TcpAsyncCallback(TcpBase tcp, Data data, Exception exception, object state);
