@@ -21,6 +21,7 @@ namespace Briderix.Tests.Sockets
         public void SetRefusesMalformedKey()
         {
             Assert.Throws<BriderixLicenseException>(() => License.Set("not-a-key"));
+            Assert.Throws<BriderixLicenseException>(() => Briderix.Telnet.License.Set("not-a-key"));
         }
     }
 }
