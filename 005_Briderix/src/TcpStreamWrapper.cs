@@ -36,7 +36,7 @@ internal class TcpStreamWrapper : WrappedStream
 			if (e.InnerException is SocketException)
 			{
 				SocketException se = e.InnerException as SocketException;
-				if (se.ErrorCode == 10060) // Connection timed out
+				if (se.ErrorCode == 10060 || se.SocketErrorCode == SocketError.WouldBlock) // Connection timed out (WouldBlock under Mono)
 				{
 					// After a timeout the socket is kept open; toggling Blocking off and on leaves
 					// it usable for the next read.

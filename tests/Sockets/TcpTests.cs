@@ -48,6 +48,21 @@ namespace Briderix.Tests.Sockets
         }
 
         [Fact]
+        public void ReadTimeoutKeepsTheConnection()
+        {
+            using (Loopback server = new Loopback(s => { Thread.Sleep(700); Loopback.Send(s, "late"); }))
+            using (Tcp tcp = new Tcp())
+            {
+                tcp.Connect(new TcpSession(server.EndPoint));
+                tcp.SocketOption.ReceiveTimeout = 200;
+                Assert.ThrowsAny<Exception>(() => tcp.Read(new byte[4]));
+                Assert.Equal(ConnectionState.Connected, tcp.State);
+                tcp.SocketOption.ReceiveTimeout = 5000;
+                Assert.Equal("late", tcp.ReadToCount(new byte[4], 0, 4).ToString());
+            }
+        }
+
+        [Fact]
         public void CallbackForms()
         {
             using (Loopback server = new Loopback(s => Loopback.Send(s, Loopback.Receive(s, 4))))
