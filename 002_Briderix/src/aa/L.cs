@@ -274,9 +274,9 @@ internal class L
 
 		CMSG_RC2_AUX_INFO rc2;
 		
-		if (encryptingMethod == EncryptingMethod.TripleDes)
+		if (encryptingMethod == EncryptingMethod.TripleDES)
 			parallElems.ContentEncryptionAlgorithm.pszObjID = szOID_RSA_3DES;
-		else if(encryptingMethod == EncryptingMethod.Rc2128 || encryptingMethod == EncryptingMethod.AUTO ||
+		else if(encryptingMethod == EncryptingMethod.RC2 || encryptingMethod == EncryptingMethod.AUTO ||
 			encryptingMethod == EncryptingMethod.Rc264)
 		{
 			parallElems.ContentEncryptionAlgorithm.pszObjID = szOID_RSA_RC2;
@@ -287,14 +287,14 @@ internal class L
 				rc2.dwBitLen = 40;
 			else if (encryptingMethod == EncryptingMethod.Rc264)
 					rc2.dwBitLen = 64;
-			else if(encryptingMethod == EncryptingMethod.Rc2128)
+			else if(encryptingMethod == EncryptingMethod.RC2)
 				rc2.dwBitLen = 128;
 			parallElems.pvEncryptionAuxInfo = Marshal.AllocHGlobal(20);
 			Marshal.StructureToPtr(rc2, parallElems.pvEncryptionAuxInfo, false);
 		}
-		else if (encryptingMethod == EncryptingMethod.Rc4)
+		else if (encryptingMethod == EncryptingMethod.RC4)
 			parallElems.ContentEncryptionAlgorithm.pszObjID = szOID_RSA_RC4;
-		else if(encryptingMethod == EncryptingMethod.Des)
+		else if(encryptingMethod == EncryptingMethod.DES)
 			parallElems.ContentEncryptionAlgorithm.pszObjID = "1.3.14.3.2.7";
 
 		parallElems.dwFlags = 0;

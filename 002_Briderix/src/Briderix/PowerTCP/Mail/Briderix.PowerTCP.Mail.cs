@@ -169,6 +169,85 @@ namespace Briderix.PowerTCP.Mail
 		/// MD5 message digest.
 		/// </summary>
 		Md5,
+
+		/// <summary>
+		/// RSA signature.
+		/// </summary>
+		RSA,
+
+		/// <summary>
+		/// DSA signature.
+		/// </summary>
+		DSA,
+	}
+
+	/// <summary>
+	/// Identifies how a message is secured with S/MIME.
+	/// </summary>
+	public enum EncodingMethod
+	{
+		/// <summary>
+		/// Signed only.
+		/// </summary>
+		BaseOnly,
+
+		/// <summary>
+		/// Signed, with the signature detached from the content.
+		/// </summary>
+		SignDetached,
+
+		/// <summary>
+		/// Encrypted only.
+		/// </summary>
+		EncryptOnly,
+
+		/// <summary>
+		/// Signed, then encrypted.
+		/// </summary>
+		SignEncrypted,
+	}
+
+	/// <summary>
+	/// Identifies the supported encryption methods. RC2 is 128-bit RC2; Rc264 is 64-bit and AUTO
+	/// 40-bit RC2.
+	/// </summary>
+	public enum EncryptingMethod
+	{
+		DES,
+		TripleDES,
+		MD2,
+		MD5,
+		RC2,
+		RC4,
+		Rc264,
+		AUTO,
+	}
+
+	/// <summary>
+	/// Identifies where a certificate store is kept.
+	/// </summary>
+	public enum CertificateStoreLocation
+	{
+		/// <summary>
+		/// The stores of the current user.
+		/// </summary>
+		CurrentUser = 1,
+	}
+
+	/// <summary>
+	/// Identifies a certificate store by its name.
+	/// </summary>
+	public enum CertificateStoreName
+	{
+		/// <summary>
+		/// Certificates of other people.
+		/// </summary>
+		AddressBook,
+
+		/// <summary>
+		/// Certificates for mail.
+		/// </summary>
+		Mail,
 	}
 
 	/// <summary>
@@ -287,6 +366,19 @@ namespace Briderix.PowerTCP.Mail
 	/// - AfterMessage
 	/// </summary>
 	public delegate void SmtpProgressEventHandler(object sender, ProgressEventArgs e); 
+
+	#endregion
+
+	#region Event arguments
+
+	public class InvokeEventArgs : EventArgs {}
+	public class MailboxEventArgs : EventArgs {}
+	public class MessagePartEventArgs : EventArgs {}
+	public class PopEventArgs : EventArgs {}
+	public class PopProgressEventArgs : EventArgs {}
+	public class ProgressEventArgs : EventArgs {}
+	public class SegmentEventArgs : EventArgs {}
+	public class SmtpEventArgs : EventArgs {}
 
 	#endregion
 
@@ -454,7 +546,7 @@ namespace Briderix.PowerTCP.Mail
 		/// client certificate is offered.
 		/// </summary>
 		internal uint cCreds;
-		internal unsafe CERT_CONTEXT** paCred;
+		internal unsafe aa.L.CERT_CONTEXT** paCred;
 		internal System.IntPtr hRootStore;
     
 		internal uint cMappers;
