@@ -216,6 +216,7 @@ namespace Briderix.Tests.Mail
                     failure = failure ?? exception;
                 }
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(thread.Join(60000), "the dialog did not close");
