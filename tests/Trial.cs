@@ -8,6 +8,8 @@ using Xunit.Abstractions;
 using Xunit.Sdk;
 
 [assembly: Xunit.TestFramework("Briderix.Tests.TrialFramework", "Briderix.Tests")]
+// WinForms under Mono takes one UI thread at a time, and timing tests want a quiet machine.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Briderix.Tests
 {
