@@ -54,7 +54,7 @@ class CertificateTlsServer : DefaultTlsServer
     {
         // Cipher suites are offered according to the server certificate's key algorithm, and
         // narrowed further when FIPS mode is on.
-        return CipherSuiteSelector.rh(certificateChain[certificateChain.Count - 1].GetKeyAlgorithm(), fipsMode);
+        return CipherSuiteSelector.SelectCipherSuites(certificateChain[certificateChain.Count - 1].GetKeyAlgorithm(), fipsMode);
     }
 
     public override CertificateRequest GetCertificateRequest()

@@ -61,7 +61,7 @@ internal class DtlsClient : DefaultTlsClient
     }
 
     #region TlsClient Members.
-    public override IList GetSupportedSignatureAlgorithms(byte certSA)
+    public IList GetSupportedSignatureAlgorithms(byte certSA)
     {
         List<SignatureAndHashAlgorithm> list = new List<SignatureAndHashAlgorithm>();
         list.Add(mSignatureAndHashAlgorithm);
@@ -113,7 +113,7 @@ internal class DtlsClient : DefaultTlsClient
 
     public override int[] GetCipherSuites()
     {
-        return CipherSuiteSelector.GetSupportedCipherSuites(mClientCertificateChain[mClientCertificateChain.Count - 1].GetKeyAlgorithm(), mFipsMode);
+        return CipherSuiteSelector.SelectCipherSuites(mClientCertificateChain[mClientCertificateChain.Count - 1].GetKeyAlgorithm(), mFipsMode);
     }
 
     public override void NotifyHandshakeComplete()

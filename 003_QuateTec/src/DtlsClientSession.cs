@@ -84,7 +84,7 @@ internal class DtlsClientSession
         }
         catch (TlsFatalAlert e)
         {
-            throw ExceptionMapper.ConvertFromBouncyCastle(e);
+            throw ExceptionMapper.CreateAlertException(e);
         }
     }
 
@@ -101,7 +101,7 @@ internal class DtlsClientSession
 
         catch (TlsFatalAlert e)
         {
-            throw ExceptionMapper.ConvertFromBouncyCastle(e);
+            throw ExceptionMapper.CreateAlertException(e);
         }
     }
 
@@ -140,7 +140,7 @@ internal class DtlsClientSession
         }
         catch (TlsFatalAlert e)
         {
-            throw ExceptionMapper.ConvertFromBouncyCastle(e);
+            throw ExceptionMapper.CreateAlertException(e);
         }
     }
 }

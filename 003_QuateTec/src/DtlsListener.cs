@@ -159,7 +159,7 @@ internal class DtlsListener
         }
         catch (TlsFatalAlert alert)
         {
-            throw ExceptionMapper.MapAlert(alert);
+            throw ExceptionMapper.CreateAlertException(alert);
         }
     }
 

@@ -65,11 +65,11 @@ internal class MibImportDesigner : MibDesignerBase
             string extension = fullName.Substring(index);
             if (extension.CompareTo(".cs") == 0)
             {
-                dialog.abh = QuateTec.Language.CSharp;
+                dialog.TargetLanguage = QuateTec.Language.CSharp;
             }
             else if (extension.CompareTo(".vb") == 0)
             {
-                dialog.abh = QuateTec.Language.VisualBasic;
+                dialog.TargetLanguage = QuateTec.Language.VisualBasic;
             }
             else
             {
@@ -88,7 +88,7 @@ internal class MibImportDesigner : MibDesignerBase
             {
                 directory = string.Empty;
             }
-            if (dialog.abh == QuateTec.Language.CSharp)
+            if (dialog.TargetLanguage == QuateTec.Language.CSharp)
             {
                 // Despite the property name, this is a full file path, such as "C:\\proj\\Mib.cs".
                 dialog.InitialOutputDirectory = directory + "Mib.cs";
@@ -100,7 +100,7 @@ internal class MibImportDesigner : MibDesignerBase
             dialog.ShowDialog();
             // The dialog fills abg with generated file paths. An empty list means nothing was
             // produced, so no prompt is shown.
-            if (dialog.abg.Count > 0)
+            if (dialog.generatedFiles.Count > 0)
             {
                 if (MessageBox.Show("Add this new source file to your project?", "Add Source File", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
@@ -109,7 +109,7 @@ internal class MibImportDesigner : MibDesignerBase
                         object projectItem = activeDocument.GetType().InvokeMember("ProjectItem", BindingFlags.GetProperty, null, activeDocument, null);
                         object project = projectItem.GetType().InvokeMember("ContainingProject", BindingFlags.GetProperty, null, projectItem, null);
                         object projectItems = project.GetType().InvokeMember("ProjectItems", BindingFlags.GetProperty, null, project, null);
-                        foreach (string fileName in dialog.abg)
+                        foreach (string fileName in dialog.generatedFiles)
                         {
                             // AddFromFileCopy copies each file into the project that contains the
                             // active document.

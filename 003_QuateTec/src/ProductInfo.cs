@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using Briderix.Common;
+using Briderix.Sockets;
 using QuateTec;
 
 /// <summary>
@@ -50,7 +51,7 @@ internal class ProductInfo
 			ConsoleTraceListener cons = new ConsoleTraceListener();
 			System.Diagnostics.Trace.Listeners.Add(cons);
 			designTimeKeyRequests++;
-			System.ComponentModel.LicenseManager.CurrentContext.SetSavedLicenseKey(typeof(LicensedComponent), GenerateRuntimeLicenseKey());
+			System.ComponentModel.LicenseManager.CurrentContext.SetSavedLicenseKey(typeof(Placeholder), GenerateRuntimeLicenseKey());
 			System.Diagnostics.Trace.Listeners.Remove(cons);
 			return;
 		}
@@ -101,7 +102,7 @@ internal class ProductInfo
 		System.Reflection.Assembly entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
 		// The key embedded in the entry assembly wins; otherwise every loaded non-dynamic assembly
 		// is searched.
-		string savedLicenseKey = ((entryAssembly != null) ? System.ComponentModel.LicenseManager.CurrentContext.GetSavedLicenseKey(typeof(LicensedComponent), entryAssembly): null);
+		string savedLicenseKey = ((entryAssembly != null) ? System.ComponentModel.LicenseManager.CurrentContext.GetSavedLicenseKey(typeof(Placeholder), entryAssembly): null);
 		if (savedLicenseKey == null)
 		{
 			System.Reflection.Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
@@ -109,7 +110,7 @@ internal class ProductInfo
 			{
 				if (!assembly.IsDynamic)
 				{
-					savedLicenseKey = System.ComponentModel.LicenseManager.CurrentContext.GetSavedLicenseKey(typeof(LicensedComponent), assembly);
+					savedLicenseKey = System.ComponentModel.LicenseManager.CurrentContext.GetSavedLicenseKey(typeof(Placeholder), assembly);
 					if (savedLicenseKey != null)
 					{
 						break;
@@ -146,7 +147,7 @@ internal class ProductInfo
 		{
 			// A trial key is "TRIAL:" followed by an encrypted expiry in ticks. A non-numeric
 			// expiry makes Convert throw.
-			long timeLimit = Convert.ToInt64(RuntimeLicenseData.DecryptText(a.Split(':')[1]));
+			long timeLimit = Convert.ToInt64(RuntimeLicenseData.Decrypt(a.Split(':')[1]));
 			DateTime now = DateTime.Now;
 			if (now.Ticks > timeLimit)
 			{
@@ -248,7 +249,7 @@ internal class ProductInfo
 		{
 			RuntimeLicenseData data = new RuntimeLicenseData(System.Reflection.Assembly.GetExecutingAssembly());
 			data.StartTrial();
-			data.Save();
+			data.SaveLicense();
 			System.Text.StringBuilder builder = new System.Text.StringBuilder();
 			builder.Append("Thank you for using " + GetProductName() + ". ");
 			builder.Append("A free 30-day trial license has been activated and will expire in 30 days. ");
@@ -258,7 +259,7 @@ internal class ProductInfo
 		}
 		try
 		{
-			return RuntimeLicenseData.LoadLicense(System.Reflection.Assembly.GetExecutingAssembly());
+			return RuntimeLicenseData.LoadDeveloperLicense(System.Reflection.Assembly.GetExecutingAssembly());
 		}
 		catch (Exception exception)
 		{

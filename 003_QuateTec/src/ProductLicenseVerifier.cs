@@ -56,7 +56,7 @@ internal class ProductLicenseVerifier {
 			}
 			string parsed = sb.ToString();
 			sb = null;
-			throw new QuateTec.BriderixLicenseException(string.Format("There was an error parsing.\r\n Product License: {0}\r\n{1}", license, parsed));
+			throw new Briderix.Sockets.BriderixLicenseException(string.Format("There was an error parsing.\r\n Product License: {0}\r\n{1}", license, parsed));
 		}
 
 		return parts;
@@ -67,17 +67,17 @@ internal class ProductLicenseVerifier {
 		string productSignature = ProductInfo.GetProductCode();
 
 		if (!licenseBits[0].StartsWith(productSignature, StringComparison.OrdinalIgnoreCase)) {
-			throw new QuateTec.BriderixLicenseException(string.Format("The runtime license {0} is for another product.", runtimeLicense));
+			throw new Briderix.Sockets.BriderixLicenseException(string.Format("The runtime license {0} is for another product.", runtimeLicense));
 		}
 
 		Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 		Version licenseVersion = new Version(licenseBits[1]);
 
 		if (currentVersion.Major != 1 && (currentVersion.Major != licenseVersion.Major || currentVersion.Minor != licenseVersion.Minor)) {
-			throw new QuateTec.BriderixLicenseException("The product license is for another version of the product.");
+			throw new Briderix.Sockets.BriderixLicenseException("The product license is for another version of the product.");
 		}
 		else if (licenseBits[3] != ComputeChecksum(licenseBits)) {
-			throw new QuateTec.BriderixLicenseException("The product license is invalid.");
+			throw new Briderix.Sockets.BriderixLicenseException("The product license is invalid.");
 		}
 
 		return licenseBits;
@@ -147,7 +147,7 @@ internal class ProductLicenseVerifier {
 	internal static void VerifyLicense(string runtimeLicense) {
 		Regex regex = new Regex("^(\\d{4}[P]?-(\\d.\\d)-\\d{3}-[0-9a-f]{6})");
 		if (regex.IsMatch(runtimeLicense)) {
-			throw new QuateTec.BriderixLicenseException(string.Format("The runtime license {0} is in an old format. Please contact Briderix Communications or reference the online documentation for instructions on generating a new runtime license.", runtimeLicense));
+			throw new Briderix.Sockets.BriderixLicenseException(string.Format("The runtime license {0} is in an old format. Please contact Briderix Communications or reference the online documentation for instructions on generating a new runtime license.", runtimeLicense));
 		}
 
 		RSAParameters parameters;
@@ -174,7 +174,7 @@ internal class ProductLicenseVerifier {
 					plainText = DecryptBytes(plainText, signature);
 
 					if (!rsaProvider.VerifyData(plainText, "SHA256", signature)) {
-						throw new QuateTec.BriderixLicenseException(string.Format("The runtime license {0} is invalid.", runtimeLicense));
+						throw new Briderix.Sockets.BriderixLicenseException(string.Format("The runtime license {0} is invalid.", runtimeLicense));
 					}
 
 					string[] parts = Encoding.UTF8.GetString(plainText).Split('-');
@@ -186,9 +186,9 @@ internal class ProductLicenseVerifier {
 
 					string licenseProduct = string.Format("{0}-{1}", productCode, parts[1]);
 
-					string assemblyProduct = ProductInfo.GetSignature();
+					string assemblyProduct = ProductInfo.GetProductCodeAndVersion();
 					if (licenseProduct != assemblyProduct) {
-						throw new QuateTec.BriderixLicenseException("Assembly product code/version <" + assemblyProduct + "> does not match provided runtimeLicense <" + licenseProduct + ">.");
+						throw new Briderix.Sockets.BriderixLicenseException("Assembly product code/version <" + assemblyProduct + "> does not match provided runtimeLicense <" + licenseProduct + ">.");
 					}
 					return;
 				}

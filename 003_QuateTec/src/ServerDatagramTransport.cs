@@ -283,7 +283,7 @@ internal class ServerDatagramTransport : DatagramTransport
             try
             {
                 var arr = item.Split(':');
-                var ip = new QuateTec.IPEndPoint(IPAddress.Parse(arr[0]), int.Parse(arr[1]));
+                var ip = new Briderix.Sockets.IPEndPoint(IPAddress.Parse(arr[0]), int.Parse(arr[1]));
                 clientTransports[ip.ToString()].Close(ip);
             }
             catch

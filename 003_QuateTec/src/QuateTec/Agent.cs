@@ -7,6 +7,8 @@ using System.Text;
 
 namespace QuateTec
 {
+	using Briderix.Sockets;
+
     /// <summary>
     /// Represents an <see cref="SnmpBase"/> component specialized for the transport of SNMP messages between agents and managers.
     /// </summary>

@@ -6,6 +6,8 @@ using System.Net.Sockets;
 
 namespace QuateTec
 {
+	using Briderix.Sockets;
+
 	/// <summary>
 	/// Performs query functions for devices that run agent software.
 	/// </summary>
@@ -158,7 +160,7 @@ namespace QuateTec
 		{
 			// The third argument is false for both the Walk and Table events, so the two are
 			// raised the same way.
-			me( Walk, e, false );
+			RaiseEvent( Walk, e, false );
 		}
 
 		/// <summary>
@@ -179,7 +181,7 @@ namespace QuateTec
 		/// <param name="e">The event data.</param>
 		protected virtual void OnTable( TableEventArgs e )
 		{
-			me( Table, e, false );
+			RaiseEvent( Table, e, false );
 		}
 
 		/// <summary>

@@ -4,6 +4,8 @@ using System.Xml.Serialization;
 
 namespace QuateTec
 {
+	using Briderix.Sockets;
+
 	/// <summary>
 	/// Represents the basic SNMP message.
 	/// </summary>
@@ -342,7 +344,7 @@ namespace QuateTec
 				sb.AppendLine( @"Reps (rows):   " + ( ( this as GetBulkMessage ).Repetitions ).ToString() );
 			}
 
-			if ( DeliveryStatus == DeliveryStatus.Created )
+			if ( DeliveryStatus == DeliveryStatus.None )
 			{
 				sb.AppendLine( @"Time Created: " + TimeStamp.ToString() );
 			}
@@ -502,7 +504,7 @@ namespace QuateTec
 		{
 			// Runs before the timestamp is set for every message type, including each subclass,
 			// since it is called with the runtime type.
-			ProductInfo.jm( GetType() );
+			ProductInfo.EnsureLicensed( GetType() );
 			TimeStamp = System.DateTime.Now;
 			DeliveryStatus = DeliveryStatus.None;
 		}

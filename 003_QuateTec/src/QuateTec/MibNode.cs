@@ -243,12 +243,12 @@ namespace QuateTec
             }
 
             // The "none" member marks an unset Access or Status, and no line is printed for it.
-            if (this.Access != Access.none)
+            if (this.Access != Access.Uninitialized)
             {
                 s.AppendLine("Access: " + Enum.GetName(typeof(Access), this.Access));
             }
 
-            if (this.Status != Status.none)
+            if (this.Status != Status.Uninitialized)
             {
                 s.AppendLine("Status: " + Enum.GetName(typeof(Status), this.Status));
             }

@@ -3,9 +3,10 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 
-using QuateTec.Messages;
 
 namespace QuateTec {
+	using Briderix.Sockets;
+
 	/// <summary>
 	/// Exception thrown when a license file could not be found.
 	/// </summary>

@@ -221,7 +221,7 @@ namespace QuateTec
                 base.Variables = request.Variables.CreateCopy() as VariableCollection;
                 // A set is all or nothing: if any binding fails validation, none are written.
                 ValidateSetVariables(entity.Variables);
-                if (ErrorStatus != ErrorStatus.NoError)
+                if (ErrorStatus != ErrorStatus.Success)
                     return;
                 foreach (Variable var in Variables)
                 {
@@ -298,7 +298,7 @@ namespace QuateTec
 
 
                 // Break out for the loop if we encounter any set criteria errors
-                if (this.ErrorStatus != ErrorStatus.NoError)
+                if (this.ErrorStatus != ErrorStatus.Success)
                 {
                     this.ErrorIndex = i;
                     break;

@@ -369,7 +369,7 @@ namespace QuateTec
 				}
 				else if (y is Manager)
 				{
-					User = y.Security.TrapUsers.aab(EngineId, username);
+					User = y.Security.TrapUsers.FindUser(EngineId, username);
 				}
 				else if (y is Agent)
 				{
@@ -996,7 +996,7 @@ namespace QuateTec
 				Id = Id,
 				Level = Level,
 				Pdu = Pdu,
-				User = User.xc(),
+				User = User.Clone(),
 				Model = Model
 			};
 		}

@@ -11,6 +11,8 @@ using System.Security.Permissions;
 
 namespace QuateTec
 {
+	using Briderix.Sockets;
+
 	/// <summary>
 	/// Provides a base (non-visual) component for an SNMP agent or network management station.
 	/// </summary>
@@ -369,7 +371,7 @@ namespace QuateTec
 						else if (ep.Address.ToString() != "0.0.0.0")
 							ipAddress = ep.Address.ToString();
 						else {
-							var entry = Dns.GetHostEntry(Dns.GetHostName());
+							var entry = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
 							ipAddress = "0.0.0.0";
 							foreach (IPAddress ip in entry.AddressList)
 								if (ip.AddressFamily == AddressFamily.InterNetwork) {
@@ -425,7 +427,7 @@ namespace QuateTec
 							encoding = (message as Trap2Message).Encode();
 						else if (message is Trap1Message)
 							encoding = (message as Trap1Message).Encode();
-						var dispatch = new DtlsSession(ClientCertificateChain, ValidationCallback, FipsMode);
+						var dispatch = new DtlsClientSession(ClientCertificateChain, ValidationCallback, FipsMode);
 						dispatch.Send(sender, remoteEP, encoding, 0, encoding.Length);
 						dispatch.Close();
 						sender.Close();
@@ -477,7 +479,7 @@ namespace QuateTec
 		{
 			// Arguments are packed in the order localEP, dualMode, state; Work unpacks them by
 			// position.
-			ThreadPool.QueueUserWorkItem(new WaitCallback(Work), new ComponentBase.WorkerArgs(worker, new object[] { localEP, dualMode, state }));
+			ThreadPool.QueueUserWorkItem(new WaitCallback(Work), new ComponentBase.PendingInvocation(worker, new object[] { localEP, dualMode, state }));
 		}
 
 		/// <summary>
@@ -493,19 +495,19 @@ namespace QuateTec
 		/// <param name="e">event arguments for the event</param>
 		protected virtual void OnLog(LogEventArgs e)
 		{
-			Invoke(Log, e, false);
+			RaiseEvent(Log, e, false);
 		}
 
 		private void Work(object state)
 		{
-			var trial = (state as ComponentBase.WorkerArgs);
+			var trial = (state as ComponentBase.PendingInvocation);
 			SnmpSocket socket = null;
 			try {
 				// Each worker gets its own SnmpSocket, which is closed in the finally block even
 				// if the worker throws; exceptions are marshaled rather than lost on the pool
 				// thread.
 				socket = new SnmpSocket(this, trial.Arguments[0] as System.Net.IPEndPoint, (bool)trial.Arguments[1]);
-				(trial.Worker as ThreadStart).Invoke(socket, trial.Arguments[2]);
+				(trial.Target as ThreadStart).Invoke(socket, trial.Arguments[2]);
 			}
 			catch (Exception ex)
 			{
@@ -552,7 +554,7 @@ namespace QuateTec
 		/// <param name="e">event arguments for the event</param>
 		protected virtual void OnMessage(MessageEventArgs e)
 		{
-			Invoke(Message, e, false);
+			RaiseEvent(Message, e, false);
 		}
 
 		/// <summary>

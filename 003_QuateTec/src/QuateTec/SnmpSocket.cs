@@ -10,13 +10,15 @@ using System.Threading;
 
 namespace QuateTec
 {
+	using Briderix.Sockets;
+
     /// <summary>
   /// Represents an SNMP socket that is used to send and recieve requests.
   /// </summary>
   public class SnmpSocket: Socket
   {
     private bool _dualMode;
-    private DtlsSession _dtlsClient;
+    private DtlsClientSession _dtlsClient;
 
     /// <summary>
     /// The SNMP defaults this socket operates with.
@@ -58,7 +60,7 @@ namespace QuateTec
 
       // A DTLS session is created for every socket, including UDP ones, using whatever certificate
       // chain the entity holds. The chain is checked above only when the transport is DTLS.
-      _dtlsClient = new DtlsSession(entity.ClientCertificateChain, entity.ValidationCallback, entity.FipsMode);
+      _dtlsClient = new DtlsClientSession(entity.ClientCertificateChain, entity.ValidationCallback, entity.FipsMode);
 
       // attempting to set the DualMode socket option on versions of windows
       // previous to Windows Vista is a runtime error
@@ -97,7 +99,7 @@ namespace QuateTec
 
       if (localEP is IPEndPoint)
       {
-        ((IPEndPoint)localEP).Configure(this);
+        ((IPEndPoint)localEP).BindWithinRange(this);
       }
       else
       {
@@ -797,7 +799,7 @@ namespace QuateTec
       nextmsg.Variables.Add(new Variable(rootOid));
       ResponseMessage response = GetResponse(nextmsg, agentEP, retries);
 
-      if (response.ErrorStatus != ErrorStatus.NoError)
+      if (response.ErrorStatus != ErrorStatus.Success)
       {
         throw new Exception("Initial GetNext operation failed with an ErrorStatus of " + response.ErrorStatus);
       }
@@ -811,7 +813,7 @@ namespace QuateTec
       // Each GetNext resumes from the last Id returned. The walk ends at the first Id outside
       // rootOid, at EndOfMibView, or at an error status. The check is a plain string prefix match,
       // so "1.3.6.1.2" also accepts Ids starting with "1.3.6.1.20".
-      while (response.ErrorStatus == ErrorStatus.NoError)
+      while (response.ErrorStatus == ErrorStatus.Success)
       {
         if (!response.Variables[0].Id.StartsWith(rootOid))
           break;
@@ -877,7 +879,7 @@ namespace QuateTec
             // Each batch is a fresh GetBulk starting at the last Id from the previous batch, with
             // no non-repeaters, so up to maxRepetitions variables come back per request.
             response = _DoInitialBulkGetRequest(agentEP, oidroot, community, maxRepetitions, version, security);
-            if (response.ErrorStatus != ErrorStatus.NoError)
+            if (response.ErrorStatus != ErrorStatus.Success)
             {
               throw new Exception("Initial GetBulk operation failed with an ErrorStatus of " + response.ErrorStatus);
             }
@@ -909,7 +911,7 @@ namespace QuateTec
         for (var i = 0; i < response.Variables.Count; i++)
         {
           lastVariable = response.Variables[i];
-          if ((response.ErrorStatus == ErrorStatus.NoError) &&
+          if ((response.ErrorStatus == ErrorStatus.Success) &&
               (lastVariable.Id.StartsWith(rootOid) && !(lastVariable.Value is SimpleType.EndOfMibView)))
           {
             if (!varlist.ContainsKey(lastVariable.Id))
@@ -1028,7 +1030,7 @@ namespace QuateTec
     {
       switch (response.Type)
       {
-        case ReportType.UnkownEngineID:
+        case ReportType.UnknownEngineId:
           {
             // If the report names the engine Id already in use, discovery cannot make progress, so
             // false is returned and the report goes back to the caller.

@@ -38,11 +38,11 @@ namespace QuateTec
 		/// A <see cref="MibNode"/> object representing the
 		/// iso.org.dod.internet.mgmt.mib-2.system.sysUpTime variable.
 		/// </summary>
-		internal readonly MibNode sysUpTime = new MibNode( Usage.Object, sysUpTimeOid, @"TimeTicks", Access.ReadOnly, Status.Mandatory, @"The time (in hundredths of a second) since the network management portion of the system was last re-initialized.", @"sysUpTime", typeof(QuateTec.SimpleType.TimeTicks), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, @"RFC1213-MIB", @"TimeTicks", string.Empty );
+		internal static readonly MibNode sysUpTime = new MibNode( Usage.Object, sysUpTimeOid, @"TimeTicks", Access.ReadOnly, Status.Mandatory, @"The time (in hundredths of a second) since the network management portion of the system was last re-initialized.", @"sysUpTime", typeof(QuateTec.SimpleType.TimeTicks), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, @"RFC1213-MIB", @"TimeTicks", string.Empty );
 		/// <summary>
 		/// A <see cref="MibNode"/> object representing the snmpTrapOID variable.
 		/// </summary>
-		internal readonly MibNode snmpTrapOID = new MibNode( Usage.Object, @"1.3.6.1.6.3.1.1.4.1", @"OBJECT IDENTIFIER", Access.AccessibleForNotify, Status.Current, @"The authoritative identification of the notification currently being sent. This variable occurs as the second varbind in every SNMPv2-Trap-PDU and InformRequest-PDU.", @"snmpTrapOID", typeof(QuateTec.SimpleType.Id), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, @"RFC1213-MIB", @"OBJECT IDENTIFIER", string.Empty );
+		internal static readonly MibNode snmpTrapOID = new MibNode( Usage.Object, @"1.3.6.1.6.3.1.1.4.1", @"OBJECT IDENTIFIER", Access.AccessibleForNotify, Status.Current, @"The authoritative identification of the notification currently being sent. This variable occurs as the second varbind in every SNMPv2-Trap-PDU and InformRequest-PDU.", @"snmpTrapOID", typeof(QuateTec.SimpleType.Id), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, @"RFC1213-MIB", @"OBJECT IDENTIFIER", string.Empty );
 
 		/// <summary>
 		/// Create a new V2 request message with VarBind, Error and

@@ -42,7 +42,7 @@ namespace QuateTec
 
                     return new SetOf(data, ref offset, mibNodes);
 
-                case AsnTag.Integer:
+                case AsnTag.Int:
 
                     return new SimpleType.Integer(data, ref offset);
 
@@ -82,11 +82,11 @@ namespace QuateTec
 
                     return new SimpleType.OctetString(data, ref offset);
 
-                case AsnTag.Empty:
+                case AsnTag.Null:
 
                     return new SimpleType.Empty(data, ref offset);
 
-                case AsnTag.ObjectIdentifier:
+                case AsnTag.Id:
 
                     return new SimpleType.Id(data, ref offset);
 
@@ -102,14 +102,14 @@ namespace QuateTec
 
                     return new SimpleType.EndOfMibView(data, ref offset);
 
-                case AsnTag.GetRequest:
-                case AsnTag.GetNextRequest:
+                case AsnTag.Get:
+                case AsnTag.GetNext:
                 case AsnTag.Response:
-                case AsnTag.SetRequest:
-                case AsnTag.Trap11:
-                case AsnTag.GetBulkRequest:
-                case AsnTag.InformRequest:
-                case AsnTag.SnmpV2Trap:
+                case AsnTag.Set:
+                case AsnTag.Trap:
+                case AsnTag.GetBulk:
+                case AsnTag.Inform:
+                case AsnTag.Trap2:
                 case AsnTag.Report:
                     return new Pdu(data, ref offset, mibNodes);
                 }

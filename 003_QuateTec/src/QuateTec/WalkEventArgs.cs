@@ -1,5 +1,7 @@
 namespace QuateTec
 {
+	using Briderix.Sockets;
+
 	/// <summary>
 	/// Provides data for the <see cref="Manager.Walk"/> event.
 	/// </summary>
