@@ -18,7 +18,8 @@ namespace QuateTec
 		internal readonly Dictionary<string, MibNode> keyToMib = new Dictionary<string, MibNode>();
 
 		/// <summary>
-		/// Starts with the standard nodes that NodeName lists (MibNodes.txt: name, OID and usage on each line).
+		/// Starts with the standard nodes that NodeName lists (MibNodes.txt: name, OID and usage on each line, then
+		/// access and value type for objects and table columns).
 		/// </summary>
 		public MibNodes()
 		{
@@ -28,8 +29,9 @@ namespace QuateTec
 				while ((line = reader.ReadLine()) != null)
 				{
 					var fields = line.Split(' ');
-					if (fields.Length == 3)
-						Add(new MibNode((Usage)Enum.Parse(typeof(Usage), fields[2]), fields[1], string.Empty, Access.Uninitialized, Status.Uninitialized, string.Empty, fields[0], typeof(QuateTec.SimpleType.Empty), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
+					var access = fields.Length > 3 ? (Access)Enum.Parse(typeof(Access), fields[3]) : Access.Uninitialized;
+					var valueType = fields.Length > 4 ? typeof(QuateTec.SimpleType.Empty).Assembly.GetType("QuateTec.SimpleType." + fields[4]) : typeof(QuateTec.SimpleType.Empty);
+					Add(new MibNode((Usage)Enum.Parse(typeof(Usage), fields[2]), fields[1], string.Empty, access, Status.Uninitialized, string.Empty, fields[0], valueType, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
 				}
 			}
 		}
