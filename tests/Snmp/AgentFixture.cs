@@ -6,6 +6,15 @@ using QuateTec.SimpleType;
 namespace Briderix.Tests.Snmp
 {
     /// <summary>
+    /// The SNMP tests run alone: under Mono, sockets with pending receives closed by tests running beside them
+    /// can leave a new agent's receive unanswered.
+    /// </summary>
+    [Xunit.CollectionDefinition("Snmp", DisableParallelization = true)]
+    public class SnmpCollection
+    {
+    }
+
+    /// <summary>
     /// An Agent on a free loopback port answering from its Variables: sysDescr, sysUpTime, sysContact
     /// (read-write), and a table 1.3.6.1.4.1.99.1 whose rows have a two-part index.
     /// </summary>

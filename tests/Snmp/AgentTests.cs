@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Briderix.Tests.Snmp
 {
+    [Collection("Snmp")]
     public class AgentTests
     {
         [Fact]

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Briderix.Tests.Snmp
 {
+    [Collection("Snmp")]
     public class ManagerTests
     {
         static ResponseMessage Ask(SnmpSocket socket, RequestMessage request, System.Net.IPEndPoint agent, SnmpVersion version, params Variable[] variables)

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Briderix.Tests.Snmp
 {
+    [Collection("Snmp")]
     public class NotificationTests
     {
         [Fact]
