@@ -1,6 +1,7 @@
 namespace QuateTec
 {
 	using System;
+	using Briderix.Sockets;
 /// <summary>
 /// Licence check raises this when the runtime framework is unsupported.
 /// </summary>
