@@ -20,7 +20,7 @@ namespace Briderix.Tests.Snmp
                 agent.SysUpTime = 5000;
                 SnmpSocket socket = new SnmpSocket(manager);
                 GetMessage get = new GetMessage();
-                get.Variables.Add(new Variable("1.3.6.1.2.1.1.3.0"));
+                get.Variables.Add(manager.Mib.CreateVariable(NodeName.sysUpTime));
                 long upTime = ((TimeTicks)socket.GetResponse(get, (System.Net.IPEndPoint)agent.Socket.LocalEndPoint).Variables[0].Value).Value;
                 Assert.InRange(upTime, 5000, 5500);
 

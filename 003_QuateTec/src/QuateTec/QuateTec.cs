@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 
-
 namespace QuateTec {
 	using Briderix.Sockets;
 
