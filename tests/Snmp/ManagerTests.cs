@@ -105,7 +105,7 @@ namespace Briderix.Tests.Snmp
                 SocketException timeout = Assert.Throws<SocketException>(() =>
                     Ask(socket, new GetMessage(), (System.Net.IPEndPoint)silent.Client.LocalEndPoint, SnmpVersion.Two, new Variable("1.3.6.1.2.1.1.1.0")));
                 Assert.Equal(SocketError.TimedOut, timeout.SocketErrorCode);
-                Assert.Equal(2, silent.Available > 0 ? CountDatagrams(silent) : 0);
+                Assert.Equal(2, CountDatagrams(silent));
                 socket.Close();
             }
         }
