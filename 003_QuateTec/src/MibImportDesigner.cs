@@ -98,7 +98,7 @@ internal class MibImportDesigner : MibDesignerBase
                 dialog.InitialOutputDirectory = directory + "Mib.vb";
             }
             dialog.ShowDialog();
-            // The dialog fills abg with generated file paths. An empty list means nothing was
+            // The dialog fills generatedFiles with generated file paths. An empty list means nothing was
             // produced, so no prompt is shown.
             if (dialog.generatedFiles.Count > 0)
             {
