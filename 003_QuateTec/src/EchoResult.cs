@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using Pinger = Briderix.Sockets.Ping;
 
 /// <summary>
 /// Represents a ICMP echo
@@ -23,7 +24,7 @@ internal class EchoResult
     /// <summary>
     /// Turns a raw ICMP reply into an IP_STATUS-style status. Only Success keeps payload bytes.
     /// </summary>
-    internal static EchoResult FromReply(AddressFamily addressFamily, int ttl, ReplyBuffer reply, TimeSpan roundTripTime, bool isBroadcast)
+    internal static EchoResult FromReply(AddressFamily addressFamily, int ttl, Briderix.Sockets.Datagram reply, TimeSpan roundTripTime, bool isBroadcast)
     {
         int status = 0;
 
@@ -141,7 +142,7 @@ internal class EchoResult
         if (data.Length > 0)
             System.Array.Copy(reply.Buffer, reply.Offset + 8, data, 0, data.Length);
 
-        return new EchoResult(ttl, (Pinger.Status)status, roundTripTime, reply.RemoteEndPoint.Address, data, isBroadcast);
+        return new EchoResult(ttl, (Pinger.Status)status, roundTripTime, reply.Origin.Address, data, isBroadcast);
     }
 
     internal EchoResult(int ttl, Pinger.Status status, TimeSpan roundTripTime, IPAddress source, byte[] data, bool broadcast)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using Pinger = Briderix.Sockets.Ping;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Permissions;
@@ -136,7 +137,7 @@ internal class IcmpSocket
             // SocketException otherwise. The family comes from localAddress, so the target must
             // use the same family.
             this.icmpSocket = new Socket(localAddress.AddressFamily, SocketType.Raw, localAddress.AddressFamily == AddressFamily.InterNetwork ? ProtocolType.Icmp : ProtocolType.IcmpV6);
-            this.icmpSocket.Bind(new QuateTec.IPEndPoint(localAddress, 0));
+            this.icmpSocket.Bind(new Briderix.Sockets.IPEndPoint(localAddress, 0));
         }
     }
 
@@ -233,7 +234,7 @@ internal class IcmpSocket
         DateTime start = DateTime.Now;
 
         // Encode the address into the socket and send it
-        QuateTec.IPEndPoint target = new QuateTec.IPEndPoint(address, 0);
+        Briderix.Sockets.IPEndPoint target = new Briderix.Sockets.IPEndPoint(address, 0);
         try
         {
             // Drops the earlier assert on this frame before asserting again, because only one
@@ -262,9 +263,9 @@ internal class IcmpSocket
                     EndPoint source;
 
                     if (address.AddressFamily == AddressFamily.InterNetwork)
-                        source = new QuateTec.IPEndPoint(IPAddress.Any, 0);
+                        source = new Briderix.Sockets.IPEndPoint(IPAddress.Any, 0);
                     else
-                        source = new QuateTec.IPEndPoint(IPAddress.IPv6Any, 0);
+                        source = new Briderix.Sockets.IPEndPoint(IPAddress.IPv6Any, 0);
 
                     buffer = new byte[1024];
 
@@ -289,13 +290,14 @@ internal class IcmpSocket
                     // Echo replies with the request's identifier
                     if (isEchoReply && buffer[bufferOffset + 6] == packetData.identifier[0] && buffer[bufferOffset + 7] == packetData.identifier[1])
                     {
-                        echoes.Add(EchoResult.FromReply(address.AddressFamily, ttl, new ReplyBuffer(buffer, bufferOffset, recvlen, null, ip), time, broadcast));
+                        echoes.Add(EchoResult.FromReply(address.AddressFamily, ttl, new Briderix.Sockets.Datagram(buffer, bufferOffset, recvlen, null, ip), time, broadcast));
                     }
-                    else if (!isEchoReply)
+                    else if (!isEchoReply && buffer[bufferOffset] != 8 && buffer[bufferOffset] != 128)
                     {
                         // Any ICMP message that is not an echo reply, such as unreachable or TTL
-                        // expired, is counted, even when it belongs to another request.
-                        echoes.Add(EchoResult.FromReply(address.AddressFamily, ttl, new ReplyBuffer(buffer, bufferOffset, recvlen, null, ip), time, broadcast));
+                        // expired, is counted, even when it belongs to another request. Echo
+                        // requests (8, 128), such as this socket's own looped back to it, are not.
+                        echoes.Add(EchoResult.FromReply(address.AddressFamily, ttl, new Briderix.Sockets.Datagram(buffer, bufferOffset, recvlen, null, ip), time, broadcast));
                     }
                 }
             }

@@ -5,13 +5,15 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using Pinger = Briderix.Sockets.Ping;
+using PingStatus = Briderix.Sockets.Ping.Status;
 
 namespace QuateTec
 {
     /// <summary>
     /// Enables you to discover/update SNMP and Ping Devices, and retrieve devices from ARP tables.
     /// </summary>
-    public class Devices : ComponentBase
+    public class Devices : Briderix.Sockets.ComponentBase
     {
         /// <summary>
         /// Written by Abort from another thread while an operation loop polls it, so it is
@@ -485,10 +487,13 @@ namespace QuateTec
 
                         using (SnmpSocket socketUdp = new SnmpSocket(manUdp, localEP, dualMode))
                         {
-                            using (SnmpSocket socketDtls = new SnmpSocket(manDtls, localEP, dualMode))
+                            // Without certificates no DTLS socket can be opened; DTLS devices are then
+                            // marked InvalidInterface below, and the socket is never used.
+                            using (SnmpSocket socketDtls = clientCertificateChain == null ? null : new SnmpSocket(manDtls, localEP, dualMode))
                             {
                                 socketUdp.ReceiveTimeout = timeout;
-                                socketDtls.ReceiveTimeout = timeout;
+                                if (socketDtls != null)
+                                    socketDtls.ReceiveTimeout = timeout;
 
                                 // One request is reused for every device; version and community
                                 // are overwritten per device before sending.
@@ -529,7 +534,7 @@ namespace QuateTec
                                     {
                                         try
                                         {
-                                            if (device.Transport == Transport.Udp)
+                                            if (device.Transport == Transport.UDP)
                                             {
                                                 socketUdp.GetResponse(request, dualMode && (device.EndPoint.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) ? new IPEndPoint(ConvertIPv4ToIPv6(device.EndPoint.Address), device.EndPoint.Port) : device.EndPoint);
                                             }
@@ -790,7 +795,7 @@ namespace QuateTec
             EventHandler<DeviceProgressEventArgs> progress = Progress;
             // Progress is copied to a local first so a handler detached on another thread cannot
             // null it between the check and the call.
-            OnOneWayEvent(progress, e, false);
+            RaiseEvent(progress, e, false);
         }
 
         [Obsolete("The Start method is obsolete for .NET 4.5+, Task.Run should be used instead.")]
@@ -799,12 +804,12 @@ namespace QuateTec
         {
             // Runs the worker on a pool thread, passing the state as the only argument that
             // InvokeWorkerCallback later unpacks.
-            ThreadPool.QueueUserWorkItem(ExecuteWorker, new WorkerArgs(worker, new object[] { state }));
+            ThreadPool.QueueUserWorkItem(ExecuteInvocation, new PendingInvocation(worker, new object[] { state }));
         }
 
-        internal override void InvokeWorkerCallback(WorkerArgs args)
+        internal override void OnInvocation(PendingInvocation args)
         {
-            (args.Callback as WaitCallback)(args.Arguments[0]);
+            (args.Target as WaitCallback)(args.Arguments[0]);
         }
 
         private bool RemoteCertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
