@@ -124,6 +124,36 @@ END
         }
 
         [Fact]
+        public void ImportsResolveInAnyOrderAndResetForgets()
+        {
+            MibNodes nodes = new MibNodes();
+            // OTHER-MIB's parent comes from TEST-MIB, parsed after it: the node waits until then.
+            nodes.Parse(new MemoryStream(Encoding.ASCII.GetBytes("OTHER-MIB DEFINITIONS ::= BEGIN\nIMPORTS testObjects FROM TEST-MIB;\notherNode OBJECT IDENTIFIER ::= { testObjects 9 }\nEND\n")));
+            Assert.False(nodes.ContainsKey("otherNode"));
+            nodes.Parse(new MemoryStream(Encoding.ASCII.GetBytes(TestMib)));
+            Assert.Equal("1.3.6.1.4.1.99999.1.9", nodes["otherNode"].Oid);
+            Assert.Equal("OTHER-MIB", nodes["otherNode"].Module);
+
+            nodes.Reset();
+            Assert.False(nodes.ContainsKey("otherNode"));
+            Assert.False(nodes.keyToMib.ContainsKey("1.3.6.1.4.1.99999.1.1"));
+            Assert.Equal("1.3.6.1.4.1", nodes["enterprises"].Oid);
+        }
+
+        [Fact]
+        public void PopulateNestsByOid()
+        {
+            MibNodes nodes = Parse(TestMib);
+            using (System.Windows.Forms.TreeView tree = new System.Windows.Forms.TreeView())
+            {
+                nodes.Populate(tree, new[] { nodes["testName"], nodes["testTable"], nodes["testEvent"], nodes["testEntry"] });
+                Assert.Equal(new[] { "testTable", "testEvent" }, new[] { tree.Nodes[0].Text, tree.Nodes[1].Text });
+                Assert.Equal("testName", tree.Nodes[0].Nodes[0].Nodes[0].Text);
+                Assert.Same(nodes["testName"], tree.Nodes[0].Nodes[0].Nodes[0].Tag);
+            }
+        }
+
+        [Fact]
         public void SyntaxErrorGivesParserReport()
         {
             Exception error = Assert.Throws<Exception>(() => Parse("BAD-MIB DEFINITIONS ::= BEGIN\nbroken OBJECT IDENTIFIER ::= }\nEND\n"));
