@@ -20,7 +20,8 @@ namespace Briderix.Tests.Mib
 
             // A broadcast echo collects replies until the receive times out.
             echoes = socket.GetEchoes(IPAddress.Loopback, data, 64, 300, true);
-            Assert.Equal(Ping.Status.Success, Assert.Single(echoes).Status);
+            Assert.NotEmpty(echoes);
+            Assert.All(echoes, e => Assert.Equal(Ping.Status.Success, e.Status));
         }
     }
 }

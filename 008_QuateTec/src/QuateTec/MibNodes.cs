@@ -113,10 +113,18 @@ namespace QuateTec
 		public void Parse(Stream stream)
 		{
 			MibParser.Parse(stream,
-				delegate(object source, MibParser.ObjectTypeEventArgs e) { GetModule(e.ModuleName).Objects.Add(e); },
+				delegate(object source, MibParser.ObjectTypeEventArgs e)
+				{
+					GetModule(e.ModuleName).Objects.Add(e);
+					GetModule(e.ModuleName).NodeNameDefinitions[e.Name] = e.Definition;
+				},
 				delegate(object source, MibParser.TrapTypeEventArgs e) { GetModule(e.ModuleName).Traps.Add(e); },
 				delegate(object source, MibParser.NotificationTypeEventArgs e) { GetModule(e.ModuleName).Notifications.Add(e); },
-				delegate(object source, MibParser.MibEntryEventArgs e) { GetModule(e.ModuleName).Identifiers.Add(e); },
+				delegate(object source, MibParser.MibEntryEventArgs e)
+				{
+					GetModule(e.ModuleName).Identifiers.Add(e);
+					GetModule(e.ModuleName).NodeNameDefinitions[e.Name] = e.Definition;
+				},
 				delegate(object source, MibParser.TextualConventionEventArgs e) { textualConventions[e.Name] = new TextualConvention(e.Syntax, e.DisplayHint); },
 				delegate(object source, MibParser.ObjectGroupEventArgs e) { GetModule(e.ModuleName).Groups.Add(e); },
 				delegate(object source, MibParser.ImportsEventArgs e)
@@ -309,11 +317,9 @@ namespace QuateTec
 		/// </summary>
 		private string Resolve(Module module, string name)
 		{
-			MibParser.MibEntryEventArgs entry = module.Identifiers.Find(delegate(MibParser.MibEntryEventArgs e) { return e.Name == name; });
-			if (entry == null)
-				entry = module.Objects.Find(delegate(MibParser.ObjectTypeEventArgs e) { return e.Name == name; });
-			if (entry != null)
-				return ResolveDefinition(module, entry.Definition);
+			string definition;
+			if (module.NodeNameDefinitions.TryGetValue(name, out definition))
+				return ResolveDefinition(module, definition);
 			string importedModuleName;
 			Module imported;
 			if (module.ImportedModuleNames.TryGetValue(name, out importedModuleName) && modules.TryGetValue(importedModuleName, out imported) && imported != module)
