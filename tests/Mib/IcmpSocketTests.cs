@@ -10,7 +10,9 @@ namespace Briderix.Tests.Mib
         [Fact]
         public void RawEchoFromLoopback()
         {
-            IcmpSocket socket = new IcmpSocket(IPAddress.Loopback, Ping.Type.Raw);
+            // Bound to an address of its own, the raw socket sees no ICMP that other tests' UDP
+            // sends draw to 127.0.0.1 (port unreachable).
+            IcmpSocket socket = new IcmpSocket(IPAddress.Parse("127.0.5.5"), Ping.Type.Raw);
             byte[] data = Encoding.ASCII.GetBytes("echo data");
             EchoResult[] echoes = socket.GetEchoes(IPAddress.Loopback, data, 64, 2000, false);
             EchoResult echo = Assert.Single(echoes);
@@ -20,8 +22,7 @@ namespace Briderix.Tests.Mib
 
             // A broadcast echo collects replies until the receive times out.
             echoes = socket.GetEchoes(IPAddress.Loopback, data, 64, 300, true);
-            Assert.NotEmpty(echoes);
-            Assert.All(echoes, e => Assert.Equal(Ping.Status.Success, e.Status));
+            Assert.Equal(Ping.Status.Success, Assert.Single(echoes).Status);
         }
     }
 }

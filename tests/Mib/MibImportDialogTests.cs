@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Briderix.Tests.Mib
 {
+    [Collection("Mib WinForms")]
     public class MibImportDialogTests
     {
         private static T Field<T>(object owner, string name)

@@ -8,6 +8,8 @@ using Xunit;
 
 namespace Briderix.Tests.Mib
 {
+    // One collection with the dialog tests, so that WinForms controls are made on one thread at a time.
+    [Collection("Mib WinForms")]
     public class MibTests
     {
         /// <summary>
