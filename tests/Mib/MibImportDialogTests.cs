@@ -52,8 +52,10 @@ namespace Briderix.Tests.Mib
         public void DesignerVerbNeedsVisualStudio()
         {
             using (Manager manager = new Manager())
-            using (MibImportDesigner designer = new MibImportDesigner())
+            using (ComponentDesigner designer = (ComponentDesigner)TypeDescriptor.CreateDesigner(manager, typeof(IDesigner)))
             {
+                // Manager names MibImportDesigner as its designer.
+                Assert.IsType<MibImportDesigner>(designer);
                 designer.Initialize(manager);
                 DesignerVerb verb = designer.Verbs[0];
                 Assert.Equal("Import MIB Files", verb.Text);
