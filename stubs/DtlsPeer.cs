@@ -22,7 +22,12 @@ internal class PeerDatagramTransport : Org.BouncyCastle.Crypto.Tls.DatagramTrans
 	internal PeerDatagramTransport(DatagramTransport transport, IPEndPoint peer) { this.transport = transport; this.peer = peer; }
 	public int GetReceiveLimit() { return transport.GetReceiveLimit(); }
 	public int GetSendLimit() { return transport.GetSendLimit(); }
-	public int Receive(byte[] buf, int off, int len, int waitMillis) { return transport.Receive(buf, off, len, waitMillis, peer); }
+	/// <summary>A receive that times out gives -1, as the stock record layer expects.</summary>
+	public int Receive(byte[] buf, int off, int len, int waitMillis)
+	{
+		try { return transport.Receive(buf, off, len, waitMillis, peer); }
+		catch (System.TimeoutException) { return -1; }
+	}
 	public void Send(byte[] buf, int off, int len) { transport.Send(buf, off, len, peer); }
 	public void Close() { transport.Close(peer); }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the FIPS crypto library that 003_QuateTec/src/QuateTec/Security.cs calls for SHA-1/SHA-2
 // hashing and AES-CFB128 (its excerpt FipsAes.cs and siblings stays out of the build). Only the members
-// Security.cs calls, under the names it calls them; the work is handed on to Portable.BouncyCastle.
+// Security.cs calls, under the names it calls them (and the excerpt's AlgorithmMode); the work is handed on to Portable.BouncyCastle.
 using System.IO;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.IO;
@@ -20,6 +20,12 @@ internal static class CryptoHelper
 
 	/// <summary>Creates the cipher transform of an AES key.</summary>
 	internal static T anh<T>(FipsAes.AesKey key) where T : class { return new CipherTransform(key.Key) as T; }
+}
+
+namespace Org.BouncyCastle.Fips.Crypto
+{
+	/// <summary>The cipher modes the library names; CFBn is cipher feedback of n bits.</summary>
+	internal enum AlgorithmMode { NONE, CFB8, CFB128 }
 }
 
 internal class DigestOids
@@ -71,11 +77,12 @@ internal class FipsAes
 	}
 	internal class AesBlockMode
 	{
+		internal readonly Org.BouncyCastle.Fips.Crypto.AlgorithmMode Mode;
 		internal readonly byte[] IV;
-		internal AesBlockMode(byte[] iv) { IV = iv; }
-		internal AesBlockMode CreateFromBytes(byte[] iv) { return new AesBlockMode((byte[])iv.Clone()); }
+		internal AesBlockMode(Org.BouncyCastle.Fips.Crypto.AlgorithmMode mode, byte[] iv) { Mode = mode; IV = iv; }
+		internal AesBlockMode CreateFromBytes(byte[] iv) { return new AesBlockMode(Mode, (byte[])iv.Clone()); }
 	}
-	internal static readonly AesBlockMode Cfb128Mode = new AesBlockMode(null);
+	internal static readonly AesBlockMode Cfb128Mode = new AesBlockMode(Org.BouncyCastle.Fips.Crypto.AlgorithmMode.CFB128, null);
 }
 
 internal class CipherEngine { }
@@ -91,7 +98,7 @@ internal class CipherTransform
 	internal CipherContext<CipherProcessor<CipherEngine>> __nd282a0fcf9126c58ae960244<T>(T mode) where T : FipsAes.AesBlockMode { return new CipherContext<CipherProcessor<CipherEngine>>(Create(true, mode), true); }
 	private IBufferedCipher Create(bool forEncryption, FipsAes.AesBlockMode mode)
 	{
-		var cipher = CipherUtilities.GetCipher("AES/CFB/NoPadding");
+		var cipher = CipherUtilities.GetCipher("AES/" + mode.Mode + "/NoPadding");
 		cipher.Init(forEncryption, new ParametersWithIV(ParameterUtilities.CreateKeyParameter("AES", key), mode.IV));
 		return cipher;
 	}

@@ -96,7 +96,12 @@ internal class DtlsClientSession
     {
         try
         {
-            return dtls.Receive(buffer, offset, size, timeout, remoteEndPoint);
+            // No timeout waits as long as the socket's receive timeout; the record layer gives -1
+            // when the wait ran out, which is reported as the socket's time-out.
+            int received = dtls.Receive(buffer, offset, size, timeout > 0 ? timeout : socket.ReceiveTimeout, remoteEndPoint);
+            if (received < 0)
+                throw new SocketException((int)SocketError.TimedOut);
+            return received;
         }
 
         catch (TlsFatalAlert e)
