@@ -16,6 +16,7 @@ using Xunit;
 
 namespace Briderix.Tests.Snmp3
 {
+    [Collection("Snmp")]
     public class DtlsTests
     {
         static X509Certificate2 MakeCertificate(string name)

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Briderix.Tests.Snmp3
 {
+    [Collection("Snmp")]
     public class NetSnmpTests
     {
         static string Run(string file, string arguments, int timeout)

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Briderix.Tests.Snmp3
 {
+    [Collection("Snmp")]
     public class UsmTests
     {
         internal const string SysName = "1.3.6.1.2.1.1.5.0";
