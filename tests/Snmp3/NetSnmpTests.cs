@@ -27,14 +27,18 @@ namespace Briderix.Tests.Snmp3
             }
         }
 
-        [Fact]
-        public void SnmpgetReadsTheAgent()
+        [Theory]
+        [InlineData(AuthenticationProtocol.Sha, PrivacyProtocol.Aes128, "SHA", "AES")]
+        [InlineData(AuthenticationProtocol.Md5, PrivacyProtocol.Des, "MD5", "DES")]
+        [InlineData(AuthenticationProtocol.Sha512, PrivacyProtocol.Aes256, "SHA-512", "AES-256")]
+        [InlineData(AuthenticationProtocol.Sha, PrivacyProtocol.Aes256, "SHA", "AES-256")]
+        public void SnmpgetReadsTheAgent(AuthenticationProtocol auth, PrivacyProtocol priv, string authName, string privName)
         {
-            Agent agent = UsmTests.StartAgent(UsmTests.NewUser("authpass1", AuthenticationProtocol.Sha, PrivacyProtocol.Aes128));
+            Agent agent = UsmTests.StartAgent(UsmTests.NewUser("authpass1", auth, priv));
             try
             {
                 int port = ((System.Net.IPEndPoint)agent.Socket.LocalEndPoint).Port;
-                string output = Run("snmpget", "-v3 -l authPriv -u user -a SHA -A authpass1 -x AES -X privpass1 -On -r 1 -t 2 127.0.0.1:" + port + " " + UsmTests.SysName, 15000);
+                string output = Run("snmpget", "-v3 -l authPriv -u user -a " + authName + " -A authpass1 -x " + privName + " -X privpass1 -On -r 1 -t 2 127.0.0.1:" + port + " " + UsmTests.SysName, 15000);
                 Assert.Contains("agent-name", output);
             }
             finally { agent.Close(); }
