@@ -87,15 +87,20 @@ namespace Briderix.Tests.Snmp3
             finally { agent.Close(); }
         }
 
-        [Fact]
-        public void WrongPasswordIsReportedAsWrongDigest()
+        [Theory]
+        [InlineData("user", "wrongpass", PrivacyProtocol.None, AuthoritativeEngine.AuthenticationFailedId, ReportType.AuthenticationFailed)]
+        [InlineData("stranger", "authpass1", PrivacyProtocol.None, AuthoritativeEngine.UnknownUserNameId, ReportType.UnknownUsername)]
+        [InlineData("user", "authpass1", PrivacyProtocol.Aes128, AuthoritativeEngine.UnsupportedSecLevelId, ReportType.UnsupportedSecurityLevel)]
+        public void RefusedRequestIsAnsweredWithReport(string name, string password, PrivacyProtocol priv, string counter, ReportType type)
         {
             Agent agent = StartAgent(NewUser("authpass1", AuthenticationProtocol.Sha, PrivacyProtocol.None));
             try
             {
-                ResponseMessage response = Get(new Manager(), (System.Net.IPEndPoint)agent.Socket.LocalEndPoint, NewUser("wrongpass", AuthenticationProtocol.Sha, PrivacyProtocol.None));
-                Assert.Equal(ReportType.AuthenticationFailed, Assert.IsType<ReportMessage>(response).Type);
-                Assert.Equal(AuthoritativeEngine.AuthenticationFailedId, response.Variables[0].Id);
+                User user = NewUser(password, AuthenticationProtocol.Sha, priv);
+                user.Name = name;
+                ResponseMessage response = Get(new Manager(), (System.Net.IPEndPoint)agent.Socket.LocalEndPoint, user);
+                Assert.Equal(type, Assert.IsType<ReportMessage>(response).Type);
+                Assert.Equal(counter, response.Variables[0].Id);
             }
             finally { agent.Close(); }
         }
