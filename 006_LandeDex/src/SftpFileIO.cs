@@ -14,6 +14,7 @@ internal class SftpFileIO : SftpProtocolBase {
     private const int OpenAppend = 0x04;
     private const int OpenCreate = 0x08;
     private const int OpenTruncate = 0x10;
+    private const int OpenExclusive = 0x20;
 
     internal Queue<uint> pendingReads;  // ids of read requests not yet answered
     internal long nextReadOffset;  // offset for the next read request
@@ -31,7 +32,7 @@ internal class SftpFileIO : SftpProtocolBase {
     private bool endOfFile;
     private byte[] cachedData = new byte[MaxPayloadSize];
 
-    internal SftpFileIO(Sftp sftp): base(sftp) {
+    internal SftpFileIO(Sftp sftp): this(sftp, new SftpClient(sftp)) {
     }
 
     internal SftpFileIO(Sftp sftp, SftpClient client): base(sftp, client.Session) {
@@ -55,6 +56,18 @@ internal class SftpFileIO : SftpProtocolBase {
 
     public FileHandle OpenFileRW(string fileName) {
         return CreateNewFile(fileName, OpenRead | OpenWrite, null);
+    }
+
+    public FileHandle OpenFileAppend(string fileName) {
+        return CreateNewFile(fileName, OpenWrite | OpenAppend | OpenCreate, null);
+    }
+
+    public FileHandle OpenOrCreateFile(string fileName) {
+        return CreateNewFile(fileName, OpenWrite | OpenCreate, null);
+    }
+
+    public FileHandle CreateExclusiveFile(string fileName) {
+        return CreateNewFile(fileName, OpenWrite | OpenCreate | OpenExclusive, null);
     }
 
     public void CloseFile(FileHandle handle) {
@@ -112,8 +125,9 @@ internal class SftpFileIO : SftpProtocolBase {
         }
         QueueReads(handle, max_ahead);
         int copied = 0;
-        // Leftover bytes from the previous reply are served before another reply is taken.
-        while (scramLen > 0 && pendingReads.Count > 0) {
+        // Leftover bytes from the previous reply are served before another reply is taken, also
+        // when no request is outstanding any more.
+        while (scramLen > 0 && (cached || pendingReads.Count > 0)) {
             if (cached == true) {
                 copied += CopyFromCache(ref scram, ref pageoff, ref scramLen);
                 continue;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Briderix.Sockets;
 using LandeDex;
 
 // Stream over a remote file, reading ahead or writing through an SftpFileIO
@@ -16,7 +17,10 @@ internal class SftpFileStream : Stream, IDisposable {
     private Optimizations opts;
     private long readAhead;
 
-    internal SftpFileStream(Sftp sftp, string fileName, FileMode mode, FileAccess access, Optimizations opts, long filesize) {
+    internal SftpFileStream(Sftp sftp, string fileName, FileMode mode, FileAccess access, Optimizations opts, long filesize)
+        : this(new SftpClient(sftp), fileName, mode, access, opts, filesize) {
+        // The stream has its own session then, and closes it with the stream.
+        closeFileIO = true;
     }
     internal SftpFileStream(SftpClient client, string fileName, FileMode mode, FileAccess access, Optimizations opts, long filesize) {
         this.client = client;
@@ -32,7 +36,7 @@ internal class SftpFileStream : Stream, IDisposable {
         fileIO.nextReadOffset = 0;
         switch (mode) {
             case FileMode.Append:
-                handle = fileIO.OpenFileRW(fileName);
+                handle = fileIO.OpenFileAppend(fileName);
                 break;
             case FileMode.Create:
                 handle = fileIO.CreateFile(fileName, opts.UseAppend);
@@ -44,6 +48,10 @@ internal class SftpFileStream : Stream, IDisposable {
                 handle = fileIO.CreateFile(fileName, opts.UseAppend);
                 break;
             case FileMode.CreateNew:
+                handle = fileIO.CreateExclusiveFile(fileName);
+                break;
+            case FileMode.OpenOrCreate:
+                handle = fileIO.OpenOrCreateFile(fileName);
                 break;
         }
         // Read-ahead depth: an empty file gets 1. Otherwise it is whole payloads of

@@ -98,7 +98,7 @@ internal class SftpProtocolBase {
         }
         // Only version 3 is accepted; any other reply version ends the connection attempt with an
         // IOException.
-        protocolVersion = ((int) response.VersionNumber);
+        protocolVersion = ((int) response.requestId);
         if (protocolVersion != 3) {
             throw new IOException("Server version " + protocolVersion.ToString() + " is currently not supported");
         }
@@ -244,8 +244,8 @@ internal class SftpProtocolBase {
         return writer.ToArray();
     }
     protected void ValidateHandle(FileHandle handle) {
-        // Reference comparison: a handle is only valid on the instance that opened it.
-        if ((object) handle.Owner != (object) this) {
+        // Reference comparison: a handle is only valid on the session that opened it.
+        if ((object) handle.Owner.Session != (object) Session) {
             throw new IOException("The file handle was created with another SFTPv3FileTransfer instance.");
         }
         if (handle.Closed) {

@@ -8,20 +8,20 @@ namespace LandeDex
     /// <summary>
     /// Hands each reply to the thread waiting for its request id.
     /// </summary>
-    internal class PacketListener
+    internal class ResponseTable
     {
         #region fields
 
-        internal int timeout;
+        internal int Timeout;
         private object syncRoot = new object();
-        private ConcurrentDictionary<uint, SftpPacket>
-         packets = new ConcurrentDictionary<uint, SftpPacket>();
+        private ConcurrentDictionary<uint, ResponsePacket>
+         packets = new ConcurrentDictionary<uint, ResponsePacket>();
         private AutoResetEvent packetArrived = new AutoResetEvent(false);
         #endregion fields        
 
         #region ctor
 
-        public PacketListener()
+        public ResponseTable()
         {
         }
         #endregion ctor
@@ -39,18 +39,18 @@ namespace LandeDex
 
         #region methods
 
-        public void Add(SftpPacket packet)
+        public void Add(ResponsePacket packet)
         {
             // A second packet arriving with an id that is already stored is dropped.
             this.packets.GetOrAdd(packet.requestId, packet);
             this.packetArrived.Set();
         }
 
-        public SftpPacket Take(uint id)
+        public ResponsePacket Remove(uint id)
         {
             do
             {
-                SftpPacket pkt;
+                ResponsePacket pkt;
                 if (this.packets.TryRemove(id, out pkt))
                 {
                     // AutoResetEvent wakes only one waiter, so the signal is passed on to other
@@ -59,7 +59,7 @@ namespace LandeDex
                     return pkt;
                 }
 
-            } while (this.packetArrived.WaitOne(this.timeout));
+            } while (this.packetArrived.WaitOne(this.Timeout));
             // The wait restarts on every signal, so with steady traffic for other ids a call can
             // wait far longer than timeout milliseconds.
             throw new IOException("A timeout occurred.", new SocketException(10060));

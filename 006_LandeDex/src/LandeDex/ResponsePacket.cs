@@ -2,17 +2,17 @@ using Trilead.SSH.sftp;
 
 namespace LandeDex
 {
-    internal class SftpPacket
+    internal class ResponsePacket
     {
         #region fields
         internal uint requestId;
-        internal Trilead.SSH.sftp.PacketEnum type;
-        internal byte[] data;
+        internal Trilead.SSH.sftp.PacketEnum Type;
+        internal byte[] Payload;
         #endregion fields
 
         #region ctor
 
-        public SftpPacket(byte[] b)
+        public ResponsePacket(byte[] b)
             : this(b, 0, b.Length)
         {
         }
@@ -21,12 +21,12 @@ namespace LandeDex
         /// Reads the type byte, then a uint (the request id, or the version in a VERSION packet),
         /// then len - 5 bytes of data. len counts from offset and must be at least 5.
         /// </summary>
-        public SftpPacket(byte[] buffer, int offset, int len)
+        public ResponsePacket(byte[] buffer, int offset, int len)
         {
-            dlxdj reader = new dlxdj(buffer, offset);
-            this.type = (PacketEnum)reader.lnxci();
-            this.requestId = reader.lnxcm();
-            this.data = reader.lnxcj(len - 5);
+            PacketReader reader = new PacketReader(buffer, offset);
+            this.Type = (PacketEnum)reader.ReadByte();
+            this.requestId = reader.ReadUInt32();
+            this.Payload = reader.ReadRaw(len - 5);
         }
         #endregion ctor
     } 
