@@ -7,3 +7,4 @@ using Briderix.Common;
 [assembly: AssemblyVersion("8.0.0.0")]
 [assembly: ProductCode("3010")]
 [assembly: InternalsVisibleTo("Briderix.Tests")]
+[assembly: InternalsVisibleTo("Sftp")]

@@ -7,7 +7,7 @@ using System.Xml;
 /// </summary>
 internal class XmlElementHelper
 {
-    internal void ReadEndPointElement(XmlReader reader, string elementName, LandeDex.IPEndPoint endPoint)
+    internal void ReadEndPointElement(XmlReader reader, string elementName, Briderix.Sockets.IPEndPoint endPoint)
     {
         // A self-closing element has no end tag, so ReadStartElement/ReadEndElement would fail;
         // consuming it with Read leaves the endpoint unchanged.
@@ -24,7 +24,7 @@ internal class XmlElementHelper
         reader.ReadEndElement();
     }
 
-    internal void WriteEndPointElement(XmlWriter writer, string elementName, LandeDex.IPEndPoint endPoint)
+    internal void WriteEndPointElement(XmlWriter writer, string elementName, Briderix.Sockets.IPEndPoint endPoint)
     {
         writer.WriteStartElement(elementName);
 
