@@ -49,7 +49,11 @@ namespace Briderix.Tests.Sftp
             SftpClient client = new SftpClient(sftp);
             client.Mkdir(dir, Convert.ToInt32("755", 8));
             client.Mkdir(dir + "/sub", Convert.ToInt32("700", 8));
-            File.WriteAllText(dir + "/a.txt", "12345");
+            using (SftpFileStream create = new SftpFileStream(client, dir + "/a.txt", FileMode.Create, FileAccess.Write, new Optimizations(), -1))
+                create.Write(Encoding.ASCII.GetBytes("12345"), 0, 5);
+            SftpFileAttributes mode = new SftpFileAttributes();
+            mode.Permissions = Convert.ToUInt32("644", 8);
+            client.Setstat(dir + "/a.txt", mode);
 
             List<ListEntry> entries = client.Ls(dir + "/");
             Assert.Equal(new[] { ".", "..", "a.txt", "sub" }, entries.Select(e => e.FileName).OrderBy(n => n, StringComparer.Ordinal));
