@@ -22,6 +22,10 @@ namespace Briderix.Tests.Sockets
         {
             Assert.Throws<BriderixLicenseException>(() => License.Set("not-a-key"));
             Assert.Throws<BriderixLicenseException>(() => Briderix.Telnet.License.Set("not-a-key"));
+            Assert.Throws<BriderixLicenseException>(() => LandeDex.License.Set("not-a-key"));
+            // The COM entry hands out this machine's runtime licence, which Set takes back.
+            LandeDex.ComLicense com = new LandeDex.ComLicense();
+            com.Set(com.Create());
         }
     }
 }

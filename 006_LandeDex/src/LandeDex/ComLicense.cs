@@ -12,10 +12,9 @@ namespace LandeDex
     {
         public string Create()
         {
-            var devlicense = LicenseManager.GetDevLicense();
-            var activationCode = LicenseManager.GetMachineId();
-            var productName = devlicense.IsProPackage() ? System.Reflection.Assembly.GetCallingAssembly().GetName().Name : LicenseManager.GetProductName();
-            return LicenseManager.CreateRuntimeLicense(activationCode, productName);
+            // The runtime licence of this machine's licence file (the trial's, or the developer
+            // licence's), as the built licensing reads it.
+            return LicenseManager.GetRuntimeLicense();
         }
 
         public void Set(string runtimeLicense)
