@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -30,10 +31,12 @@ namespace Briderix.Sockets
 		public IPAddress[] GetHostAddresses(string hostName)
 		{
 			ushort type = localEndPoint.AddressFamily == AddressFamily.InterNetworkV6 ? TypeAaaa : TypeA;
-			List<IPAddress> addresses = new List<IPAddress>();
-			foreach (byte[] data in Query(hostName, type))
-				addresses.Add(new IPAddress(data));
-			return addresses.ToArray();
+			return Query(hostName, type, (message, at, length) =>
+			{
+				byte[] data = new byte[length];
+				Array.Copy(message, at, data, 0, length);
+				return new IPAddress(data);
+			}).ToArray();
 		}
 
 		/// <summary>Returns the host name that an address maps back to.</summary>
@@ -49,8 +52,8 @@ namespace Briderix.Sockets
 					name.Append((bytes[i] & 0xF).ToString("x")).Append('.').Append((bytes[i] >> 4).ToString("x")).Append('.');
 			}
 			name.Append(address.AddressFamily == AddressFamily.InterNetwork ? "in-addr.arpa" : "ip6.arpa");
-			foreach (byte[] data in Query(name.ToString(), TypePtr))
-				return data.Length == 0 ? "" : Encoding.ASCII.GetString(data);
+			foreach (string hostName in Query(name.ToString(), TypePtr, (message, at, length) => ReadName(message, ref at)))
+				return hostName;
 			return null;
 		}
 
@@ -58,22 +61,20 @@ namespace Briderix.Sockets
 		public string[] GetMailExchangers(string emailAddress)
 		{
 			string domain = emailAddress.Substring(emailAddress.LastIndexOf('@') + 1).Trim(' ', '>');
-			SortedList<int, string> exchangers = new SortedList<int, string>(new DuplicateKeyComparer());
-			foreach (byte[] data in Query(domain, TypeMx))
-				exchangers.Add((data[0] << 8) | data[1], Encoding.ASCII.GetString(data, 2, data.Length - 2));
-			return new List<string>(exchangers.Values).ToArray();
-		}
-
-		private class DuplicateKeyComparer : IComparer<int>
-		{
-			public int Compare(int x, int y) { return x < y ? -1 : 1; }
+			List<KeyValuePair<int, string>> exchangers = Query(domain, TypeMx, (message, at, length) =>
+			{
+				int preference = (message[at] << 8) | message[at + 1];
+				at += 2;
+				return new KeyValuePair<int, string>(preference, ReadName(message, ref at));
+			});
+			return exchangers.OrderBy(exchanger => exchanger.Key).Select(exchanger => exchanger.Value).ToArray();
 		}
 
 		/// <summary>
-		/// Asks each server in turn until one answers; returns the data of the answers of the type
-		/// asked for, with names in PTR and MX data already expanded.
+		/// Asks each server in turn until one answers; returns what read makes of the data (message,
+		/// offset, length) of each answer of the type asked for.
 		/// </summary>
-		private List<byte[]> Query(string name, ushort type)
+		private List<T> Query<T>(string name, ushort type, Func<byte[], int, int, T> read)
 		{
 			byte[] request = BuildQuery(name, type, out ushort id);
 			Exception last = null;
@@ -93,7 +94,7 @@ namespace Briderix.Sockets
 						do
 							count = socket.Receive(response);
 						while (count < 12 || response[0] != (id >> 8) || response[1] != (id & 0xFF));
-						return ParseAnswers(response, name, type);
+						return ParseAnswers(response, name, type, read);
 					}
 					catch (SocketException e)
 					{
@@ -117,7 +118,7 @@ namespace Briderix.Sockets
 			return query.ToArray();
 		}
 
-		private static List<byte[]> ParseAnswers(byte[] response, string name, ushort type)
+		private static List<T> ParseAnswers<T>(byte[] response, string name, ushort type, Func<byte[], int, int, T> read)
 		{
 			int rcode = response[3] & 0x0F;
 			if (rcode != 0)
@@ -126,7 +127,7 @@ namespace Briderix.Sockets
 			int offset = 12;
 			ReadName(response, ref offset);
 			offset += 4;
-			List<byte[]> result = new List<byte[]>();
+			List<T> result = new List<T>();
 			for (int i = 0; i < answers; i++)
 			{
 				ReadName(response, ref offset);
@@ -134,24 +135,7 @@ namespace Briderix.Sockets
 				int length = (response[offset + 8] << 8) | response[offset + 9];
 				offset += 10;
 				if (answerType == type)
-				{
-					int at = offset;
-					if (type == TypePtr)
-						result.Add(Encoding.ASCII.GetBytes(ReadName(response, ref at)));
-					else if (type == TypeMx)
-					{
-						at += 2;
-						List<byte> mx = new List<byte> { response[offset], response[offset + 1] };
-						mx.AddRange(Encoding.ASCII.GetBytes(ReadName(response, ref at)));
-						result.Add(mx.ToArray());
-					}
-					else
-					{
-						byte[] data = new byte[length];
-						Array.Copy(response, offset, data, 0, length);
-						result.Add(data);
-					}
-				}
+					result.Add(read(response, offset, length));
 				offset += length;
 			}
 			return result;
