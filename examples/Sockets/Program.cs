@@ -17,10 +17,13 @@ class Program
             return;
         }
         ManualResetEvent done = new ManualResetEvent(false);
+        // A worker's exception (an unknown name, no answer) comes through Error: print it and end.
+        EventHandler<ErrorEventArgs> failed = (sender, e) => { Console.WriteLine(e.GetException().Message); done.Set(); };
         if (args[0] == "ping")
         {
             using (Ping ping = new Ping())
             {
+                ping.Error += failed;
                 ping.Start((slave, state) =>
                 {
                     foreach (Echo echo in slave.GetEchoes(IPAddress.Parse(args[1]), new byte[32], 64, 2000, false))
@@ -34,6 +37,7 @@ class Program
         {
             using (Dns dns = new Dns())
             {
+                dns.Error += failed;
                 if (args.Length > 2)
                 {
                     dns.Servers.Clear();
