@@ -15,13 +15,14 @@ namespace Briderix.Tests.Sockets
         public void RawPingAnswersFromLoopbackAndTimesOutUnanswered()
         {
             Echo[] echoes = null;
+            byte[] payload = System.Text.Encoding.ASCII.GetBytes("PING-PAYLOAD-0123456789abcdefXYZ");
             ManualResetEvent done = new ManualResetEvent(false);
             using (Ping ping = new Ping())
             {
                 ping.Echo += (s, e) => { echoes = e.Echoes; done.Set(); };
                 ping.Start((slave, state) =>
                 {
-                    Echo[] first = slave.GetEchoes(IPAddress.Loopback, new byte[32], 64, 2000, false);
+                    Echo[] first = slave.GetEchoes(IPAddress.Loopback, payload, 64, 2000, false);
                     Echo[] second = slave.GetEchoes(IPAddress.Loopback, new byte[32], 64, 2000, false);
                     // Linux ignores echoes sent to a broadcast address, so this one is never answered.
                     Echo[] unanswered = slave.GetEchoes(IPAddress.Parse("127.255.255.255"), new byte[8], 64, 500, true);
@@ -32,7 +33,7 @@ namespace Briderix.Tests.Sockets
             Assert.Equal(Ping.Status.Success, echoes[0].Status);
             Assert.Equal(Ping.Status.Success, echoes[1].Status);
             Assert.Equal(IPAddress.Loopback, echoes[0].Address);
-            Assert.Equal(32, echoes[0].Data.Length);
+            Assert.Equal(payload, echoes[0].Data);
             Assert.True(echoes[0].RoundTripTime > TimeSpan.Zero);
             Assert.Equal(Ping.Status.RequestTimedOut, echoes[2].Status);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -71,19 +72,44 @@ namespace Briderix.Tests.Sockets
                 AutoResetEvent done = new AutoResetEvent(false);
                 Exception error = null;
                 Data read = null;
+                int logs = 0;
                 tcp.ConnectAsync(new TcpSession(server.EndPoint), (t, d, x, st) => { error = x; done.Set(); }, null);
                 Assert.True(done.WaitOne(5000));
                 Assert.Null(error);
                 byte[] output = Encoding.ASCII.GetBytes("ping");
-                tcp.WriteAsync(output, 0, 4, (t, d, x, st) => { error = x; done.Set(); }, null);
+                tcp.WriteAsync(output, 0, 4, (t, d, x, st) => { error = x; read = d; done.Set(); }, null);
                 Assert.True(done.WaitOne(5000));
                 Assert.Null(error);
+                Assert.Equal("ping", read.ToString());
+                tcp.Log += (s, e) => logs++;
                 byte[] buffer = new byte[4];
                 tcp.ReadAsync(buffer, 0, 4, (t, d, x, st) => { read = d; error = x; done.Set(); }, "state");
                 Assert.True(done.WaitOne(5000));
                 Assert.Null(error);
                 Assert.Equal("ping", read.ToString());
+                Assert.Equal(1, logs);
             }
+        }
+
+        [Fact]
+        public void SyncConnectTimesOut()
+        {
+            // A backlog of 0 holds one connection; with it taken, the next SYN is not answered.
+            Socket listener = new Socket(SocketType.Stream, ProtocolType.Tcp);
+            listener.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            listener.Listen(0);
+            Briderix.Sockets.IPEndPoint endPoint = new Briderix.Sockets.IPEndPoint("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndPoint).Port);
+            using (Tcp first = new Tcp())
+            using (Tcp tcp = new Tcp())
+            {
+                first.Connect(new TcpSession(endPoint));
+                SocketException e = Assert.Throws<SocketException>(() => tcp.Connect(new TcpSession(endPoint) { ConnectTimeout = 1000 }));
+                Assert.Equal(SocketError.TimedOut, e.SocketErrorCode);
+                Assert.Equal(ConnectionState.Closed, tcp.State);
+                // Dispose leaves a connection open: close it rather than leave it to the finalizer.
+                first.Abort();
+            }
+            listener.Close();
         }
 
         [Fact]

@@ -200,8 +200,9 @@ namespace Briderix.Sockets
 				data = new byte[Math.Max(0, dataLength)];
 			}
 
-			// Non-success replies keep an empty array, so this copies nothing for them.
-			Array.Copy(datagram.Buffer, datagram.Offset, data, 0, data.Length);
+			// Non-success replies keep an empty array, so this copies nothing for them; the payload
+			// follows the 8-byte ICMP header.
+			Array.Copy(datagram.Buffer, datagram.Offset + 8, data, 0, data.Length);
 
 			return new Echo(ttl, status, roundTripTime, datagram.Origin.Address, data, broadcast);
 		}

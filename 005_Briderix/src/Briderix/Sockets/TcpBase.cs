@@ -579,8 +579,12 @@ namespace Briderix.Sockets
         // A sync connect also goes through BeginConnect so that ConnectTimeout can bound the wait.
         if (sync)
         {
-          // Syncronous goes async then waits.
-          result.AsyncWaitHandle.WaitOne(session.ConnectTimeout);
+          // Syncronous goes async then waits; past ConnectTimeout the attempt ends as an async one does.
+          if (!result.AsyncWaitHandle.WaitOne(session.ConnectTimeout))
+          {
+            Abort();
+            throw new SocketException((int)SocketError.TimedOut);
+          }
 
           // Read and call the callback with the results.
           ConnectCallback(result);
@@ -1104,11 +1108,8 @@ namespace Briderix.Sockets
         // Data already buffered can only be delivered by reading it directly.
         if ((_baseStreamWrapper != null && _baseStreamWrapper.AsyncDataAvailable) || this.IsBuffered)
         {
-          // Satisfy the request.
+          // Satisfy the request; Read raises the Log event.
           Data data = this.Read(buffer, offset, count);
-
-          // Log the responses.
-          this.OnLog(new DataEventArgs(data, null, null));
 
           // Callback.
           callback(this, data, null, state);
@@ -1174,11 +1175,8 @@ namespace Briderix.Sockets
             // Insert the received block into the stream.
             _baseStreamWrapper.Queue(e.Buffer, e.Offset, e.BytesTransferred);
 
-            // Read the buffer.
+            // Read the buffer; Read raises the Log event.
             Data data = this.Read(buffer, offset, count);
-
-            // Log the response.
-            this.OnLog(new DataEventArgs(data, null, null));
 
             tcpCallback(this, data, null, state);
           }
@@ -1387,7 +1385,7 @@ namespace Briderix.Sockets
       }
 
       // Log the response.
-      Data data = new Data(buffer, offset, count, null, null, DataDirection.Out);
+      Data data = new Data(buffer, offset, count, this.Encoding, null, DataDirection.Out);
 
       // Capture the bytes written rather than sending them.
       _baseStreamWrapper.CaptureWrites = true;
