@@ -163,9 +163,9 @@ internal class SftpFileStream : Stream, IDisposable {
                 }
                 position += r;
                 if (totalLength > 0) {
-                    // As the end nears, depth shrinks to the whole payloads left. Example: 40000
-                    // bytes left gives 1.
-                    long maxReadBuffers = (totalLength - position) / SftpFileIO.MaxPayloadSize;
+                    // As the end nears, depth shrinks to the whole payloads left, at least 1 so
+                    // that the last bytes are still asked for. Example: 40000 bytes left gives 1.
+                    long maxReadBuffers = Math.Max((totalLength - position) / SftpFileIO.MaxPayloadSize, 1);
                     if (maxReadBuffers < opts.ReadBuffers) {
                         readAhead = maxReadBuffers;
                     }

@@ -130,11 +130,13 @@ END
         {
             MibNodes nodes = new MibNodes();
             // OTHER-MIB's parent comes from TEST-MIB, parsed after it: the node waits until then.
-            nodes.Parse(new MemoryStream(Encoding.ASCII.GetBytes("OTHER-MIB DEFINITIONS ::= BEGIN\nIMPORTS testObjects FROM TEST-MIB;\notherNode OBJECT IDENTIFIER ::= { testObjects 9 }\nEND\n")));
+            // brokenNode lacks its "{", so its definition names itself and never resolves.
+            nodes.Parse(new MemoryStream(Encoding.ASCII.GetBytes("OTHER-MIB DEFINITIONS ::= BEGIN\nIMPORTS testObjects FROM TEST-MIB;\notherNode OBJECT IDENTIFIER ::= { testObjects 9 }\nbrokenNode OBJECT IDENTIFIER ::= testObjects 8 }\nEND\n")));
             Assert.False(nodes.ContainsKey("otherNode"));
             nodes.Parse(new MemoryStream(Encoding.ASCII.GetBytes(TestMib)));
             Assert.Equal("1.3.6.1.4.1.99999.1.9", nodes["otherNode"].Oid);
             Assert.Equal("OTHER-MIB", nodes["otherNode"].Module);
+            Assert.False(nodes.ContainsKey("brokenNode"));
 
             nodes.Reset();
             Assert.False(nodes.ContainsKey("otherNode"));

@@ -86,7 +86,8 @@ namespace Briderix.Tests.Sftp
         public void UploadAndReadBackWithReadAhead()
         {
             string path = server.Folder + "/big.bin";
-            byte[] data = new byte[300000];
+            // Nine read requests of 32746 bytes and 3 more: the last bytes must still be asked for.
+            byte[] data = new byte[9 * 32746 + 3];
             new Random(10).NextBytes(data);
             Optimizations optimizations = new Optimizations();
             optimizations.ReadBuffers = 4;
@@ -98,15 +99,18 @@ namespace Briderix.Tests.Sftp
             Assert.Equal(data, File.ReadAllBytes(path));
 
             SftpClient client = new SftpClient(sftp);
-            MemoryStream read = new MemoryStream();
-            using (SftpFileStream download = new SftpFileStream(client, path, FileMode.Open, FileAccess.Read, optimizations, data.Length))
+            foreach (int piece in new[] { 4096, 32746 })
             {
-                Assert.Equal(300000L, download.Attributes.Size);
-                byte[] buffer = new byte[4096];
-                for (int count; (count = download.Read(buffer, 0, buffer.Length)) > 0; )
-                    read.Write(buffer, 0, count);
+                MemoryStream read = new MemoryStream();
+                using (SftpFileStream download = new SftpFileStream(client, path, FileMode.Open, FileAccess.Read, optimizations, data.Length))
+                {
+                    Assert.Equal(data.LongLength, download.Attributes.Size);
+                    byte[] buffer = new byte[piece];
+                    for (int count; (count = download.Read(buffer, 0, buffer.Length)) > 0; )
+                        read.Write(buffer, 0, count);
+                }
+                Assert.Equal(data, read.ToArray());
             }
-            Assert.Equal(data, read.ToArray());
             client.Close();
             sftp.Connection.Close();
         }

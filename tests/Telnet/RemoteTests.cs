@@ -71,14 +71,16 @@ namespace Briderix.Tests.Telnet
         public void RloginLogsInFromReservedPort()
         {
             int port;
-            var server = Serve(out port, 1, c => Answer(c, 4, "Last login\r\n"));
+            // After the sign-in the host asks for the window size with the urgent byte 0x80.
+            var server = Serve(out port, 1, c => { string request = Answer(c, 4, "Last login\r\n"); c.Client.Send(new byte[] { 0x80 }, SocketFlags.OutOfBand); return System.BitConverter.ToString(new System.IO.BinaryReader(c.GetStream()).ReadBytes(12)) + request; });
             using (Rlogin rlogin = new Rlogin())
             {
                 rlogin.Connect(Session(rlogin, port));
                 rlogin.Login("user");
                 Assert.Equal("Last login\r\n", rlogin.ReadToDelimiter("\r\n").ToString());
+                Assert.True(server.Wait(5000));
             }
-            Assert.StartsWith("|user|user|vt320/19200|", server.Result[0]);
+            Assert.StartsWith("FF-FF-73-73-00-18-00-48-02-80-01-E0|user|user|vt320/19200|", server.Result[0]);
             Assert.InRange(Port(server.Result[0]), 512, 1023);
         }
     }

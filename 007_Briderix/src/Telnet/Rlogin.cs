@@ -158,8 +158,22 @@ namespace Briderix.Telnet
                 System.Net.Sockets.SocketFlags flags = System.Net.Sockets.SocketFlags.OutOfBand;
                 int count = 0;
                 int expect = 1;
-                // This blocks the pool thread until an urgent byte arrives or the socket fails.
-                count = Socket.Receive(buf, flags);
+                // This blocks the pool thread until an urgent byte arrives or the socket fails. Linux
+                // fails it at once while no urgent byte waits, so it is asked again until the
+                // connection closes.
+                System.Net.Sockets.Socket socket;
+                while ((socket = Socket) != null)
+                {
+                    try
+                    {
+                        count = socket.Receive(buf, flags);
+                        break;
+                    }
+                    catch (System.Net.Sockets.SocketException e) when (e.SocketErrorCode == System.Net.Sockets.SocketError.InvalidArgument)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
 
                 if (count == expect)
                 {

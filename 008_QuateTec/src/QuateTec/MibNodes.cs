@@ -74,6 +74,11 @@ namespace QuateTec
 		private readonly Dictionary<string, TextualConvention> textualConventions = new Dictionary<string, TextualConvention>();
 
 		/// <summary>
+		/// The names (module.name) whose definitions Resolve is following.
+		/// </summary>
+		private readonly HashSet<string> resolving = new HashSet<string>();
+
+		/// <summary>
 		/// Populate fills the given TreeView from the given collection of nodes.
 		/// </summary>
 		public void Populate(System.Windows.Forms.TreeView treeView, ICollection<MibNode> nodes)
@@ -318,8 +323,10 @@ namespace QuateTec
 		private string Resolve(Module module, string name)
 		{
 			string definition;
-			if (module.NodeNameDefinitions.TryGetValue(name, out definition))
-				return ResolveDefinition(module, definition);
+			// A definition that leads back to itself (one with no "{", say) stays unresolved.
+			if (module.NodeNameDefinitions.TryGetValue(name, out definition) && resolving.Add(module.Name + "." + name))
+				try { return ResolveDefinition(module, definition); }
+				finally { resolving.Remove(module.Name + "." + name); }
 			string importedModuleName;
 			Module imported;
 			if (module.ImportedModuleNames.TryGetValue(name, out importedModuleName) && modules.TryGetValue(importedModuleName, out imported) && imported != module)
