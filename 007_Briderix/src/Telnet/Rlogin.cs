@@ -160,9 +160,9 @@ namespace Briderix.Telnet
                 int expect = 1;
                 // This blocks the pool thread until an urgent byte arrives or the socket fails. Linux
                 // fails it at once while no urgent byte waits, so it is asked again until the
-                // connection closes.
+                // connection is closed or disposed.
                 System.Net.Sockets.Socket socket;
-                while ((socket = Socket) != null)
+                while ((socket = Socket) != null && NetworkStream != null)
                 {
                     try
                     {
