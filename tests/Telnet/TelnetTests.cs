@@ -51,15 +51,16 @@ namespace Briderix.Tests.Telnet
         public void LoginAnswersPrompts()
         {
             int port;
-            var server = Serve(out port, 1, c =>
+            var server = Serve(out port, 3, c =>
             {
                 NetworkStream s = c.GetStream();
                 Send(s, Ascii("login: "));
                 ReadUntil(s, Ascii("user\r\n"));
                 Send(s, Ascii("Password: "));
-                ReadUntil(s, Ascii("secret\r\n"));
-                Send(s, Ascii("Welcome\r\n$ "));
-                ReadUntil(s, null);
+                string password = System.Text.Encoding.ASCII.GetString(ReadUntil(s, Ascii("\r\n")));
+                Send(s, Ascii(password == "secret\r\n" ? "Welcome\r\n$ " : password == "wrong\r\n" ? "Login incorrect\r\n" : "Login incorrect\r\nlogin: "));
+                if (password != "wrong\r\n")
+                    ReadUntil(s, null);
                 return 0;
             });
             using (Briderix.Telnet.Telnet telnet = new Briderix.Telnet.Telnet())
@@ -67,6 +68,18 @@ namespace Briderix.Tests.Telnet
                 telnet.Connect(Session(port));
                 Data data = telnet.Login(new Credentials("user", "secret", "$ "));
                 Assert.Equal("login: Password: Welcome\r\n$ ", data.ToString());
+            }
+            // A host that closes after a wrong password: the caller gets the DataException.
+            using (Briderix.Telnet.Telnet telnet = new Briderix.Telnet.Telnet())
+            {
+                telnet.Connect(Session(port));
+                Assert.Equal(" Login incorrect\r\n", Assert.Throws<DataException>(() => telnet.Login(new Credentials("user", "wrong", "$ "))).DataRead.ToString());
+            }
+            // A host that prompts again: after PromptTimeout the exchange so far is returned.
+            using (Briderix.Telnet.Telnet telnet = new Briderix.Telnet.Telnet())
+            {
+                telnet.Connect(Session(port));
+                Assert.Equal("login: Password: Login incorrect\r\nlogin: ", telnet.Login(new Credentials("user", "again", "$ ") { PromptTimeout = 500 }).ToString());
             }
             server.Wait();
         }

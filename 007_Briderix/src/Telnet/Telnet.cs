@@ -452,16 +452,12 @@ namespace Briderix.Telnet
                 catch (DataException e)
                 {
                     // The final read tolerates only a receive timeout: when the socket error two
-                    // levels down has code 10060, the bytes read so far stand in for the prompt.
-                    // Any other socket error is rethrown. An exception whose inner chain is
-                    // shorter than two levels fails here with a null dereference.
-                    if (e.InnerException.InnerException is System.Net.Sockets.SocketException)
-                    {
-                        if (((System.Net.Sockets.SocketException)e.InnerException.InnerException).ErrorCode != 10060)
-                            throw;
-                        else
-                            data = e.DataRead;
-                    }
+                    // levels down has code 10060 (WouldBlock under Mono), the bytes read so far
+                    // stand in for the prompt. Any other failure is rethrown.
+                    System.Net.Sockets.SocketException se = e.InnerException?.InnerException as System.Net.Sockets.SocketException;
+                    if (se == null || (se.ErrorCode != 10060 && se.SocketErrorCode != System.Net.Sockets.SocketError.WouldBlock))
+                        throw;
+                    data = e.DataRead;
                 }
 
                 // After a timeout this holds the partial data from the exception, so the result
