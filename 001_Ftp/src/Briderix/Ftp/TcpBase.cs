@@ -32,6 +32,7 @@ namespace Briderix.Ftp
 		private TcpSocketOption m_tcpSocketOption;
 		private SslStream m_sslStream;
 		private bool m_connectPending;
+		private object[] m_connectState;
 		private Timer m_timeout;
 		private byte[] m_buffer;
 		private bool m_isDisposing;
@@ -222,17 +223,10 @@ namespace Briderix.Ftp
 			string targetHost;
 			
 			// With no TargetHost set, the name checked against the certificate is the destination
-			// host. When a proxy is used, it is the proxy's host instead.
+			// host, also when a proxy relays the connection.
 			if (string.IsNullOrEmpty(session.Security.TargetHost))
 			{
-				if (session.Proxy.Type == ProxyType.None)
-				{
-					targetHost = session.RemoteEndPoint.HostNameOrAddress;
-				}
-				else
-				{
-					targetHost = session.Proxy.RemoteEndPoint.HostNameOrAddress;
-				}
+				targetHost = session.RemoteEndPoint.HostNameOrAddress;
 			}
 			else
 			{
@@ -404,8 +398,8 @@ namespace Briderix.Ftp
 		{
 			bool synchronous = callback == null;
 			
-			// Only one connect may be in flight per object. The flag is cleared in EndConnect, or
-			// at the catch below if setup throws.
+			// Only one connect may be in flight per object. The flag is cleared in EndConnect or
+			// TimedOut, or at the catch below if setup throws.
 			if (this.m_connectPending)
 			{
 				throw new InvalidOperationException("A connect is currently pending on this Socket. Create a new Socket if parallel tasks are desired.");
@@ -457,25 +451,24 @@ namespace Briderix.Ftp
 				this.SocketOption.LocalEndPoint = session.LocalEndPoint;
 				this.SocketOption.Optimize();
 				
-				// The timer is used only on the callback path with a positive timeout. Its period
-				// equals its due time, so it keeps firing until EndConnect disposes it.
-				if (session.ConnectTimeout > 0 && !synchronous)
-				{
-					this.m_timeout = new Timer(new TimerCallback(this.TimedOut), new object[]
-					{
-						callback, 
-						state
-					}, session.ConnectTimeout, session.ConnectTimeout);
-				}
-				
-				// With no callback, no AsyncCallback is registered, and the synchronous branch
-				// calls EndConnect itself.
-				IAsyncResult asyncResult = this.Socket.BeginConnect(remoteEndPoint, callback == null ? null : new AsyncCallback(this.EndConnect), new object[]
+				object[] connectState = new object[]
 				{
 					session, 
 					callback, 
 					state
-				});
+				};
+				this.m_connectState = connectState;
+				
+				// The timer is used only on the callback path with a positive timeout. Its period
+				// equals its due time, so it keeps firing until EndConnect or TimedOut disposes it.
+				if (session.ConnectTimeout > 0 && !synchronous)
+				{
+					this.m_timeout = new Timer(new TimerCallback(this.TimedOut), connectState, session.ConnectTimeout, session.ConnectTimeout);
+				}
+				
+				// With no callback, no AsyncCallback is registered, and the synchronous branch
+				// calls EndConnect itself.
+				IAsyncResult asyncResult = this.Socket.BeginConnect(remoteEndPoint, callback == null ? null : new AsyncCallback(this.ConnectCallback), connectState);
 				
 				if (synchronous)
 				{
@@ -493,6 +486,25 @@ namespace Briderix.Ftp
 			
 			catch
 			{
+				lock (this.SyncRoot)
+				{
+					this.m_connectState = null;
+					
+					if (this.m_timeout != null)
+					{
+						this.m_timeout.Dispose();
+						this.m_timeout = null;
+					}
+				}
+				
+				try
+				{
+					this.Abort();
+				}
+				catch
+				{
+				}
+				
 				this.m_connectPending = false;
 				throw;
 			}
@@ -501,15 +513,25 @@ namespace Briderix.Ftp
 
 		private void EndConnect(IAsyncResult ar)
 		{
-			// Cleared first, so a new connect can be started even after this one fails.
-			this.m_connectPending = false;
-			
-			// Disposed before anything else so the timer cannot report a timeout for a connect
-			// that has already finished.
-			if (this.m_timeout != null)
+			lock (this.SyncRoot)
 			{
-				this.m_timeout.Dispose();
-				this.m_timeout = null;
+				// A connect already reported as timed out is not reported again.
+				if (ar.AsyncState != this.m_connectState)
+				{
+					return;
+				}
+				
+				this.m_connectState = null;
+				// Cleared first, so a new connect can be started even after this one fails.
+				this.m_connectPending = false;
+				
+				// Disposed before anything else so the timer cannot report a timeout for a connect
+				// that has already finished.
+				if (this.m_timeout != null)
+				{
+					this.m_timeout.Dispose();
+					this.m_timeout = null;
+				}
 			}
 			
 			TcpSession session = ((object[])ar.AsyncState)[0] as TcpSession;
@@ -550,24 +572,51 @@ namespace Briderix.Ftp
 			
 		}
 
+		private void ConnectCallback(IAsyncResult ar)
+		{
+			// A connect that completed synchronously is ended by Connect2 itself.
+			if (ar.CompletedSynchronously)
+			{
+				return;
+			}
+			
+			this.EndConnect(ar);
+		}
+		
 		private void TimedOut(object s)
 		{
-			TcpAsyncCallback tcpAsyncCallback = ((object[])s)[0] as TcpAsyncCallback;
+			TcpAsyncCallback tcpAsyncCallback = ((object[])s)[1] as TcpAsyncCallback;
 			
 			// Acts only if the connect has not finished. Abort may throw on a half-built socket,
 			// and the callback is told of the timeout either way.
-			if (!this.Socket.Connected)
+			lock (this.SyncRoot)
 			{
-				try
+				Socket socket = this.Socket;
+				
+				if (s != this.m_connectState || (socket != null && socket.Connected))
 				{
-					this.Abort();
-				}
-				catch
-				{
+					return;
 				}
 				
-				tcpAsyncCallback.Invoke(this, null, new SocketException(10060), ((object[])s)[1]);
+				this.m_connectState = null;
+				this.m_connectPending = false;
+				
+				if (this.m_timeout != null)
+				{
+					this.m_timeout.Dispose();
+					this.m_timeout = null;
+				}
 			}
+			
+			try
+			{
+				this.Abort();
+			}
+			catch
+			{
+			}
+			
+			tcpAsyncCallback.Invoke(this, null, new SocketException(10060), ((object[])s)[2]);
 		}
 		
 		/// <summary>
@@ -972,7 +1021,6 @@ namespace Briderix.Ftp
 			if ((this.m_interopStream != null && this.m_interopStream.AsyncDataAvailable) || this.IsSecurePending)
 			{
 				Data data = this.Read(buffer, offset, count);
-				this.OnLog(new DataEventArgs(data, null, null));
 				callback(this, data, null, state);
 				return;
 			}
@@ -1011,7 +1059,6 @@ namespace Briderix.Ftp
 						// GetStream(). With TLS, the callback therefore gets decrypted bytes.
 						this.m_interopStream.Queue(e.Buffer, e.Offset, e.BytesTransferred);
 						Data data = this.Read(buffer, offset, count);
-						this.OnLog(new DataEventArgs(data, null, null));
 						tcpAsyncCallback(this, data, null, userState);
 					}
 					else
@@ -1328,9 +1375,16 @@ namespace Briderix.Ftp
 			}
 			
 			this.SslStream = new InteropSslStream(this.m_interopStream, true, session.Security.ValidationCallback, session.Security.SelectionCallback);
-			Task task = this.SslStream.AuthenticateAsClientAsync(session.Security.TargetHost, session.Security.Certificates, session.Security.Protocols, session.Security.CheckCertificateRevocation);
+			string targetHost = session.Security.TargetHost;
+			
+			if (string.IsNullOrEmpty(targetHost))
+			{
+				targetHost = session.RemoteEndPoint.HostNameOrAddress;
+			}
+			
+			Task task = this.SslStream.AuthenticateAsClientAsync(targetHost, session.Security.Certificates, session.Security.Protocols, session.Security.CheckCertificateRevocation);
 			// The shared stream switches to the SslStream before the handshake task completes, and
-			// no StateChanged is raised. TargetHost is passed as given, with no fallback.
+			// no StateChanged is raised. An empty TargetHost falls back as in the blocking overload.
 			this.m_threadStream.m_stream = this.SslStream;
 			return task;
 		}
