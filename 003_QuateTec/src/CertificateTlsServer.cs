@@ -65,8 +65,8 @@ class CertificateTlsServer : DefaultTlsServer
             SignatureAndHashAlgorithm value = validator.GetSignatureAndHash(localServerCertificate.SigAlgOid);
             byte[] array;
             // The certificate type byte mirrors the server certificate's signature: 1 is rsa_sign
-            // and 2 is dss_sign in TLS ClientCertificateType. Any other signature yields a single
-            // zero byte.
+            // and 2 is dss_sign in TLS ClientCertificateType. An ECDSA signature yields ecdsa_sign.
+            // Any other signature yields a single zero byte.
             if (value.Signature == 1)
             {
                 array = new byte[1]
@@ -79,6 +79,13 @@ class CertificateTlsServer : DefaultTlsServer
                 array = new byte[1]
                 {
                     2
+                };
+            }
+            else if (value.Signature == SignatureAlgorithm.ecdsa)
+            {
+                array = new byte[1]
+                {
+                    ClientCertificateType.ecdsa_sign
                 };
             }
             else
@@ -97,6 +104,10 @@ class CertificateTlsServer : DefaultTlsServer
                 else if (value.Signature == 2)
                 {
                     arg = GetDsaSignatureAlgorithms();
+                }
+                else if (value.Signature == SignatureAlgorithm.ecdsa)
+                {
+                    arg = GetEcdsaSignatureAlgorithms();
                 }
             }
 
@@ -136,6 +147,19 @@ class CertificateTlsServer : DefaultTlsServer
         return dsaSignatureAlgorithms;
     }
 
+    IList GetEcdsaSignatureAlgorithms()
+    {
+        // The same hash codes are used here, paired with the ECDSA signature.
+        byte[] array = new byte[5] { 2, 3, 4, 5, 6 };
+        IList ecdsaSignatureAlgorithms = new ArrayList(array.Length);
+        for (int i = 0; i < array.Length; i++)
+        {
+            ecdsaSignatureAlgorithms.Add(new SignatureAndHashAlgorithm(array[i], SignatureAlgorithm.ecdsa));
+        }
+
+        return ecdsaSignatureAlgorithms;
+    }
+
     [System.Security.SecuritySafeCritical]
     public override void NotifyClientCertificate(Certificate clientCertificate)
     {
@@ -158,7 +182,7 @@ class CertificateTlsServer : DefaultTlsServer
     {
         // When the client listed signature algorithms, credentials are returned only for an exact
         // match of both signature and hash. With no match the result is null.
-        if (mSupportedSignatureAlgorithms.Count > 0)
+        if (mSupportedSignatureAlgorithms != null && mSupportedSignatureAlgorithms.Count > 0)
         {
             foreach (SignatureAndHashAlgorithm value in mSupportedSignatureAlgorithms)
             {
