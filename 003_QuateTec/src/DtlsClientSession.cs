@@ -121,6 +121,8 @@ internal class DtlsClientSession
         catch
         {
         }
+        dtls = null;
+        remoteEndPoint = null;
     }
 
 
