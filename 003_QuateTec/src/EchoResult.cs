@@ -63,8 +63,10 @@ internal class EchoResult
                             break;
                         case 5:
                             status = (int)Pinger.Status.BadRoute;
-                            // Other destination-unreachable codes leave status 0, which is
-                            // reported as Success.
+                            break;
+                        // Other destination-unreachable codes are reported as HostUnreachable.
+                        default:
+                            status = (int)Pinger.Status.HostUnreachable;
                             break;
                     }
                     break;
@@ -105,6 +107,9 @@ internal class EchoResult
                             break;
                         case 4:
                             status = (int)Pinger.Status.PortUnreachable;
+                            break;
+                        default:
+                            status = (int)Pinger.Status.HostUnreachable;
                             break;
                     }
                     break;
