@@ -317,7 +317,7 @@ internal class MibImportDialog : System.Windows.Forms.Form
 			// Replaces the extension with the target language's, so "C:\out\Mibs.txt" becomes
 			// "C:\out\Mibs.cs" for C#.
 			int ndx = fileName.LastIndexOf(".");
-			if (ndx > 0)
+			if (ndx > 0 && ndx > fileName.LastIndexOfAny(new char[] { '\\', '/' }))
 				fileName = fileName.Substring(0, ndx);
 			if (TargetLanguage == Language.CSharp)
 				fileName += ".cs";
