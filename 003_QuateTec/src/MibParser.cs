@@ -401,7 +401,7 @@ internal class MibParser
                                     break;
                                 case "::=":
                                     lastKeyword = String.Empty;
-                                    objectIdentifier = convention;
+                                    objectIdentifier = convention + " " + tokens[i];
                                     convention = String.Empty;
                                     isObjectIdentifier = true;
                                     break;
