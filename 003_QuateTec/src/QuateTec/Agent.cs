@@ -78,7 +78,7 @@ namespace QuateTec
             // DTLS.
             Start(
                 callback,
-                new IPEndPoint(string.Empty, this.Transport == Transport.UDP ? DefaultPort : DTLSDefaultPort),
+                new IPEndPoint(IPAddress.Any, this.Transport == Transport.UDP ? DefaultPort : DTLSDefaultPort),
                 true,
                 state
                 );
