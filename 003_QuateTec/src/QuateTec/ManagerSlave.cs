@@ -321,7 +321,7 @@ namespace QuateTec
 			// The walk stops on any error status, on the first oid outside the root subtree, or at
 			// endOfMibView.
 			while (response.ErrorStatus == 0 &&
-				response.Variables[0].Id.StartsWith(rootOid) &&
+				response.Variables[0].Id.StartsWith(rootOid + ".") &&
 				!(response.Variables[0].Value is QuateTec.SimpleType.EndOfMibView))
 			{
 				// With retries, a retried request can return an oid already seen, so duplicates
@@ -426,7 +426,7 @@ namespace QuateTec
 				{
 					var = response.Variables[i];
 					if (response.ErrorStatus == 0 &&
-						var.Id.StartsWith(rootOid) &&
+						var.Id.StartsWith(rootOid + ".") &&
 						!(var.Value is QuateTec.SimpleType.EndOfMibView))
 					{
 						vl.Add(var.Id, var);
