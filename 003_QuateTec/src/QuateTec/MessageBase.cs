@@ -63,10 +63,8 @@ namespace QuateTec
 				throw new System.ArgumentNullException( "origin", "origin must not be null" );
 			}
 
-			int offset = 0;
-			// Parsing starts at offset 0 of the buffer and ignores encodedMessage.Offset, while
-			// the later copies honor it; a segment that does not begin at the start of its buffer
-			// would be parsed from the wrong place.
+			int offset = encodedMessage.Offset;
+			// Parsing starts at encodedMessage.Offset in the buffer, matching the later copies.
 			Sequence s = new Sequence( encodedMessage.Buffer, ref offset, entity.Mib );
 			SnmpVersion v = (SnmpVersion)( (QuateTec.SimpleType.Integer)s[ 0 ] ).Value;
 			Security sec = new Security();
