@@ -141,7 +141,7 @@ namespace QuateTec
                 }
                 else
                 {
-                    oidsofar.Insert(0, key[key.Length - 1]);
+                    oidsofar.Insert(0, key.Substring(key.LastIndexOf('.') + 1));
                 }
 
                 oidsofar.Insert(0, ".");
