@@ -47,7 +47,7 @@ namespace QuateTec
 		{
 			// The uptime variable is refreshed at encode time, so each send carries the current
 			// uptime rather than the value from construction.
-			base.Variables[-2].Value = new QuateTec.SimpleType.TimeTicks(MessageBase.SysUpTime);
+			base.Variables[0].Value = new QuateTec.SimpleType.TimeTicks(MessageBase.SysUpTime);
 			return base.Encode();
 		}
 		/// <summary>
