@@ -327,9 +327,9 @@ namespace QuateTec
                     // Go through all GetNext calls until we get a variable we can return.
                     while (next != null)
                     {
-                        // Stops at the first successor that has a value or is not readable; a
-                        // successor with no value that is readable is skipped.
-                        if( next.Value != null || !IsReadable(next))
+                        // Stops at the first successor that has a value and is readable; any
+                        // other successor is skipped.
+                        if( next.Value != null && IsReadable(next))
                             break;                        
                         next = entity.Variables.GetNext(next.Id);
                     }
