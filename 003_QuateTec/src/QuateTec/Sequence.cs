@@ -25,7 +25,7 @@ namespace QuateTec
                 {
                     // Indefinite-length content ends at a pair of zero bytes, the end-of-contents
                     // marker.
-                    while (buffer[index] != 0 && buffer[index + 1] != 0)
+                    while (buffer[index] != 0 || buffer[index + 1] != 0)
                     {
                         Values.Add(Decode(buffer, ref index, nodes, this));
                     }
@@ -80,7 +80,7 @@ namespace QuateTec
 
         internal override TaggedType CreateCopy()
         {
-            Sequence sequence = new Sequence();
+            Sequence sequence = this is SetOf ? new SetOf() : new Sequence();
             foreach (TaggedType t in Values)
             {
                 sequence.Values.Add(t.CreateCopy());
