@@ -123,6 +123,8 @@ END
             // A value of the convention's enumeration reads back by name.
             Variable variable = new Variable(state, "2");
             Assert.Equal("down", variable.ValueName);
+            // A repeat count of zero is followed by the next octet's count instead of spinning.
+            Assert.True(System.Threading.Tasks.Task.Run(() => new QuateTec.SimpleType.OctetString(new byte[] { 0, 1, 2 }).ToString("*1x:")).Wait(5000));
         }
 
         [Fact]

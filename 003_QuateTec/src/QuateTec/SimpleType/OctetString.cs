@@ -77,8 +77,8 @@ namespace QuateTec.SimpleType
                     {
                         // On the first application of a spec, '*' consumes the next octet as its
                         // repeat count (0 to 255). Once the spec is repeating, the stored count is
-                        // reused and no octet is consumed.
-                        if (!firstPass)
+                        // reused and no octet is consumed, unless that count is zero.
+                        if (!firstPass || tempSeparatorCount == 0)
                         {
                             tempSeparatorCount = Convert.ToInt32(Value[index]);
                             index++;
