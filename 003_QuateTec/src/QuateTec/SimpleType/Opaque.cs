@@ -107,8 +107,8 @@ namespace QuateTec.SimpleType
     }
 
     /// <summary>
-    /// The copy shares the same array, so changing a byte in one shows in the other.
+    /// The copy has its own array, so changing a byte in one does not show in the other.
     /// </summary>
-    internal override TaggedType CreateCopy() => new Opaque(Value);
+    internal override TaggedType CreateCopy() => new Opaque((byte[])Value.Clone());
   }
 }
