@@ -605,6 +605,7 @@ namespace QuateTec.SimpleType
 				stream.WriteByte(b);
 				n >>= 8;
 				++octets;
+				c >>= 8;
 			}
 			EncodeLength(stream, octets);
 		}
@@ -757,6 +758,7 @@ namespace QuateTec.SimpleType
 				stream.WriteByte(b);
 				n >>= 8;
 				++octets;
+				c >>= 8;
 			}
 			EncodeLength(stream, octets);
 		}
