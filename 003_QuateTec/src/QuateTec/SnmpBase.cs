@@ -275,6 +275,7 @@ namespace QuateTec
 				// Buffer, byte count and sender are captured before ReceiveAsync reuses args and
 				// overwrites them.
 				var data = args.Buffer; var received = args.BytesTransferred; var remoteEP = args.RemoteEndPoint as System.Net.IPEndPoint;
+				var error = args.SocketError;
 				// ConnectionReset is treated as recoverable: on Windows a UDP socket reports it
 				// after an ICMP port-unreachable, and without re-posting, reception would stop.
 				if (args.SocketError == SocketError.Success || args.SocketError == SocketError.ConnectionReset)
@@ -282,7 +283,7 @@ namespace QuateTec
 				else
 					args.Dispose();
 
-				if (args.SocketError == SocketError.Success) {
+				if (error == SocketError.Success) {
 					var response = MessageBase.Create(new Segment(data, 0, received), remoteEP, null, this);
 					response.Destination = Socket.LocalEndPoint as System.Net.IPEndPoint;
 					response.DeliveryStatus = DeliveryStatus.Received;
@@ -297,8 +298,8 @@ namespace QuateTec
 							((args.UserToken as object[])[0] as RequestReceived).Invoke(this as Agent, response as RequestMessage, (args.UserToken as object[])[1]);
 					}
 				}
-				else if (args.SocketError != SocketError.OperationAborted)
-					Marshal(new SocketException((int)args.SocketError));
+				else if (error != SocketError.OperationAborted)
+					Marshal(new SocketException((int)error));
 			}
 			catch (Exception ex) { Marshal(ex); }
 		}
@@ -421,7 +422,7 @@ namespace QuateTec
 						// session signed with ClientCertificateChain, and Origin is updated to
 						// that socket.
 						var sender = new Socket(remoteEP.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-						sender.Bind(new System.Net.IPEndPoint(0, 0));
+						sender.Bind(new System.Net.IPEndPoint(remoteEP.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
 						message.Origin = sender.LocalEndPoint as System.Net.IPEndPoint;
 						if (message is Trap2Message)
 							encoding = (message as Trap2Message).Encode();
@@ -525,6 +526,7 @@ namespace QuateTec
 		{
 			if (dtlsSocket != null)
 				dtlsSocket.Close();
+			dtlsSocket = null;
 			// Socket is cleared before shutdown so IsActive turns false right away, and Shutdown
 			// errors, common on unconnected UDP sockets, are ignored while Close still runs.
 			var socket = Socket;
