@@ -27,6 +27,7 @@ namespace QuateTec
 
     private Timer _timer;
     private object _timerVariableLock = new object();
+    private readonly object _dtlsRequestLock = new object();
 
     /// <summary>
     /// Initializes a new instance of the <see cref="SnmpSocket"/> class bound to the specified local 
@@ -370,7 +371,11 @@ namespace QuateTec
 
       try
       {
-        var response = GetResponse(r, t, re);
+        ResponseMessage response;
+        lock (_dtlsRequestLock)
+        {
+          response = GetResponse(r, t, re);
+        }
         cb(r, response, null, state);
       }
       catch (Exception ex)
@@ -484,7 +489,10 @@ namespace QuateTec
           if (((request.Version == SnmpVersion.Three) && (request.Security.Id != response.Security.Id))
              || ((request.Version != SnmpVersion.Three) && (request.Id != response.Id)))
           {
-            ReceiveFromAsync(args);
+            if (ReceiveFromAsync(args) == false)
+            {
+              _ReceiveFrom(this, args);
+            }
             return;
           }
 
@@ -493,7 +501,10 @@ namespace QuateTec
           // RetryCount field limits how many of these resends happen in a row.
           if (((response is ReportMessage) && HandleReportMessage(response as ReportMessage, request, args.RemoteEndPoint as System.Net.IPEndPoint, ref RetryCount)))
           {
-            ReceiveFromAsync(args);
+            if (ReceiveFromAsync(args) == false)
+            {
+              _ReceiveFrom(this, args);
+            }
             return;
           }
           _DisposeTimer();
@@ -1051,6 +1062,7 @@ namespace QuateTec
               throw new Exception("The remote Engine ID, Time or Boots could not be configured.");
             }
             retriesLeft--;
+            Entity.Security.EngineCache[Security.EndpointKey(ipEP)] = new Engine(request.Security.EngineId, request.Security.EngineBoots, request.Security.EngineTime);
             // Resending here means the caller must keep receiving on the same socket. A true
             // return tells both receive paths to wait again instead of returning the report.
             Send(request, ipEP);
@@ -1068,6 +1080,7 @@ namespace QuateTec
             throw new Exception("The remote host has indicated that we are outside of the valid time window.");
           }
           retriesLeft--;
+          Entity.Security.EngineCache[Security.EndpointKey(ipEP)] = new Engine(request.Security.EngineId, request.Security.EngineBoots, request.Security.EngineTime);
           Send(request, ipEP);
           return true;
       }
