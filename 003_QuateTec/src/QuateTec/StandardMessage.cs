@@ -132,10 +132,10 @@ namespace QuateTec
 		/// </summary>
 		internal RequestMessage()
 		{
-			// The shared counter is read and incremented without locking, so requests made on
-			// different threads at once can get the same id; it also wraps negative after
+			// The shared counter is read and incremented atomically, so requests made on
+			// different threads at once get distinct ids; it also wraps negative after
 			// int.MaxValue.
-			int i = s_NextId++;
+			int i = System.Threading.Interlocked.Increment( ref s_NextId ) - 1;
 			Id = i;
 			Security.Id = i;
 		}
