@@ -232,7 +232,10 @@ namespace QuateTec {
 							oid = oid.Substring(0, oid.LastIndexOf("."));
 						}
 
-						nodes[oid].Nodes.Add(child);
+						if (nodes[oid] == child)
+							treeView.Nodes.Add(child);
+						else
+							nodes[oid].Nodes.Add(child);
 					}
 				}
 				treeView.EndUpdate();
