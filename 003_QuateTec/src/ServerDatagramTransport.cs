@@ -85,15 +85,18 @@ internal class ServerDatagramTransport : DatagramTransport
     /// <param name="client">The client to stop listening to</param>
     internal void RemoveClientQueue(string client)
     {
-        // Don't look if not listening anymore
-        if (mClientPackets.ContainsKey(client))
+        lock (socket)
         {
-            // Get list and delete reference
-            List<Packet> packets = mClientPackets[client];
-            mClientPackets.Remove(client);
-            // Clear memory
-            packets.Clear();
-            // Done
+            // Don't look if not listening anymore
+            if (mClientPackets.ContainsKey(client))
+            {
+                // Get list and delete reference
+                List<Packet> packets = mClientPackets[client];
+                mClientPackets.Remove(client);
+                // Clear memory
+                packets.Clear();
+                // Done
+            }
         }
     }
 
@@ -120,7 +123,20 @@ internal class ServerDatagramTransport : DatagramTransport
 
             while (!mStopped)
             {
-                int size = socket.ReceiveFrom(receiveData, SocketFlags.None, ref ep);
+                int size;
+                try
+                {
+                    size = socket.ReceiveFrom(receiveData, SocketFlags.None, ref ep);
+                }
+                catch (SocketException e)
+                {
+                    // An unreachable reply for one client must not stop serving the others
+                    if (mStopped || e.SocketErrorCode != SocketError.ConnectionReset)
+                    {
+                        throw;
+                    }
+                    continue;
+                }
                 // Lock the socket while the received packet is stored
                 lock (socket)
                 {
@@ -161,6 +177,7 @@ internal class ServerDatagramTransport : DatagramTransport
                     // Set signal to waiting threads
                     packetReceived.Set();
                     packetReceived.Reset();
+                    Monitor.PulseAll(socket);
                 }
             }
         }
@@ -202,41 +219,42 @@ internal class ServerDatagramTransport : DatagramTransport
     /// <returns>The amount of bytes received</returns>
     public int Receive(byte[] buf, int off, int len, int waitMillis, IPEndPoint origin)
     {
-        if (queuedPackets.Count > 0 && queuedPackets[0].remoteEndPoint.ToString() == origin.ToString())
+        string originKey = origin.ToString();
+        int start = Environment.TickCount;
+        // Lock socket to denote that it's listening
+        lock (socket)
         {
-            // Lock socket to denote that it's listening
-            lock (socket)
+            while (true)
             {
-                // Copy data into buffer
-                Array.Copy(queuedPackets[0].payload, buf, queuedPackets[0].payload.Length);
-                int toReturn = queuedPackets[0].payload.Length;
-                // Remove packet from queue
-                queuedPackets.RemoveAt(0);
-                // Return the amount of data received
-                return toReturn;
+                int index = queuedPackets.FindIndex(p => p.remoteEndPoint.ToString() == originKey);
+                if (index >= 0)
+                {
+                    // Copy data into buffer
+                    Array.Copy(queuedPackets[index].payload, buf, queuedPackets[index].payload.Length);
+                    int toReturn = queuedPackets[index].payload.Length;
+                    // Remove packet from queue
+                    queuedPackets.RemoveAt(index);
+                    // Return the amount of data received
+                    return toReturn;
+                }
+                if (mClientPackets.ContainsKey(originKey) && mClientPackets[originKey].Count > 0)
+                {
+                    // Copy data into buffer
+                    Array.Copy(mClientPackets[originKey][0].payload, buf, mClientPackets[originKey][0].payload.Length);
+                    int toReturn = mClientPackets[originKey][0].payload.Length;
+                    // Remove packet from queue
+                    mClientPackets[originKey].RemoveAt(0);
+                    // Return the amount of data received
+                    return toReturn;
+                }
+                // Wait for the next packet
+                int remaining = waitMillis < 0 ? Timeout.Infinite : waitMillis - (Environment.TickCount - start);
+                if (waitMillis >= 0 && remaining <= 0 || !Monitor.Wait(socket, remaining))
+                {
+                    throw new TimeoutException("The socket receive operation has timed out.");
+                }
             }
         }
-        if (mClientPackets.ContainsKey(origin.ToString()) && mClientPackets[origin.ToString()].Count > 0)
-        {
-            // Lock socket to denote that it's listening
-            lock (socket)
-            {
-                // Copy data into buffer
-                Array.Copy(mClientPackets[origin.ToString()][0].payload, buf, mClientPackets[origin.ToString()][0].payload.Length);
-                int toReturn = mClientPackets[origin.ToString()][0].payload.Length;
-                // Remove packet from queue
-                mClientPackets[origin.ToString()].RemoveAt(0);
-                // Return the amount of data received
-                return toReturn;
-            }
-        }
-        // Wait for the next packet
-        if (packetReceived.WaitOne(waitMillis))
-        {
-            // Handle incoming data
-            return Receive(buf, off, len, waitMillis, origin);
-        }
-        throw new TimeoutException("The socket receive operation has timed out.");
     }
 
     /// <summary>
