@@ -80,7 +80,12 @@ namespace Briderix.Common
 
 		public bool Build(X509Certificate certificate)
 		{
-			return true;
+			System.Security.Cryptography.X509Certificates.X509Chain chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+			chain.ChainPolicy.RevocationMode = this.ChainPolicy.RevocationMode;
+			chain.ChainPolicy.RevocationFlag = this.ChainPolicy.RevocationFlag;
+			bool result = chain.Build(new X509Certificate2(certificate));
+			this.ChainStatus = chain.ChainStatus;
+			return result;
 		}
 
 		public X509ChainPolicy ChainPolicy = new X509ChainPolicy();
