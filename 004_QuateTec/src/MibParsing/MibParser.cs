@@ -462,9 +462,9 @@ namespace MibParsing
                                                 description = description + words[i] + " ";
                                                 // A word ending in two quotes is an escaped quote
                                                 // inside the text, so it does not close the
-                                                // description.
+                                                // description; a bare "" is an empty one.
                                                 if (words[i].EndsWith("\"\""))
-                                                    inQuotes = false;
+                                                    inQuotes = words[i] != "\"\"";
                                                 else if (words[i].EndsWith("\"") && inQuotes)
                                                 {
                                                     inQuotes = false;
@@ -586,8 +586,11 @@ namespace MibParsing
                                 }
                                 else if (words[i] == "TRAP-TYPE")
                                 {
-                                    inTrapType = true;
-                                    name = previousWord;
+                                    if (!(words.Length > (i + 1) && words[i + 1] == "MACRO"))
+                                    {
+                                        inTrapType = true;
+                                        name = previousWord;
+                                    }
                                 }
                                 else if (words[i] == "OBJECT-IDENTIFIER")
                                     oidDefinition = previousWord;
