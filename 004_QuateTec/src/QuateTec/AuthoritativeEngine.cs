@@ -74,7 +74,7 @@ namespace QuateTec
                     var res = new ReportMessage(decodedMessage);
                     res.Variables.Clear();
                     res.Variables.Add(new Variable("1.3.6.1.6.3.15.1.1.2.0", new SimpleType.Integer(this.notInTimeWindowCount1 += 1)));
-                    if ((decodedMessage.Security.EngineBoots == 0 && decodedMessage.Security.EngineTime == 0) || (decodedMessage.Security.EngineBoots != this.Boots))
+                    if ((decodedMessage.Security.EngineBoots == 0 && decodedMessage.Security.EngineTime == 0) || (decodedMessage.Security.EngineBoots != this.Boots) || timeDifference > 150)
                     {
                         res.Security.EngineTime = this.Time;
                         res.Security.EngineBoots = this.Boots;
