@@ -242,9 +242,10 @@ namespace QuateTec
 			}
 
 			DiscoveredEngine de;
-			this.Manager.DiscoveredEngines.TryGetValue(
-				remoteEP, 
-				out de);
+			lock(this.Manager.DiscoveredEngines)
+				this.Manager.DiscoveredEngines.TryGetValue(
+					remoteEP, 
+					out de);
 			if(de != null && de.Discovered && request.Security.AuthenticationProtocol != AuthenticationProtocol.None)
 			{
 				// Everything is already set up because authentication is sent in 2 steps
@@ -260,7 +261,8 @@ namespace QuateTec
 					request.Security.EngineId,
 					request.Security.EngineTime,
 					request.Security.EngineBoots);
-				this.Manager.DiscoveredEngines[remoteEP] = de;
+				lock(this.Manager.DiscoveredEngines)
+					this.Manager.DiscoveredEngines[remoteEP] = de;
 				return;
 			}
 			else if(de == null)
@@ -284,7 +286,8 @@ namespace QuateTec
 					request.Security.EngineId,
 					request.Security.EngineTime,
 					request.Security.EngineBoots);
-				this.Manager.DiscoveredEngines.Add(remoteEP, de);
+				lock(this.Manager.DiscoveredEngines)
+					this.Manager.DiscoveredEngines[remoteEP] = de;
 				return;
 			}
 			else
@@ -359,16 +362,8 @@ namespace QuateTec
 
 				while(this.socket != null) // Socket was closed from another thread
 				{
-					try
-					{
-						responses.Add(
-							this.Receive(request));
-					}
-					catch (Exception e) 
-					{
-						if(e is SocketException)
-							throw e;
-					}
+					responses.Add(
+						this.Receive(request));
 				}
 			}
 			catch(System.Net.Sockets.SocketException se)
@@ -409,14 +404,15 @@ namespace QuateTec
 
 		public void Send(RequestMessage request, IPEndPoint remoteEP)
 		{
-			if(this.socket != null && this.LocalEndPoint.AddressFamily != remoteEP.AddressFamily)
+			if(this.LocalEndPoint.AddressFamily != remoteEP.AddressFamily)
 			{
 				// We have to rebind
 				if(remoteEP.AddressFamily == AddressFamily.InterNetwork)
 					this.LocalEndPoint = new IPEndPoint(IPAddress.Any, 0);
 				else
 					this.LocalEndPoint = new IPEndPoint(IPAddress.IPv6Any, 0);
-				this.socket.Close();
+				if(this.socket != null)
+					this.socket.Close();
 				this.socket = null;
 			}
 
@@ -591,7 +587,7 @@ namespace QuateTec
 
 			foreach(Variable variable in varList)
 			{
-				int lastIndex = variable.Id.LastIndexOf(".");
+				int lastIndex = variable.Id.IndexOf('.', tableOid.Length + 3);
 				string rowIndex = variable.Id.Substring(lastIndex + 1);
 				if(!rowIndexes.Contains(rowIndex))
 					rowIndexes.Add(rowIndex);
@@ -614,7 +610,7 @@ namespace QuateTec
 			foreach(Variable variable in varList)
 			{
 				// Get the table row Index
-				int lastIndex = variable.Id.LastIndexOf(".");
+				int lastIndex = variable.Id.IndexOf('.', tableOid.Length + 3);
 				string rowIndex = variable.Id.Substring(lastIndex + 1);
 				int rowInd = rowIndexes.IndexOf(rowIndex);
 
@@ -643,14 +639,16 @@ namespace QuateTec
 			else if(variable.Id == "1.3.6.1.6.3.15.1.1.2.0")
 			{
 				code = SecurityErrorCode.NotInTimeWindow;
-				this.Manager.DiscoveredEngines.Remove(remoteEP);
+				lock(this.Manager.DiscoveredEngines)
+					this.Manager.DiscoveredEngines.Remove(remoteEP);
 			}
 			else if(variable.Id == "1.3.6.1.6.3.15.1.1.3.0")
 				code = SecurityErrorCode.InvalidUsername;
 			else if(variable.Id == "1.3.6.1.6.3.15.1.1.4.0")
 			{
 				code = SecurityErrorCode.UnknownEngineId;
-				this.Manager.DiscoveredEngines.Remove(remoteEP);
+				lock(this.Manager.DiscoveredEngines)
+					this.Manager.DiscoveredEngines.Remove(remoteEP);
 			}
 			else if(variable.Id == "1.3.6.1.6.3.15.1.1.5.0")
 				code = SecurityErrorCode.AuthorizationFailed;
