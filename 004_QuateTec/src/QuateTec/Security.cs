@@ -228,7 +228,7 @@ namespace QuateTec
 				byte[] plainText = null;
 				try
 				{
-					plainText = this.Decrypt(encrypted.Value, encrypted.TagStart, privacyParameters);
+					plainText = this.Decrypt(encrypted.Value, encrypted.Value.Length, privacyParameters);
 				}
 				catch (System.Exception ex)
 				{
