@@ -957,7 +957,7 @@ namespace QuateTec.SimpleType
 
 			stream.WriteByte((byte)d);
 			d >>= 8;
-			for (; c != 0 && e < 4; e++, d >>= 8) 
+			for (; c != 0 && e < 5; e++, c >>= 8, d >>= 8) 
 			{
 				stream.WriteByte((byte)d);
 			}
