@@ -5,12 +5,13 @@ namespace QuateTec
 	/// </summary>
 	internal sealed class TaggedSequence : Sequence
 	{
+		[System.ThreadStatic]
 		internal static TagByte DecodedTag;
 		private readonly TagByte tag;
 
 		/// <summary>
-		/// ReadTag runs before the base constructor, so the tag is held in a static field and read
-		/// back here; concurrent decoding could mix tags.
+		/// ReadTag runs before the base constructor, so the tag is held in a per-thread static field
+		/// and read back here.
 		/// </summary>
 		internal TaggedSequence(byte[] data, ref int pos, MibNodes nodes) : base(ReadTag(data, pos), ref pos, nodes)
 		{
