@@ -219,6 +219,8 @@ namespace Briderix.Sockets
 								fResult.Add(Echo.Create(remoteAddress.AddressFamily, ttl, new Datagram(myDataGram, offset, myReadBytes, null, ep), roundTripTime, broadcast));
 								continue;
 							}
+							// Echo replies to some other request are skipped.
+							continue;
 						}
 
 						// Any other datagram is recorded too, with its status taken from its ICMP
