@@ -43,8 +43,8 @@ namespace Briderix.Sockets
 			byte[] user;
 
 			// Nine bytes hold the version, command, two port bytes, four address bytes and the
-			// trailing zero, plus one byte per username character.
-			buffer = new byte[9 + Proxy.Username.Length];
+			// trailing zero, plus the encoded username bytes.
+			buffer = new byte[9 + encoding.GetByteCount(Proxy.Username)];
 
 			// socks version 4
 			buffer[i++] = (byte)4;
@@ -96,6 +96,8 @@ namespace Briderix.Sockets
 				case 90:
 					//good connection
 					break;
+				default:
+					throw new ProtocolException(PowerTcp.GetString("SocksException1"));
 			}
 		}
 		#endregion
