@@ -82,7 +82,7 @@ namespace Briderix.Sockets
 
 				// The request holds version 1, the name length, the name, the password length and
 				// the password, so there are 3 bytes plus the two lengths.
-				buffer = new byte[3 +  Proxy.Username.Length + Proxy.Password.Length];
+				buffer = new byte[3 +  encoding.GetByteCount(Proxy.Username) + encoding.GetByteCount(Proxy.Password)];
 
 				// socks version
 				buffer[i++] = 0x01;
