@@ -27,9 +27,9 @@ namespace Briderix.Sockets
         /// </summary>
         public Security()
         {
-            // The constructor sets TLS although the Protocols attribute declares None as default,
-            // so designer and serializer defaults differ from the runtime value.
-            Protocols = SslProtocols.Tls;
+            // The constructor sets None so the operating system selects the protocol,
+            // matching the default declared on the Protocols attribute.
+            Protocols = SslProtocols.None;
             CheckCertificateRevocation = false;
         }
 
