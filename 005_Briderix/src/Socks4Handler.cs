@@ -15,9 +15,8 @@ internal class Socks4Handler : ProxyHandler
     internal override void Connect(Stream stream, IPEndPoint destinationEP, Encoding encoding)
     {
         // The request is four header bytes, four address bytes and a zero terminator, so 9 bytes
-        // plus the user name; the sizing counts characters, while the copy below writes encoded
-        // bytes.
-        byte[] request = new byte[9 + proxy.Username.Length];
+        // plus the user name; the sizing counts the encoded bytes that the copy below writes.
+        byte[] request = new byte[9 + encoding.GetByteCount(proxy.Username)];
         int curr;
         byte[] buf;
 
