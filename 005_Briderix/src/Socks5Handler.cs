@@ -52,7 +52,7 @@ internal class Socks5Handler : ProxyHandler
         {
             // The sign-in request is a version byte, then a length byte and bytes for the user
             // name and for the password, so each encoded value must fit in 255 bytes.
-            byte[] b = new byte[3 + proxy.Username.Length + proxy.Password.Length];
+            byte[] b = new byte[3 + encoding.GetByteCount(proxy.Username) + encoding.GetByteCount(proxy.Password)];
 
             int curr = 0;
             b[curr++] = 0x01;
@@ -142,9 +142,10 @@ internal class Socks5Handler : ProxyHandler
         }
         catch // on error, assume it's domain name
         {
-            // This length counts characters, while the name is copied as encoded bytes, and pos
-            // carries over whatever the failed attempt had reached.
-            request = new byte[7 + destinationEP.HostNameOrAddress.Length];
+            // This length counts the encoded bytes of the name, and the request is written from
+            // the start.
+            request = new byte[7 + encoding.GetByteCount(destinationEP.HostNameOrAddress)];
+            pos = 0;
             request[pos++] = 0x05;   // socks5 version
             request[pos++] = 0x01;   // establish a TCP/IP stream connection 
             request[pos++] = 0x00;   // reserved, must be 0x00
