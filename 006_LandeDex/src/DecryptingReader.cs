@@ -253,7 +253,7 @@ internal class DecryptingReader
         {
                 byte[] src = new byte[BlockLength];
                 byte[] dest = new byte[BlockLength];
-                byte[] buff = new byte[PacketBuffer.Length - 4];
+                byte[] buff = new byte[PacketLength - 4];
 
                 try
                 {
