@@ -69,6 +69,12 @@ internal class DhGexExchange : KeyExchange
                 DhGexGroupMessage reply = new DhGexGroupMessage(message, 0, start);
                 this.modulus = reply.Prime;
                 this.gen = reply.Generator;
+                if (modulus.BitLength < _params.Min_Group_Length
+                    || gen.CompareTo(BigInteger.One) <= 0
+                    || gen.CompareTo(modulus.Subtract(BigInteger.One)) >= 0)
+                {
+                    throw new ArgumentException("Invalid group specified.");
+                }
                 SharedSecret = null;
                 q = new BigInteger(modulus.BitLength - 1, rand);
                 e = gen.ModPow(q, modulus);
@@ -121,9 +127,16 @@ internal class DhGexExchange : KeyExchange
 
             hash.WriteBytes(HostKey);
 
-            hash.WriteUInt32(_params.Min_Group_Length);
-            hash.WriteUInt32(_params.Pref_Group_Length);
-            hash.WriteUInt32(_params.Max_Group_Length);
+            if (_params.Min_Group_Length == 0)
+            {
+                hash.WriteUInt32(_params.Pref_Group_Length);
+            }
+            else
+            {
+                hash.WriteUInt32(_params.Min_Group_Length);
+                hash.WriteUInt32(_params.Pref_Group_Length);
+                hash.WriteUInt32(_params.Max_Group_Length);
+            }
 
             hash.WriteBigInteger(modulus);
             hash.WriteBigInteger(gen);
