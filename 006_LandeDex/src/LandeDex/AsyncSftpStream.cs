@@ -64,6 +64,7 @@ namespace LandeDex
 
                 case FileMode.CreateNew:
                     {
+                        this.handle = this.transfer.OpenForWrite(filename, this.optimizations.UseAppend);
                         break;
                     }
                 case FileMode.Truncate:
@@ -236,8 +237,8 @@ namespace LandeDex
 
         public Data ReadData(ref byte[] buffer, int offset, int count)
         {
-            this.Read((buffer), offset, count);
-            return new Data(buffer, offset, count);
+            int read = this.Read((buffer), offset, count);
+            return new Data(buffer, offset, read);
         }
 
         public override int Read(byte[] buffer, int offset, int count)
