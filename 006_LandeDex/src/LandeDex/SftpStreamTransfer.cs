@@ -15,9 +15,9 @@ namespace LandeDex
 
         internal const int MaxPacketSize = 0x7fd6;
 
-        internal Queue<uint> pendingReads;
+        internal Queue<uint> pendingReads = new Queue<uint>();
         internal long readOffset;
-        internal List<uint> pendingWrites;
+        internal List<uint> pendingWrites = new List<uint>();
         internal dlxan lastHandle;
 
         private SftpClientFileTransfer client;
@@ -54,14 +54,14 @@ namespace LandeDex
         #region methods
 
         /// <summary>
-        /// Open flags follow SFTP version 3: 0x1a is write, create and truncate, and 30 adds the
-        /// append bit.
+        /// Open flags follow SFTP version 3: 0x1a is write, create and truncate, and 0x0e is write,
+        /// append and create.
         /// </summary>
         public dlxan OpenForWrite(string path, bool append)
         {
             if (append)
             {
-                return this.OpenFile(path, 30, null);
+                return this.OpenFile(path, 0x0e, null);
             }
             return this.OpenFile(path, 0x1a, null);
         }
@@ -299,6 +299,7 @@ namespace LandeDex
                 uint code = reader.lnxcm();
                 if (code != 0)
                 {
+                    this.pendingWrites.RemoveRange(0, j + 1);
                     string message = reader.lnxct() > 0 ? reader.lnxcr() : string.Empty;
                     if (message != string.Empty)
                     {
