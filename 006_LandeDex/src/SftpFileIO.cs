@@ -87,6 +87,8 @@ internal class SftpFileIO : SftpProtocolBase {
             }
         } finally {
             handle.Close();
+            endOfFile = false;
+            nextReadOffset = 0;
         }
     }
     private FileHandle CreateNewFile(string b, int e, SftpFileAttributes forType) {
