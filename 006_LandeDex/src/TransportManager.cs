@@ -271,10 +271,13 @@ internal class TransportManager
             if (this.asynchronousQueue.Count == 0)
             {
                 this.newData.WaitOne(2000, false);
-                if (this.asynchronousQueue.Count == 0)
+                lock (this.asynchronousQueue)
                 {
-                    this.asynchronousThread = null;
-                    return;
+                    if (this.asynchronousQueue.Count == 0)
+                    {
+                        this.asynchronousThread = null;
+                        return;
+                    }
                 }
             }
             byte[] msg;
@@ -704,6 +707,11 @@ internal class TransportManager
             }
             // Woken by KexFinished or Close; the loop then checks both conditions again.
             this.connectionChange.WaitOne();
+            if (!this.flagKexOngoing || this.connectionClosed)
+            {
+                // Pass the wake-up on to any other sender still waiting.
+                this.connectionChange.Set();
+            }
         }
         object obj = this.kexSemaphore;
         lock (obj)
