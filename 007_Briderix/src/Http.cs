@@ -42,7 +42,7 @@ internal class Socks4Handshake : ProxyHandshake
 		// Request layout: version 4, command 1, port high byte then low byte, four IPv4 address
 		// bytes, the user id, then a zero terminator, making 9 fixed bytes. Port 23 is sent as 00
 		// 17.
-		byte[] buffer = new byte[ 9 + ProxyConfig.Username.Length ];
+		byte[] buffer = new byte[ 9 + encoding.GetByteCount( ProxyConfig.Username ) ];
 		int i = 0;
 		buffer[i++] = 4;
 		buffer[i++] = 1;
@@ -117,7 +117,7 @@ internal class Socks5Handshake : ProxyHandshake
 			// Subnegotiation layout: version 1, user length, user bytes, password length, password
 			// bytes. The reply reuses this buffer; its second byte is the status, and nonzero
 			// means rejected.
-			byte[] AuthBuffer = new byte[ 3 + ProxyConfig.Username.Length + ProxyConfig.Password.Length ];
+			byte[] AuthBuffer = new byte[ 3 + encoding.GetByteCount( ProxyConfig.Username ) + encoding.GetByteCount( ProxyConfig.Password ) ];
 			int j = 0;
 			AuthBuffer[j++] = 1;    // Version
 			byte[] user = encoding.GetBytes( ProxyConfig.Username );
