@@ -73,13 +73,13 @@ namespace Briderix.Telnet
 		Input = 22,
 		VT3270 = 23,
 		VT3270Regimes = 24,
-		TerminalType = 25,
+		TerminalType = 24,
 		SSIG = 26,
 		TerminalLocationNumber = 27,
 		Telnet3270Regime = 28,
-		XDisplayLocation = 29,
-		AuthenticationOption = 33,
-		Encryption = 34,
+		XDisplayLocation = 35,
+		AuthenticationOption = 37,
+		Encryption = 38,
 		NewEnvironment = 39,
 		
 		ExtendedOptions = 255
