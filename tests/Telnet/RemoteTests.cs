@@ -60,10 +60,12 @@ namespace Briderix.Tests.Telnet
             using (Rsh rsh = new Rsh())
             {
                 rsh.Connect(Session(rsh, port));
-                rsh.Execute("user", "echo hello", "local");
+                rsh.Encoding = System.Text.Encoding.UTF8;
+                rsh.Execute("user", "echo h\u00e9llo", "local");
                 Assert.Equal("hello\n", rsh.ReadToEnd().ToString());
             }
-            Assert.StartsWith("|local|user|echo hello|", server.Result[0]);
+            // The server reads bytes: é goes out as its two UTF-8 bytes.
+            Assert.StartsWith("|local|user|echo h\u00c3\u00a9llo|", server.Result[0]);
             Assert.InRange(Port(server.Result[0]), 512, 1023);
         }
 

@@ -77,9 +77,12 @@ namespace Briderix.Telnet
             // This loop body always runs exactly once.
             for (int termIndex = 0; termIndex < 1; termIndex += 1)
             {
-                // The size is four zero separators plus the three string lengths. For example
+                // The size is four zero separators plus the three encoded byte lengths. For example
                 // "bob", "bob" and "ls" give 4 + 3 + 3 + 2 = 12 bytes.
-                byte[] buffer = new byte[4 + clientUsername.Length + username.Length + command.Length];
+                byte[] clientBytes = Encoding.GetBytes(clientUsername);
+                byte[] userBytes = Encoding.GetBytes(username);
+                byte[] commandBytes = Encoding.GetBytes(command);
+                byte[] buffer = new byte[4 + clientBytes.Length + userBytes.Length + commandBytes.Length];
 
                 // send out the request
                 {
@@ -88,14 +91,14 @@ namespace Briderix.Telnet
                     // client name even though the method takes it first.
                     int i = 0;
                     buffer[i++] = 0x00;
-                    Array.Copy(Encoding.GetBytes(clientUsername), 0, buffer, i, clientUsername.Length);
-                    i += clientUsername.Length;
+                    Array.Copy(clientBytes, 0, buffer, i, clientBytes.Length);
+                    i += clientBytes.Length;
                     buffer[i++] = 0x00;
-                    Array.Copy(Encoding.GetBytes(username), 0, buffer, i, username.Length);
-                    i += username.Length;
+                    Array.Copy(userBytes, 0, buffer, i, userBytes.Length);
+                    i += userBytes.Length;
                     buffer[i++] = 0x00;
-                    Array.Copy(Encoding.GetBytes(command), 0, buffer, i, command.Length);
-                    i += command.Length;
+                    Array.Copy(commandBytes, 0, buffer, i, commandBytes.Length);
+                    i += commandBytes.Length;
                     buffer[i++] = 0x00;
                 }
 
