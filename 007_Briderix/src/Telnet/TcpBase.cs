@@ -207,12 +207,10 @@ namespace Briderix.Telnet {
                 session.Security.ValidationCallback,
                 session.Security.SelectionCallback
             );
-            // When no target host is configured, the host is taken from the endpoint actually
-            // dialled. With a proxy, that is the proxy endpoint.
+            // When no target host is configured, the host is taken from the destination endpoint.
+            // With a proxy, that is the endpoint named in the proxy handshake, not the proxy.
             string targetHost = string.IsNullOrEmpty(session.Security.TargetHost)
-                ? session.Proxy.Type == ProxyType.None
-                    ? session.RemoteEndPoint.HostNameOrAddress
-                    : session.Proxy.RemoteEndPoint.HostNameOrAddress
+                ? session.RemoteEndPoint.HostNameOrAddress
                 : session.Security.TargetHost;
             // SslStream needs a host name for certificate name matching and session caching, so an
             // empty host is rejected before the handshake.
@@ -423,10 +421,13 @@ namespace Briderix.Telnet {
                     new object[] { session, callback, state }
                 );
                 if (blocking) {
-                    // WaitOne may return at timeout before the connect finishes. Connect_Callback
-                    // then finds IsCompleted false, and without the timeout flag nothing is
-                    // reported to the caller.
-                    connectAsyncResult.AsyncWaitHandle.WaitOne( session.ConnectTimeout );
+                    // WaitOne returns false when the connect does not finish within the timeout.
+                    // The pending socket is then aborted and a timeout is reported. A zero
+                    // timeout waits without limit, as on the async path.
+                    if ( !connectAsyncResult.AsyncWaitHandle.WaitOne( session.ConnectTimeout > 0 ? session.ConnectTimeout : Timeout.Infinite ) ) {
+                        Abort();
+                        throw new SocketException( (int)SocketError.TimedOut );
+                    }
                     Connect_Callback( connectAsyncResult );
                 } else if (connectAsyncResult.CompletedSynchronously) {
                     Connect_Callback( connectAsyncResult );
@@ -833,7 +834,6 @@ namespace Briderix.Telnet {
                         // only part of a TLS record arrived.
                         sockStream.Queue( e.Buffer, e.Offset, e.BytesTransferred );
                         Data data = Read( buffer, offset, count );
-                        OnLog( new DataEventArgs( data, null, null ) );
                         callback( this, data, null, state );
                     } else {
                         Close();
