@@ -49,6 +49,8 @@ namespace Briderix.Sample.Banner.Wpf
 		{
 			// UseShellExecute is needed on .NET 6 so the link opens in the default browser rather
 			// than being run as a program. Any mouse button triggers it.
+			if (string.IsNullOrEmpty(this.m_ProductLink))
+				return;
 			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(this.m_ProductLink) { UseShellExecute = true });		
 		}
 
