@@ -45,6 +45,8 @@ namespace Briderix.Sample.Banner.Wpf
 
 		private void All_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
+			if (string.IsNullOrEmpty(this.m_ProductLink))
+				return;
 			// Without UseShellExecute, .NET 6 would try to start the link as an executable.
 			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(this.m_ProductLink) { UseShellExecute = true });		
 		}
