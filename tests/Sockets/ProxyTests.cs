@@ -74,6 +74,31 @@ namespace Briderix.Tests.Sockets
         }
 
         [Fact]
+        public void TlsThroughProxyNamesTheDestination()
+        {
+            string hello = null;
+            using (Loopback proxy = new Loopback(s =>
+            {
+                Read(s, 3);
+                s.Write(new byte[] { 5, 0 }, 0, 2);
+                Read(s, 10);
+                s.Write(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, 0, 0 }, 0, 10);
+                byte[] record = new byte[1024];
+                hello = Encoding.ASCII.GetString(record, 0, s.Read(record, 0, record.Length));
+            }))
+            using (Tcp tcp = new Tcp())
+            {
+                TcpSession session = new TcpSession(new Briderix.Sockets.IPEndPoint("far.example", "127.0.0.1", 7000, 0));
+                session.Proxy.Type = ProxyType.Socks5;
+                session.Proxy.RemoteEndPoint = new Briderix.Sockets.IPEndPoint("proxy.example", "127.0.0.1", proxy.Port, 0);
+                tcp.Connect(session);
+                Assert.ThrowsAny<Exception>(() => tcp.AuthenticateAsClient(session));
+            }
+            // With no TargetHost the TLS hello names the destination, not the proxy.
+            Assert.Contains("far.example", hello);
+        }
+
+        [Fact]
         public void HttpConnectWithBasic()
         {
             string request = null;

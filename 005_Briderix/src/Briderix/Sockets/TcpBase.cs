@@ -300,21 +300,10 @@ namespace Briderix.Sockets
       // Get the actual target host.
       string targetHost;
       // Without an explicit target host, the host name for certificate matching comes from the
-      // proxy endpoint when a proxy is set, otherwise from the session's remote endpoint.
+      // session's remote endpoint, also through a proxy, which only relays the TLS traffic.
       if (string.IsNullOrEmpty(session.Security.TargetHost))
       {
-        switch (session.Proxy.Type)
-        {
-          default:
-            // HTTP, SOCKS4, SOCKS5.
-            targetHost = session.Proxy.RemoteEndPoint.HostNameOrAddress;
-            break;
-
-          case ProxyType.None:
-            // No Proxy.
-            targetHost = session.RemoteEndPoint.HostNameOrAddress;
-            break;
-        }
+        targetHost = session.RemoteEndPoint.HostNameOrAddress;
 
         if (string.IsNullOrEmpty(targetHost))
         {
@@ -574,7 +563,7 @@ namespace Briderix.Sockets
         }
 
         // Connect to the endpoint.
-        IAsyncResult result = this.Socket.BeginConnect(connectEndpoint, sync ? null : new AsyncCallback(ConnectCallback), new object[] { session, callback, state });
+        IAsyncResult result = this.Socket.BeginConnect(connectEndpoint, sync ? null : new AsyncCallback(r => { if (!r.CompletedSynchronously) ConnectCallback(r); }), new object[] { session, callback, state });
 
         // A sync connect also goes through BeginConnect so that ConnectTimeout can bound the wait.
         if (sync)
@@ -591,8 +580,8 @@ namespace Briderix.Sockets
         }
         else
         {
-          // With a callback, a connect that finished synchronously may not reach ConnectCallback
-          // through BeginConnect, so it is completed here.
+          // With a callback, a connect that finished synchronously is completed here; the
+          // AsyncCallback given to BeginConnect skips it, so EndConnect runs once.
           if (result.CompletedSynchronously)
           {
             // Asyncronous, but completed syncronously.
@@ -602,8 +591,15 @@ namespace Briderix.Sockets
       }
       catch
       {
-        // Cleared so a later connect can be attempted after setup fails.
+        // Cleared so a later connect can be attempted after setup fails. The timeout timer and
+        // the half-built socket are released, so the timer cannot abort a later connect.
         _blnConnectAwaitingResult = false;
+        if (_timerConnectTimeout != null)
+        {
+          _timerConnectTimeout.Dispose();
+          _timerConnectTimeout = null;
+        }
+        Abort();
 
         throw;
       }
@@ -1530,7 +1526,7 @@ namespace Briderix.Sockets
       _sslStream = new SslStream(_baseStreamWrapper, true, session.Security.ValidationCallback, session.Security.SelectionCallback);
 
       // Run asynchronously.
-      Task task = _sslStream.AuthenticateAsClientAsync(session.Security.TargetHost, session.Security.Certificates, session.Security.Protocols, session.Security.CheckCertificateRevocation);
+      Task task = _sslStream.AuthenticateAsClientAsync(string.IsNullOrEmpty(session.Security.TargetHost) ? session.RemoteEndPoint.HostNameOrAddress : session.Security.TargetHost, session.Security.Certificates, session.Security.Protocols, session.Security.CheckCertificateRevocation);
 
       // Upgrade the base stream.
       _baseStream.innerStream = _sslStream;
