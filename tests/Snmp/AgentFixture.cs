@@ -16,7 +16,7 @@ namespace Briderix.Tests.Snmp
 
     /// <summary>
     /// An Agent on a free loopback port answering from its Variables: sysDescr, sysUpTime, sysContact
-    /// (read-write), and a table 1.3.6.1.4.1.99.1 whose rows have a two-part index.
+    /// (read-write), a table 1.3.6.1.4.1.99.1 whose rows have a two-part index, and its sibling 1.3.6.1.4.1.99.10.
     /// </summary>
     public sealed class TestAgent : IDisposable
     {
@@ -33,6 +33,7 @@ namespace Briderix.Tests.Snmp
                 Agent.Variables.Add(new Variable("1.3.6.1.4.1.99.1.1.1." + index, new Integer(int.Parse(index.Replace(".", string.Empty)))));
                 Agent.Variables.Add(new Variable("1.3.6.1.4.1.99.1.1.2." + index, new OctetString("row " + index)));
             }
+            Agent.Variables.Add(new Variable("1.3.6.1.4.1.99.10.0", new Integer(10)));
             Agent.Start((agent, request, state) => agent.Send(agent.CreateResponse(request), request.Origin),
                 new System.Net.IPEndPoint(IPAddress.Loopback, 0), false, null);
             EndPoint = (System.Net.IPEndPoint)Agent.Socket.LocalEndPoint;

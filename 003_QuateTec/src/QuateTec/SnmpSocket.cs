@@ -822,11 +822,11 @@ namespace QuateTec
 
 
       // Each GetNext resumes from the last Id returned. The walk ends at the first Id outside
-      // rootOid, at EndOfMibView, or at an error status. The check is a plain string prefix match,
-      // so "1.3.6.1.2" also accepts Ids starting with "1.3.6.1.20".
+      // rootOid, at EndOfMibView, or at an error status. The prefix includes the dot, so
+      // "1.3.6.1.2" does not accept Ids starting with "1.3.6.1.20".
       while (response.ErrorStatus == ErrorStatus.Success)
       {
-        if (!response.Variables[0].Id.StartsWith(rootOid))
+        if (!response.Variables[0].Id.StartsWith(rootOid + "."))
           break;
         if (response.Variables[0].Value is SimpleType.EndOfMibView)
           break;
@@ -923,7 +923,7 @@ namespace QuateTec
         {
           lastVariable = response.Variables[i];
           if ((response.ErrorStatus == ErrorStatus.Success) &&
-              (lastVariable.Id.StartsWith(rootOid) && !(lastVariable.Value is SimpleType.EndOfMibView)))
+              (lastVariable.Id.StartsWith(rootOid + ".") && !(lastVariable.Value is SimpleType.EndOfMibView)))
           {
             if (!varlist.ContainsKey(lastVariable.Id))
             {
