@@ -592,14 +592,14 @@ namespace QuateTec.SimpleType
 		{
 			byte b;
 			// c tracks the remaining significant bits so a value below 128 uses one octet. At most
-			// 8 octets are written.
+			// 9 octets are written, the last a zero pad when the top bit of the value is set.
 			ulong c = Value >> 7;
 			ulong n = Value;
 			int octets = 1;
 			b = (byte)(n & 0xFF);
 			stream.WriteByte(b);
 			n >>= 8;
-			while (c != 0 && octets < 8)
+			while (c != 0 && octets < 9)
 			{
 				b = (byte)(n & 0xFF);
 				stream.WriteByte(b);
@@ -752,7 +752,7 @@ namespace QuateTec.SimpleType
 			b = (byte)(n & 0xFF);
 			stream.WriteByte(b);
 			n >>= 8;
-			while (c != 0 && octets < 4)
+			while (c != 0 && octets < 5)
 			{
 				b = (byte)(n & 0xFF);
 				stream.WriteByte(b);
