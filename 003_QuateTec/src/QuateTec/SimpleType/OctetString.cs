@@ -42,7 +42,7 @@ namespace QuateTec.SimpleType
 
         internal override TaggedType CreateCopy()
         {
-            return new OctetString(Value);
+            return new OctetString((byte[])Value.Clone());
         }
 
 

@@ -537,7 +537,7 @@ namespace QuateTec.SimpleType
 
 		internal override TaggedType CreateCopy()
 		{
-			return new Nsap(Value);
+			return new Nsap((byte[])Value.Clone());
 		}
 	}
 
