@@ -47,7 +47,7 @@ internal class Socks4Handler : ProxyHandler
         ReadFully(stream, buf);
 
         // On a rejection code the stream is drained until the proxy closes it, then the matching
-        // error is thrown; any code not listed returns as if accepted.
+        // error is thrown; any other code, or a reply cut short before its status, fails.
         switch (buf[1])
         {
             case 091:
@@ -67,6 +67,8 @@ internal class Socks4Handler : ProxyHandler
                 throw new ProtocolException(strings.Socks4IdInvalidText);
             case 090:
                 return;
+            default:
+                throw new ProtocolException(strings.Socks4RequestFailedText);
         }
     }
 }

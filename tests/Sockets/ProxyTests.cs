@@ -133,6 +133,8 @@ namespace Briderix.Tests.Sockets
                 s.Close();
             }));
             Assert.Equal("The SOCKS4 request was rejected or failed.", e.Message);
+            e = Assert.ThrowsAny<Exception>(() => Tunnel(ProxyType.Socks4, "", s => { Read(s, 9); s.Close(); }));
+            Assert.Equal("The SOCKS4 request was rejected or failed.", e.Message);
             e = Assert.ThrowsAny<Exception>(() => Tunnel(ProxyType.Http, "", s =>
             {
                 while (s.ReadByte() != '\n' || s.ReadByte() != '\r') { }

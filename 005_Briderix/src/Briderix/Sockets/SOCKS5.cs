@@ -195,7 +195,7 @@ namespace Briderix.Sockets
 				// ip address didn't work, try hostname
 				i = 0;
 				// The 7 bytes are 4 header bytes, 1 name length byte and 2 port bytes.
-				request = new byte[serverEP.HostNameOrAddress.Length + 7];
+				request = new byte[encoding.GetByteCount(serverEP.HostNameOrAddress) + 7];
 				request[i++] = 0x05; // socks version 5;
 				request[i++] = 0x01; // command;
 				request[i++] = 0x00; // reserved;
