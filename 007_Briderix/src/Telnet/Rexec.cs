@@ -31,21 +31,25 @@ namespace Briderix.Telnet
 		public void Execute( string username , string password , string command )
 		{
 			// There are four zero bytes: one leading, and one ending each of username, password
-			// and command. Example: u, p, ls gives 8 bytes: 00 u 00 p 00 l s 00.
-			byte[] buffer = new byte[ 4 + username.Length + password.Length + command.Length ];
+			// and command, which take their encoded bytes. Example: u, p, ls gives 8 bytes:
+			// 00 u 00 p 00 l s 00.
+			byte[] userBytes = Encoding.GetBytes( username );
+			byte[] passwordBytes = Encoding.GetBytes( password );
+			byte[] commandBytes = Encoding.GetBytes( command );
+			byte[] buffer = new byte[ 4 + userBytes.Length + passwordBytes.Length + commandBytes.Length ];
 			int j = 0;
 			buffer[j++] = 0;
 
-			System.Array.Copy( Encoding.GetBytes( username ) , 0 , buffer , j , username.Length );
-			j += username.Length;
+			System.Array.Copy( userBytes , 0 , buffer , j , userBytes.Length );
+			j += userBytes.Length;
 			buffer[j++] = 0;
 
-			System.Array.Copy( Encoding.GetBytes( password ) , 0 , buffer , j , password.Length );
-			j += password.Length;
+			System.Array.Copy( passwordBytes , 0 , buffer , j , passwordBytes.Length );
+			j += passwordBytes.Length;
 			buffer[j++] = 0;
 
-			System.Array.Copy( Encoding.GetBytes( command ) , 0 , buffer , j , command.Length );
-			j += command.Length;
+			System.Array.Copy( commandBytes , 0 , buffer , j , commandBytes.Length );
+			j += commandBytes.Length;
 			buffer[j++] = 0;
 			Write( buffer );
 

@@ -104,9 +104,12 @@ namespace Briderix.Telnet
             // This loop body always runs exactly once.
             for (int termIndex = 0; termIndex < 1; termIndex += 1)
             {
-                // The size is four zero separators plus the three string lengths. For example
+                // The size is four zero separators plus the three encoded byte lengths. For example
                 // "bob", "bob" and "vt320/19200" give 4 + 3 + 3 + 11 = 21 bytes.
-                byte[] buffer = new byte[4 + clientUsername.Length + username.Length + terminalTypeSpeed.Length];
+                byte[] clientBytes = Encoding.GetBytes(clientUsername);
+                byte[] userBytes = Encoding.GetBytes(username);
+                byte[] terminalBytes = Encoding.GetBytes(terminalTypeSpeed);
+                byte[] buffer = new byte[4 + clientBytes.Length + userBytes.Length + terminalBytes.Length];
 
                 // send out the request
                 {
@@ -115,14 +118,14 @@ namespace Briderix.Telnet
                     // after the client name even though the method takes it first.
                     int i = 0;
                     buffer[i++] = 0x00;
-                    Array.Copy(Encoding.GetBytes(clientUsername), 0, buffer, i, clientUsername.Length);
-                    i += clientUsername.Length;
+                    Array.Copy(clientBytes, 0, buffer, i, clientBytes.Length);
+                    i += clientBytes.Length;
                     buffer[i++] = 0x00;
-                    Array.Copy(Encoding.GetBytes(username), 0, buffer, i, username.Length);
-                    i += username.Length;
+                    Array.Copy(userBytes, 0, buffer, i, userBytes.Length);
+                    i += userBytes.Length;
                     buffer[i++] = 0x00;
-                    Array.Copy(Encoding.GetBytes(terminalTypeSpeed), 0, buffer, i, terminalTypeSpeed.Length);
-                    i += terminalTypeSpeed.Length;
+                    Array.Copy(terminalBytes, 0, buffer, i, terminalBytes.Length);
+                    i += terminalBytes.Length;
                     buffer[i++] = 0x00;
                 }
 
