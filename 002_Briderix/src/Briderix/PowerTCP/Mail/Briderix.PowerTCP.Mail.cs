@@ -546,7 +546,7 @@ namespace Briderix.PowerTCP.Mail
 		/// client certificate is offered.
 		/// </summary>
 		internal uint cCreds;
-		internal unsafe aa.L.CERT_CONTEXT** paCred;
+		internal unsafe CryptoApi.CERT_CONTEXT** paCred;
 		internal System.IntPtr hRootStore;
     
 		internal uint cMappers;

@@ -4,9 +4,9 @@ using System.Text;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Briderix.PowerTCP.Mail;
-namespace aa {
+namespace Briderix.PowerTCP.Mail {
 // P/Invoke class containing CryptoApi functions and structures
-internal class L
+internal class CryptoApi
 {
 	//
 	// Crypt32 constants
@@ -205,7 +205,7 @@ internal class L
 	IntPtr        m_hMsg = IntPtr.Zero;
 	IntPtr        m_hProv = IntPtr.Zero;
 
-	public L()
+	public CryptoApi()
 	{
 		// Get a PROV_RSA_FULL provider from the default key container
 		if (!CryptAcquireContext( ref m_hProv, IntPtr.Zero, IntPtr.Zero, 1/*PROV_RSA_FULL*/, 0x00000000/*default keycontainer*/))
@@ -216,7 +216,7 @@ internal class L
 	}
 
 	// may throw unmanaged resource exceptions
-	~L()
+	~CryptoApi()
 	{
 		if (m_hMsg != IntPtr.Zero)
 		{
