@@ -175,8 +175,8 @@ internal class SftpFileStream : Stream, IDisposable {
         return (int)r;
     }
     public Data Read(ref byte[] buffer, int offset, int count) {
-        Read(buffer, offset, count);
-        return new Data(buffer, offset, count);
+        int read = Read(buffer, offset, count);
+        return new Data(buffer, offset, read);
     }
     public override long Seek(long offset, SeekOrigin origin) {
         throw new NotSupportedException();
