@@ -490,11 +490,7 @@ namespace Briderix.Ftp
 				{
 					this.m_connectState = null;
 					
-					if (this.m_timeout != null)
-					{
-						this.m_timeout.Dispose();
-						this.m_timeout = null;
-					}
+					this.DisposeTimeout();
 				}
 				
 				try
@@ -527,11 +523,7 @@ namespace Briderix.Ftp
 				
 				// Disposed before anything else so the timer cannot report a timeout for a connect
 				// that has already finished.
-				if (this.m_timeout != null)
-				{
-					this.m_timeout.Dispose();
-					this.m_timeout = null;
-				}
+				this.DisposeTimeout();
 			}
 			
 			TcpSession session = ((object[])ar.AsyncState)[0] as TcpSession;
@@ -572,6 +564,15 @@ namespace Briderix.Ftp
 			
 		}
 
+		private void DisposeTimeout()
+		{
+			if (this.m_timeout != null)
+			{
+				this.m_timeout.Dispose();
+				this.m_timeout = null;
+			}
+		}
+		
 		private void ConnectCallback(IAsyncResult ar)
 		{
 			// A connect that completed synchronously is ended by Connect2 itself.
@@ -601,11 +602,7 @@ namespace Briderix.Ftp
 				this.m_connectState = null;
 				this.m_connectPending = false;
 				
-				if (this.m_timeout != null)
-				{
-					this.m_timeout.Dispose();
-					this.m_timeout = null;
-				}
+				this.DisposeTimeout();
 			}
 			
 			try
