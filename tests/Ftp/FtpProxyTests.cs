@@ -82,7 +82,7 @@ namespace Briderix.Tests.Ftp
             Assert.Equal(new[] { "USER ann", "PASS secret", "SITE localhost" },
                 Exchange(ProxyType.Site, "secret", "220 proxy\r\n", "331 Password required\r\n", "230 Logged in\r\n", null));
             Assert.Equal(new[] { "USER ann", "PASS secret" },
-                Exchange(ProxyType.User, "secret", "220 proxy\r\n", "331 Password required\r\n", null));
+                Exchange(ProxyType.User, "secret", "220 proxy\r\n", "331 Password required\r\n", "230 Logged in\r\n"));
         }
 
         [Fact]
@@ -91,6 +91,8 @@ namespace Briderix.Tests.Ftp
             FtpProtocolException e = Assert.Throws<FtpProtocolException>(() =>
                 Exchange(ProxyType.Open, "secret", "220 proxy\r\n", "331 Password required\r\n", "530 Login incorrect\r\n"));
             Assert.Equal(530, e.Response.Code);
+            Assert.Equal(530, Assert.Throws<FtpProtocolException>(() =>
+                Exchange(ProxyType.User, "secret", "220 proxy\r\n", "331 Password required\r\n", "530 Login incorrect\r\n")).Response.Code);
         }
 
         [Fact]

@@ -61,10 +61,13 @@ namespace Briderix.Ftp
 				response = Send(stream, "USER " + proxy.Username);
 				if (response.Code == 331)
 				{
-					// Unlike the base class, only 331 is accepted on USER. The reply to PASS is
-					// not read here and remains in the stream.
-					byte[] asciiByte = Encoding.ASCII.GetBytes("PASS " + proxy.Password+"\r\n");
-					stream.Write(asciiByte, 0, asciiByte.Length);
+					// Unlike the base class, only 331 is accepted on USER. As there, any reply to
+					// PASS other than 230 or 231 fails the connection.
+					response = Send(stream, "PASS " + proxy.Password);
+					if (response.Code != 230 && response.Code != 231)
+					{
+						throw new FtpProtocolException(response);
+					}
 				}
 				else
 				{
