@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using LandeDex;
 using Trilead.SSH.sftp;
 using Xunit;
@@ -134,6 +136,22 @@ namespace Briderix.Tests.Sftp
             Assert.Equal("two three", File.ReadAllText(path + ".2") + " " + File.ReadAllText(path + ".3"));
             client.Close();
             sftp.Connection.Close();
+        }
+
+        [Fact]
+        public void RepliesReachTheirWaitersWhateverWakesFirst()
+        {
+            // The reply to the second waiter's request also wakes the first waiter.
+            ResponseTable table = new ResponseTable();
+            table.Timeout = 3000;
+            Task<ResponsePacket> first = Task.Run(() => table.Remove(1));
+            Thread.Sleep(300);
+            Task<ResponsePacket> second = Task.Run(() => table.Remove(2));
+            Thread.Sleep(300);
+            table.Add(new ResponsePacket(new byte[] { 101, 0, 0, 0, 2 }));
+            Assert.True(second.Wait(1000));
+            table.Add(new ResponsePacket(new byte[] { 101, 0, 0, 0, 1 }));
+            Assert.Equal(1u, first.Result.requestId);
         }
 
         private static void Write(SftpClient client, string path, FileMode mode, string text)

@@ -16,7 +16,6 @@ namespace LandeDex
         private object syncRoot = new object();
         private ConcurrentDictionary<uint, ResponsePacket>
          packets = new ConcurrentDictionary<uint, ResponsePacket>();
-        private AutoResetEvent packetArrived = new AutoResetEvent(false);
         #endregion fields        
 
         #region ctor
@@ -43,23 +42,27 @@ namespace LandeDex
         {
             // A second packet arriving with an id that is already stored is dropped.
             this.packets.GetOrAdd(packet.requestId, packet);
-            this.packetArrived.Set();
+            lock (this.syncRoot)
+            {
+                // Every waiter wakes and looks for its own id.
+                Monitor.PulseAll(this.syncRoot);
+            }
         }
 
         public ResponsePacket Remove(uint id)
         {
-            do
+            lock (this.syncRoot)
             {
-                ResponsePacket pkt;
-                if (this.packets.TryRemove(id, out pkt))
+                do
                 {
-                    // AutoResetEvent wakes only one waiter, so the signal is passed on to other
-                    // threads whose packet may already be stored.
-                    this.packetArrived.Set();
-                    return pkt;
-                }
+                    ResponsePacket pkt;
+                    if (this.packets.TryRemove(id, out pkt))
+                    {
+                        return pkt;
+                    }
 
-            } while (this.packetArrived.WaitOne(this.Timeout));
+                } while (Monitor.Wait(this.syncRoot, this.Timeout));
+            }
             // The wait restarts on every signal, so with steady traffic for other ids a call can
             // wait far longer than timeout milliseconds.
             throw new IOException("A timeout occurred.", new SocketException(10060));
