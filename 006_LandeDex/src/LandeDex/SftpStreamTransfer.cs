@@ -107,9 +107,9 @@ namespace LandeDex
 
         private dlxan OpenFile(string filename, int flags, SftpFileAttributes attrs)
         {
-            // Ids come from the client's counter because both instances share one listener keyed
-            // by id.
-            uint id = this.client.NextRequestId();
+            // Ids come from the client's counter, when there is one, because both instances share
+            // one listener keyed by id.
+            uint id = this.client == null ? this.NextRequestId() : this.client.NextRequestId();
             dlxdk writer = new dlxdk();
             writer.prqjk(filename, this.encoding);
             writer.prqiy(flags);
@@ -212,7 +212,7 @@ namespace LandeDex
             // returns for it.
             while (this.pendingReads.Count < readAheadCount)
             {
-                uint num = this.client.NextRequestId();
+                uint num = this.client == null ? this.NextRequestId() : this.client.NextRequestId();
                 this.SendReadRequest(num, handle, this.readOffset, 0x7fd2);
                 this.pendingReads.Enqueue(num);
                 this.readOffset += 0x7fd2L;
@@ -260,7 +260,7 @@ namespace LandeDex
                     {
                         num3 -= num4;
                     }
-                    packetId = this.client.NextRequestId();
+                    packetId = this.client == null ? this.NextRequestId() : this.client.NextRequestId();
                     dlxdk writer = new dlxdk();
                     writer.prqji(handle.ycxrs, 0, handle.ycxrs.Length);
                     writer.prqja(suggestedoffset);
