@@ -115,13 +115,18 @@ namespace Briderix.Tests.Sockets
         [Fact]
         public async Task TaskForms()
         {
-            using (Loopback server = new Loopback(s => Loopback.Send(s, Loopback.Receive(s, 4))))
+            using (Loopback server = new Loopback(s => { Loopback.Send(s, Loopback.Receive(s, 4)); Loopback.Receive(s, 1); }))
             using (Tcp tcp = new Tcp())
             {
                 await tcp.ConnectTaskAsync(new TcpSession(server.EndPoint));
                 await tcp.WriteTaskAsync(Encoding.ASCII.GetBytes("pong"), 0, 4);
                 Data read = await tcp.ReadTaskAsync(new byte[4], 0, 4);
                 Assert.Equal("pong", read.ToString());
+                // A read still pending when the connection is closed ends, cancelled.
+                Task<Data> pending = tcp.ReadTaskAsync(new byte[4], 0, 4);
+                tcp.Close();
+                Assert.Same(pending, await Task.WhenAny(pending, Task.Delay(5000)));
+                Assert.True(pending.IsCanceled);
             }
         }
     }

@@ -1080,6 +1080,9 @@ namespace Briderix.Ftp
 			
 			finally
 			{
+				// A task whose read ended with the connection got no callback, so it is cancelled.
+				(userState as TaskCompletionSource<Data>)?.TrySetCanceled();
+
 				// Each operation owns its own SocketAsyncEventArgs, so it is disposed here
 				// whatever the outcome.
 				e.Dispose();

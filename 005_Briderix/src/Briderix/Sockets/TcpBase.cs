@@ -1197,6 +1197,9 @@ namespace Briderix.Sockets
       }
       finally
       {
+        // A task whose read ended with the connection got no callback, so it is cancelled.
+        (state as TaskCompletionSource<Data>)?.TrySetCanceled();
+
         // Free resources.
         e.Dispose();
       }
