@@ -221,7 +221,7 @@ internal class IcmpSocket
 
         // Setup ICMP Options
         icmpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
-        icmpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, ttl);
+        icmpSocket.SetSocketOption(address.AddressFamily == AddressFamily.InterNetwork ? SocketOptionLevel.IP : SocketOptionLevel.IPv6, SocketOptionName.IpTimeToLive, ttl);
         // Option value -1 is a nonzero int, so broadcast is turned on.
         if (broadcast) icmpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, -1);
 
@@ -267,7 +267,7 @@ internal class IcmpSocket
                     else
                         source = new Briderix.Sockets.IPEndPoint(IPAddress.IPv6Any, 0);
 
-                    buffer = new byte[1024];
+                    buffer = new byte[Math.Max(20 + 8 + data.Length, 1024)];
 
                     // length of recieve message
                     int recvlen = icmpSocket.ReceiveFrom(buffer, ref source);

@@ -19,6 +19,7 @@ namespace Briderix.Tests.Mib
             Assert.Equal(Ping.Status.Success, echo.Status);
             Assert.Equal(IPAddress.Loopback, echo.Address);
             Assert.Equal(data, echo.Data);
+            Assert.Equal(1200, Assert.Single(socket.GetEchoes(IPAddress.Loopback, new byte[1200], 64, 2000, false)).Data.Length);
 
             // A broadcast echo collects replies until the receive times out.
             echoes = socket.GetEchoes(IPAddress.Loopback, data, 64, 300, true);

@@ -23,7 +23,7 @@ namespace Briderix.Tests.Sockets
                 ping.Start((slave, state) =>
                 {
                     Echo[] first = slave.GetEchoes(IPAddress.Loopback, payload, 64, 2000, false);
-                    Echo[] second = slave.GetEchoes(IPAddress.Loopback, new byte[32], 64, 2000, false);
+                    Echo[] second = slave.GetEchoes(IPAddress.Loopback, new byte[1200], 64, 2000, false);
                     // Linux ignores echoes sent to a broadcast address, so this one is never answered.
                     Echo[] unanswered = slave.GetEchoes(IPAddress.Parse("127.255.255.255"), new byte[8], 64, 500, true);
                     ping.Marshal(new[] { first[0], second[0], unanswered[0] });
@@ -32,6 +32,7 @@ namespace Briderix.Tests.Sockets
             }
             Assert.Equal(Ping.Status.Success, echoes[0].Status);
             Assert.Equal(Ping.Status.Success, echoes[1].Status);
+            Assert.Equal(1200, echoes[1].Data.Length);
             Assert.Equal(IPAddress.Loopback, echoes[0].Address);
             Assert.Equal(payload, echoes[0].Data);
             Assert.True(echoes[0].RoundTripTime > TimeSpan.Zero);

@@ -156,7 +156,7 @@ namespace Briderix.Sockets
 			// Room for a 20-byte IPv4 header, an 8-byte ICMP header and the payload, but never
 			// less than 56 bytes.
 			byte[] buff = new byte[Math.Max(28 + data.Length, 56)];
-			fSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, ttl);
+			fSocket.SetSocketOption(remoteAddress.AddressFamily == AddressFamily.InterNetwork ? SocketOptionLevel.IP : SocketOptionLevel.IPv6, SocketOptionName.IpTimeToLive, ttl);
 			fSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
 
 			if(broadcast)
@@ -196,7 +196,7 @@ namespace Briderix.Sockets
 						else
 							remoteEP = new IPEndPoint(IPAddress.IPv6Any, 0);
 
-						myDataGram = new byte[1024];
+						myDataGram = new byte[Math.Max(28 + data.Length, 1024)];
 						int myReadBytes = fSocket.ReceiveFrom(myDataGram, ref remoteEP);
 						TimeSpan roundTripTime = new TimeSpan(DateTime.Now.Ticks - dtStart.Ticks);
 						System.Net.IPEndPoint ep = remoteEP as System.Net.IPEndPoint;
