@@ -208,8 +208,8 @@ namespace Briderix.PowerTCP.Mail
 	}
 
 	/// <summary>
-	/// Identifies the supported encryption methods. RC2 is 128-bit RC2; Rc264 is 64-bit and AUTO
-	/// 40-bit RC2.
+	/// Identifies the supported encryption methods. RC2 and AUTO are 128-bit RC2; Rc264 is 64-bit
+	/// RC2.
 	/// </summary>
 	public enum EncryptingMethod
 	{

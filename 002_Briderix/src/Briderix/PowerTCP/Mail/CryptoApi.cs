@@ -33,7 +33,7 @@ internal class CryptoApi
 	private const uint CMSG_BARE_CONTENT_PARAM          = 3;
 	private const uint CMSG_ENCODED_CONTENT_PARAM       = 4;
 	private const uint CMSG_SIGNER_INFO_PARAM    = 7;
-	private const uint CMSG_INNER_CONTENT_TYPE_PARAM    = 8;
+	private const uint CMSG_INNER_CONTENT_TYPE_PARAM    = 4;
 	private const uint CMSG_SIGNER_CERT_INFO_PARAM      = 7;
 	private const uint CMSG_SIGNER_AUTH_ATTR_PARAM      = 9;
 	private const uint CMSG_HASH_DATA_PARAM             = 2;
@@ -284,7 +284,7 @@ internal class CryptoApi
 			rc2 = new CMSG_RC2_AUX_INFO();
 			rc2.cbSize = 8;
 			if(encryptingMethod == EncryptingMethod.AUTO)
-				rc2.dwBitLen = 40;
+				rc2.dwBitLen = 128;
 			else if (encryptingMethod == EncryptingMethod.Rc264)
 					rc2.dwBitLen = 64;
 			else if(encryptingMethod == EncryptingMethod.RC2)
@@ -356,13 +356,13 @@ internal class CryptoApi
 			throw new Win32Exception(errCode);
 		}
 
-		if (!CryptMsgUpdate(m_hMsg, attachedData, attachedData.Length, true))
+		if (!CryptMsgUpdate(m_hMsg, sigInput, sigInput.Length, true))
 		{
 			int errCode = Marshal.GetLastWin32Error();
 			throw new Win32Exception(errCode);
 		}
 		
-		if (!CryptMsgUpdate(m_hMsg, sigInput, sigInput.Length, true))
+		if (!CryptMsgUpdate(m_hMsg, attachedData, attachedData.Length, true))
 		{
 			int errCode = Marshal.GetLastWin32Error();
 			throw new Win32Exception(errCode);
@@ -430,11 +430,12 @@ internal class CryptoApi
 
 		CryptMsgGetParam(m_hMsg, CMSG_INNER_CONTENT_TYPE_PARAM, 0, pInnerContent, ref pcbData);
 
-        	CRYPT_ALGORITHM_IDENTIFIER algID = (CRYPT_ALGORITHM_IDENTIFIER) Marshal.PtrToStructure(pInnerContent, typeof(CRYPT_ALGORITHM_IDENTIFIER));
+		// The parameter is the OID itself, a null-terminated ANSI string.
+		string innerContentOID = Marshal.PtrToStringAnsi(pInnerContent);
 
 		Marshal.FreeHGlobal(pInnerContent);
 
-		return algID.pszObjID;
+		return innerContentOID;
 	}
 
 	// May throw unmanaged resource exceptions
