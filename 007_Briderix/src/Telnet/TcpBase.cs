@@ -847,6 +847,8 @@ namespace Briderix.Telnet {
             } catch ( Exception ex ) {
                 callback( this, null, ex, state );
             } finally {
+                // A task whose read ended with the connection got no callback, so it is cancelled.
+                ( state as TaskCompletionSource<Data> )?.TrySetCanceled();
                 e.Dispose();
             }
         }
